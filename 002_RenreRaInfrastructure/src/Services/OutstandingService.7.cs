@@ -1,0 +1,99 @@
+using Microsoft.EntityFrameworkCore;
+using RenreRa.Domain.Enums;
+using RenreRa.Application.DTOs.Banking;
+using RenreRa.Application.Interfaces;
+using RenreRa.Infrastructure.Persistence;
+
+namespace RenreRa.Infrastructure.Services;
+
+public sealed partial class OutstandingService : IOutstandingService
+{
+    public async Task<IReadOnlyList<PartyInvoiceOutstandingDto>> GetAsync(
+        long companyId, long financialYearId, long? customerId, DateOnly? asOfDate, bool includeSettled, CancellationToken cancellationToken)
+    {
+        var invoiceQuery = dbContext.SalesInvoices
+            .Where(i => i.CompanyId == companyId
+                && i.FinancialYearId == financialYearId
+                && (int)i.Status == (int)InvoiceStatus.Posted);
+
+        if (customerId.HasValue)
+            invoiceQuery = invoiceQuery.Where(i => i.CustomerLedgerId == customerId.Value);
+
+        // Ordering by date and then id keeps invoices sharing a date in a stable order.
+        var invoices = await invoiceQuery
+            .Join(dbContext.Ledgers, i => i.CustomerLedgerId, l => l.Id,
+                (i, l) => new { i, l })
+            .OrderBy(x => x.i.InvoiceDate)
+            .ThenBy(x => x.i.Id)
+            .Select(x => new
+            {
+                x.i.Id,
+                x.i.InvoiceNumber,
+                x.i.InvoiceDate,
+                x.i.DueDate,
+                x.i.GrandTotal,
+                x.i.AmountReceived,
+                CustomerLedgerId = x.i.CustomerLedgerId,
+                CustomerName = x.l.Name
+            })
+            .ToListAsync(cancellationToken);
+
+        // Returning early avoids the two follow-up queries with an empty id list.
+        if (invoices.Count == 0)
+            return Array.Empty<PartyInvoiceOutstandingDto>();
+
+        var invoiceIds = invoices.Select(i => i.Id).ToList();
+
+        // Only allocations whose receipt is posted count; invoices with none are absent from the
+        // dictionary and read as zero.
+        var allocatedByInvoice = await dbContext.ReceiptAllocations
+            .Where(ra => invoiceIds.Contains(ra.SalesInvoiceId)
+                && dbContext.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptStatus.Posted))
+            .GroupBy(ra => ra.SalesInvoiceId)
+            .Select(g => new { SalesInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
+            .ToDictionaryAsync(x => x.SalesInvoiceId, x => x.Allocated, cancellationToken);
+
+        var creditedByInvoice = await dbContext.SalesReturns
+            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == SalesReturnStatus.Posted)
+            .GroupBy(sr => sr.OriginalInvoiceId)
+            .Select(g => new { OriginalInvoiceId = g.Key, Credited = g.Sum(x => x.GrandTotal) })
+            .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Credited, cancellationToken);
+
+        // Without a date, today is taken in UTC, so near midnight the overdue count can differ by
+        // one from local time.
+        var asOf = asOfDate ?? DateOnly.FromDateTime(DateTime.UtcNow);
+        var result = new List<PartyInvoiceOutstandingDto>();
+
+        foreach (var inv in invoices)
+        {
+            var noteAmount = creditedByInvoice.GetValueOrDefault(inv.Id);
+            // AmountReceived on the invoice is added to allocations from posted receipts, so a
+            // payment recorded in both places is counted twice.
+            var settledAmount = inv.AmountReceived + allocatedByInvoice.GetValueOrDefault(inv.Id);
+            // Outstanding can go negative when receipts and returns exceed the total, e.g. 1000 -
+            // 900 - 200 = -100; only an exact zero counts as settled below.
+            var outstanding = inv.GrandTotal - settledAmount - noteAmount;
+            if (!includeSettled && outstanding == 0)
+                continue;
+            // Negative when the due date is after the as-of date; null when nothing is outstanding
+            // or there is no due date. Example: due day 100, as-of day 110 gives 10.
+            var daysOverdue = outstanding > 0 && inv.DueDate.HasValue ? asOf.DayNumber - inv.DueDate.Value.DayNumber : (int?)null;
+            result.Add(new PartyInvoiceOutstandingDto
+            {
+                Id = inv.Id,
+                InvoiceNumber = inv.InvoiceNumber,
+                InvoiceDate = inv.InvoiceDate,
+                DueDate = inv.DueDate,
+                GrandTotal = inv.GrandTotal,
+                PartyId = inv.CustomerLedgerId,
+                PartyName = inv.CustomerName,
+                Outstanding = outstanding,
+                DaysOverdue = daysOverdue,
+                SettledAmount = settledAmount,
+                NoteAmount = noteAmount
+            });
+        }
+
+        return result;
+    }
+}
