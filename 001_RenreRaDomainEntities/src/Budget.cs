@@ -6,6 +6,7 @@ public class Budget
     public long CompanyId { get; set; }
     public long FinancialYearId { get; set; }
     public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
 
     /// <summary>
     /// At least one of these dimensions must be set (enforced by a DB CHECK

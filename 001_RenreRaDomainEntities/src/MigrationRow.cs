@@ -14,7 +14,7 @@ public class MigrationRow
 	public string RawData { get; set; } = "{}";
 	public MigrationRowMatchStatus MatchStatus { get; set; } = MigrationRowMatchStatus.New;
 	public long? MatchedEntityId { get; set; }
-	public MigrationRowValidationStatus ValidationStatus { get; set; } = MigrationRowValidationStatus.Ok;
+	public MigrationRowValidationStatus ValidationStatus { get; set; } = MigrationRowValidationStatus.Valid;
 	public string? Errors { get; set; }
 	public string? Warnings { get; set; }
 	public long? CommittedEntityId { get; set; }

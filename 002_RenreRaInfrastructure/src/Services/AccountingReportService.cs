@@ -18,7 +18,7 @@ public sealed class AccountingReportService : IAccountingReportService
 
     /// <summary>For a debit-normal ledger (asset / expense) a positive running total
     /// is a debit balance; for a credit-normal ledger (liability / capital / income) it's negated.</summary>
-    private static readonly HashSet<AccountNature> DebitNormal = new() { AccountNature.Assets, AccountNature.Expenses };
+    private static readonly HashSet<AccountNature> DebitNormal = new() { AccountNature.Asset, AccountNature.Expense };
 
     public AccountingReportService(FinanceDbContext dbContext)
     {
@@ -43,7 +43,7 @@ public sealed class AccountingReportService : IAccountingReportService
         var natureMap = await LedgerNatureMapAsync(companyId, cancellationToken);
         // A group with no resolvable nature, or a group missing from the map, falls back to Assets
         // here, so the ledger is treated as debit-normal.
-        bool debitNormal = DebitNormal.Contains(natureMap.GetValueOrDefault(ledger.AccountGroupId, AccountNature.Assets).GetValueOrDefault());
+        bool debitNormal = DebitNormal.Contains(natureMap.GetValueOrDefault(ledger.AccountGroupId, AccountNature.Asset).GetValueOrDefault());
 
         // Opening: the seeded opening balance for the financial year.
         var openingSeed = await _dbContext.LedgerOpeningBalances
@@ -63,7 +63,7 @@ public sealed class AccountingReportService : IAccountingReportService
         var entryQuery = _dbContext.VoucherEntries
             .Where(e => e.LedgerId == ledgerId
                 && e.FinancialYearId == financialYearId
-                && e.Status == VoucherStatus.Confirmed);
+                && e.Status == VoucherStatus.Posted);
         if (fromDate.HasValue)
         {
             entryQuery = entryQuery.Where(e => e.VoucherDate >= fromDate.Value);
@@ -161,7 +161,7 @@ public sealed class AccountingReportService : IAccountingReportService
         var entryAgg = await _dbContext.VoucherEntries
             .Where(e => e.CompanyId == companyId
                 && e.FinancialYearId == financialYearId
-                && e.Status == VoucherStatus.Confirmed
+                && e.Status == VoucherStatus.Posted
                 && e.VoucherDate <= asOfDate)
             .GroupBy(e => e.LedgerId)
             .Select(g => new
@@ -178,7 +178,7 @@ public sealed class AccountingReportService : IAccountingReportService
 
         foreach (var ledger in ledgers)
         {
-            var nature = natureMap.GetValueOrDefault(ledger.AccountGroupId, AccountNature.Assets).GetValueOrDefault();
+            var nature = natureMap.GetValueOrDefault(ledger.AccountGroupId, AccountNature.Asset).GetValueOrDefault();
             bool debitNormal = DebitNormal.Contains(nature);
 
             var open = openings.GetValueOrDefault(ledger.Id);
@@ -279,7 +279,7 @@ public sealed class AccountingReportService : IAccountingReportService
                 income.Add(new ProfitAndLossLineDto(row.Name, meta.GroupName, amount));
                 totalIncome += amount;
             }
-            else if (nature == AccountNature.Expenses)
+            else if (nature == AccountNature.Expense)
             {
                 var amount = row.ClosingDebit - row.ClosingCredit; // expense is debit-natured
                 expense.Add(new ProfitAndLossLineDto(row.Name, meta.GroupName, amount));
@@ -326,17 +326,17 @@ public sealed class AccountingReportService : IAccountingReportService
             var nature = natureMap.GetValueOrDefault(meta.GroupId);
             switch (nature)
             {
-                case AccountNature.Assets:
+                case AccountNature.Asset:
                     var assetAmount = row.ClosingDebit - row.ClosingCredit;
                     assets.Add(new BalanceSheetLineDto(row.Name, meta.GroupName, assetAmount));
                     totalAssets += assetAmount;
                     break;
-                case AccountNature.Liabilities:
+                case AccountNature.Liability:
                     var liabilityAmount = row.ClosingCredit - row.ClosingDebit;
                     liabilities.Add(new BalanceSheetLineDto(row.Name, meta.GroupName, liabilityAmount));
                     totalLiabilities += liabilityAmount;
                     break;
-                case AccountNature.Capital:
+                case AccountNature.Equity:
                     var capitalAmount = row.ClosingCredit - row.ClosingDebit;
                     capital.Add(new BalanceSheetLineDto(row.Name, meta.GroupName, capitalAmount));
                     totalCapital += capitalAmount;

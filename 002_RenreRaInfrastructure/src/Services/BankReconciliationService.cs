@@ -167,7 +167,7 @@ public sealed class BankReconciliationService : IBankReconciliationService
             .ToListAsync(cancellationToken);
 
         var candidates = await _dbContext.VoucherEntries
-            .Where(e => e.CompanyId == companyId && e.LedgerId == bankLedgerId && e.Status == RecordStatus.Active && !alreadyMatchedVoucherIds.Contains(e.VoucherId))
+            .Where(e => e.CompanyId == companyId && e.LedgerId == bankLedgerId && e.Status == VoucherStatus.Posted && !alreadyMatchedVoucherIds.Contains(e.VoucherId))
             .Join(_dbContext.Vouchers, e => e.VoucherId, v => v.Id, (e, v) => new
             {
                 e.VoucherId,
@@ -236,7 +236,7 @@ public sealed class BankReconciliationService : IBankReconciliationService
         if (!voucherPosted)
             throw new AccountingException("NOT_FOUND", "Posted voucher not found.");
 
-        var entry = await _dbContext.VoucherEntries.FirstOrDefaultAsync(e => e.VoucherId == voucherId && e.LedgerId == line.BankLedgerId && e.Status == RecordStatus.Active, cancellationToken)
+        var entry = await _dbContext.VoucherEntries.FirstOrDefaultAsync(e => e.VoucherId == voucherId && e.LedgerId == line.BankLedgerId && e.Status == VoucherStatus.Posted, cancellationToken)
             ?? throw new AccountingException("INVALID_MATCH", "That voucher has no entry on this bank ledger.");
 
         var amount = line.Credit > 0 ? line.Credit : line.Debit;
@@ -279,7 +279,7 @@ public sealed class BankReconciliationService : IBankReconciliationService
             .ToListAsync(cancellationToken);
 
         return await _dbContext.VoucherEntries
-            .Where(e => e.CompanyId == companyId && e.LedgerId == bankLedgerId && e.Status == RecordStatus.Active && !alreadyMatchedVoucherIds.Contains(e.VoucherId))
+            .Where(e => e.CompanyId == companyId && e.LedgerId == bankLedgerId && e.Status == VoucherStatus.Posted && !alreadyMatchedVoucherIds.Contains(e.VoucherId))
             .Join(_dbContext.Vouchers, e => e.VoucherId, v => v.Id, (e, v) => new { e, v })
             .OrderBy(x => x.e.VoucherDate)
             .Select(x => new UnclearedBookEntryDto(

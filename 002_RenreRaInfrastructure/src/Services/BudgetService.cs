@@ -157,7 +157,7 @@ public sealed class BudgetService : IBudgetService
         var query = _dbContext.VoucherEntries
             .Where(ve => ve.CompanyId == spec.companyId
                 && ve.FinancialYearId == spec.financialYearId
-                && ve.Status == VoucherStatus.Active
+                && ve.Status == VoucherStatus.Posted
                 && spec.ledgerIds.Contains(ve.LedgerId))
             .Join(_dbContext.Vouchers, ve => ve.VoucherId, v => v.Id, (ve, v) => new { ve, v });
 

@@ -216,7 +216,7 @@ public sealed class MigrationCertificationService : IMigrationCertificationServi
                 AccountGroupId = capitalGroup.Id,
                 Code = "CERT-OB",
                 Name = "Cert Opening Balance",
-                LedgerType = LedgerType.GeneralLedger,
+                LedgerType = LedgerType.General,
             };
             _dbContext.Ledgers.Add(suspenseLedger);
             await _dbContext.SaveChangesAsync(cancellationToken);
@@ -260,7 +260,7 @@ public sealed class MigrationCertificationService : IMigrationCertificationServi
 
             // --- 2. Opening balances + masters, all through the real staging/validation/commit path ---
             await CommitSampleBatchAsync(
-                RenreRa.Domain.Enums.MigrationEntityType.OpeningBalance,
+                RenreRa.Domain.Enums.MigrationEntityType.Ledger,
                 "Name,Code,Group,Amount,Type\nCert Cash,CERT-CASH,Cert Current Assets,50000,debit\nCert Capital,CERT-CAP,Cert Capital,50000,credit\n",
                 new Dictionary<string, string> { ["name"] = "Name", ["code"] = "Code", ["accountGroupName"] = "Group", ["openingAmount"] = "Amount", ["openingType"] = "Type" });
 
@@ -282,14 +282,14 @@ public sealed class MigrationCertificationService : IMigrationCertificationServi
             // An invoice of 50000 with 20000 received should leave 30000 outstanding. That figure
             // is checked below.
             await CommitSampleBatchAsync(
-                RenreRa.Domain.Enums.MigrationEntityType.OpeningSalesInvoice,
+                RenreRa.Domain.Enums.MigrationEntityType.OpeningInvoice,
                 "Customer,Invoice,Date,Amount,Received\nCERT-CUST1,CERT-INV-001,2025-04-05,50000,20000\n",
                 new Dictionary<string, string> { ["customerCode"] = "Customer", ["invoiceNumber"] = "Invoice", ["invoiceDate"] = "Date", ["amount"] = "Amount", ["receivedAmount"] = "Received" });
 
             // The paid amount maps onto the same receivedAmount field used for sales. 30000 less
             // 10000 paid should leave 20000 outstanding.
             await CommitSampleBatchAsync(
-                RenreRa.Domain.Enums.MigrationEntityType.OpeningPurchaseInvoice,
+                RenreRa.Domain.Enums.MigrationEntityType.OpeningPurchase,
                 "Supplier,Invoice,Date,Amount,Paid\nCERT-SUPP1,CERT-BILL-001,2025-04-06,30000,10000\n",
                 new Dictionary<string, string> { ["supplierCode"] = "Supplier", ["invoiceNumber"] = "Invoice", ["invoiceDate"] = "Date", ["amount"] = "Amount", ["receivedAmount"] = "Paid" });
 

@@ -382,7 +382,7 @@ public sealed class MigrationService : IMigrationService
             row.ValidationStatus = status;
             row.Errors = errors.Count > 0 ? JsonSerializer.Serialize(errors) : null;
             row.Warnings = warns.Count > 0 ? JsonSerializer.Serialize(warns) : null;
-            row.MatchStatus = matchedId is not null ? MigrationRowMatchStatus.ExistingMatch : MigrationRowMatchStatus.NewRecord;
+            row.MatchStatus = matchedId is not null ? MigrationRowMatchStatus.ExistingMatch : MigrationRowMatchStatus.New;
             row.MatchedEntityId = matchedId;
         }
 
@@ -526,7 +526,7 @@ public sealed class MigrationService : IMigrationService
         var group = await _db.AccountGroups.FirstAsync(g => g.CompanyId == batch.CompanyId && g.Name == groupName, cancellationToken);
 
         // A blank or unrecognised ledgerType falls back to Party.
-        var ledgerType = Enum.TryParse<LedgerType>(Get(row, "ledgerType"), ignoreCase: true, out var lt) ? lt : LedgerType.Party;
+        var ledgerType = Enum.TryParse<LedgerType>(Get(row, "ledgerType"), ignoreCase: true, out var lt) ? lt : LedgerType.General;
 
         var ledger = new Ledger
         {
@@ -883,7 +883,7 @@ public sealed class MigrationService : IMigrationService
                 var ledgerIds = await _db.Ledgers.Where(l => l.MigrationBatchId == batchId).Select(l => l.Id).ToListAsync(cancellationToken);
                 foreach (var ledgerId in ledgerIds)
                 {
-                    var hasRealPostings = await _db.VoucherEntries.AnyAsync(e => e.LedgerId == ledgerId && e.Status == EntryStatus.Posted, cancellationToken);
+                    var hasRealPostings = await _db.VoucherEntries.AnyAsync(e => e.LedgerId == ledgerId && e.Status == VoucherStatus.Posted, cancellationToken);
                     if (hasRealPostings)
                     {
                         // Real activity after import means this isn't this batch's data anymore —

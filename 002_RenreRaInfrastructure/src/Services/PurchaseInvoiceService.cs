@@ -385,7 +385,7 @@ public sealed class PurchaseInvoiceService : IPurchaseInvoiceService
                     ReferenceId = invoiceId,
                     TxnDate = today,
                     UserId = userId,
-                }, NegativeStockPolicy.BlockAndSuggestAdjustment, cancellationToken);
+                }, NegativeStockPolicy.Block, cancellationToken);
             }
 
             invoice.Status = VoucherStatus.Cancelled;

@@ -338,7 +338,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 new()
                 {
                     LedgerId = purchaseReturn.SupplierLedgerId,
-                    EntryType = BalanceType.Dr,
+                    EntryType = BalanceType.Debit,
                     Amount = purchaseReturn.GrandTotal,
                     Narration = "Purchase Return",
                 },
@@ -348,7 +348,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 entries.Add(new VoucherEntryInput
                 {
                     LedgerId = purchaseLedgerId,
-                    EntryType = BalanceType.Cr,
+                    EntryType = BalanceType.Credit,
                     Amount = purchaseReturn.TaxableTotal,
                     Narration = "Purchase Return",
                 });
@@ -358,7 +358,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 entries.Add(new VoucherEntryInput
                 {
                     LedgerId = company.InputCgstLedgerId!.Value,
-                    EntryType = BalanceType.Cr,
+                    EntryType = BalanceType.Credit,
                     Amount = purchaseReturn.CgstTotal,
                     Narration = "Input CGST reversal",
                 });
@@ -368,7 +368,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 entries.Add(new VoucherEntryInput
                 {
                     LedgerId = company.InputSgstLedgerId!.Value,
-                    EntryType = BalanceType.Cr,
+                    EntryType = BalanceType.Credit,
                     Amount = purchaseReturn.SgstTotal,
                     Narration = "Input SGST reversal",
                 });
@@ -378,7 +378,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 entries.Add(new VoucherEntryInput
                 {
                     LedgerId = company.InputIgstLedgerId!.Value,
-                    EntryType = BalanceType.Cr,
+                    EntryType = BalanceType.Credit,
                     Amount = purchaseReturn.IgstTotal,
                     Narration = "Input IGST reversal",
                 });
@@ -391,7 +391,7 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 entries.Add(new VoucherEntryInput
                 {
                     LedgerId = company.RoundOffLedgerId!.Value,
-                    EntryType = purchaseReturn.RoundOff > 0m ? BalanceType.Cr : BalanceType.Dr,
+                    EntryType = purchaseReturn.RoundOff > 0m ? BalanceType.Credit : BalanceType.Debit,
                     Amount = purchaseReturn.RoundOff > 0m ? purchaseReturn.RoundOff : -purchaseReturn.RoundOff,
                     Narration = "Round off",
                 });

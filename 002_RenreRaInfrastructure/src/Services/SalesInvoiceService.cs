@@ -419,7 +419,7 @@ public sealed class SalesInvoiceService : ISalesInvoiceService
             }
 
             // ---- Consume stock, collect batch costs ----------------------------------
-            var allowShortfall = company.NegativeStockPolicy != NegativeStockPolicy.BlockPosting;
+            var allowShortfall = company.NegativeStockPolicy != NegativeStockPolicy.Block;
             decimal totalIssueCost = 0m;
 
             foreach (var item in items)

@@ -76,7 +76,7 @@ public sealed class ValuationService : IValuationService
         // cost.
         decimal lastRate = layers.Count > 0 ? layers[^1].Rate : 0m; // for AllowShortfall/negative: project the last-known rate
 
-        if (request.Method == StockValuationMethod.AverageCost)
+        if (request.Method == StockValuationMethod.WeightedAverage)
         {
             var totalQtyAvg = layers.Sum(l => l.QtyRemaining);
             if (totalQtyAvg > 0)

@@ -197,7 +197,7 @@ public sealed class YearEndService : IYearEndService
         foreach (var ledger in ledgers)
         {
             AccountNature? nature = natureMap.GetValueOrDefault(ledger.AccountGroupId);
-            if (nature is not (AccountNature.Asset or AccountNature.Liability or AccountNature.Capital))
+            if (nature is not (AccountNature.Asset or AccountNature.Liability or AccountNature.Equity))
             {
                 continue;
             }

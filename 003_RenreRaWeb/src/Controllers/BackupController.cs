@@ -79,7 +79,7 @@ public sealed class BackupController(IBackupService backup, ICurrentUser current
         {
             // Manual runs are always full backups; the size is reported in bytes and divided by
             // 1024 for display, e.g. 2,097,152 bytes shows as "2048 KB".
-            var result = await _backup.RunBackupAsync(BackupType.Full, BackupTriggerType.Manual, _currentUser.UserId, cancellationToken);
+            var result = await _backup.RunBackupAsync(BackupType.FullDatabase, BackupTriggerType.Manual, _currentUser.UserId, cancellationToken);
             TempData["Success"] = $"Backup #{result.Id} completed ({result.Size / 1024d:F0} KB).";
         }
         catch (Exception ex)

@@ -172,7 +172,7 @@ public sealed class PurchaseInvoiceController : Controller
     private async Task<IReadOnlyList<LedgerDto>> GetPaymentLedgersAsync(CancellationToken cancellationToken)
     {
         var all = await _companySetup.ListLedgersAsync(_companyContext.CompanyId!.Value, cancellationToken);
-        return all.Where(l => l.LedgerType is LedgerType.Bank or LedgerType.CashInHand).ToList();
+        return all.Where(l => l.LedgerType is LedgerType.Bank or LedgerType.Cash).ToList();
     }
 
     private async Task PopulateDropdownsAsync(CancellationToken cancellationToken)

@@ -217,7 +217,7 @@ public sealed class SalesInvoiceController : Controller
     private async Task<IReadOnlyList<RenreRa.Application.DTOs.Masters.LedgerDto>> GetPaymentLedgersAsync(CancellationToken cancellationToken)
     {
         var ledgers = await companySetup.ListLedgersAsync(companyContext.CompanyId!.Value, cancellationToken);
-        return ledgers.Where(l => l.LedgerType is RenreRa.Domain.Enums.LedgerType.BankAccount
+        return ledgers.Where(l => l.LedgerType is RenreRa.Domain.Enums.LedgerType.Bank
             or RenreRa.Domain.Enums.LedgerType.Cash).ToList();
     }
 

@@ -21,7 +21,7 @@ public static class MigrationTemplates
     public static readonly IReadOnlyDictionary<MigrationEntityType, MigrationTemplate> All =
         new Dictionary<MigrationEntityType, MigrationTemplate>
         {
-            [MigrationEntityType.Ledgers] = new(
+            [MigrationEntityType.Ledger] = new(
                 ["Name", "Code", "Group", "GSTIN", "State", "Amount", "Type"],
                 ["Cash", "CASH-01", "Cash-in-Hand", "", "Odisha", "10000", "debit"],
                 new Dictionary<string, string>
@@ -34,7 +34,7 @@ public static class MigrationTemplates
                     ["openingAmount"] = "Amount",
                     ["openingType"] = "Type"
                 }),
-            [MigrationEntityType.Customers] = new(
+            [MigrationEntityType.Customer] = new(
                 ["Name", "Code", "GSTIN", "State", "Credit Limit", "Amount", "Type"],
                 ["ABC Traders", "CUST-01", "21AAAAA0000A1Z5", "Odisha", "100000", "25000", "debit"],
                 new Dictionary<string, string>
@@ -47,7 +47,7 @@ public static class MigrationTemplates
                     ["openingAmount"] = "Amount",
                     ["openingType"] = "Type"
                 }),
-            [MigrationEntityType.Suppliers] = new(
+            [MigrationEntityType.Supplier] = new(
                 ["Name", "Code", "GSTIN", "State", "Amount", "Type"],
                 ["XYZ Suppliers", "SUPP-01", "21BBBBB0000B1Z5", "Odisha", "15000", "credit"],
                 new Dictionary<string, string>
@@ -59,7 +59,7 @@ public static class MigrationTemplates
                     ["openingAmount"] = "Amount",
                     ["openingType"] = "Type"
                 }),
-            [MigrationEntityType.Items] = new(
+            [MigrationEntityType.Item] = new(
                 ["Code", "Name", "Unit", "Category", "HSN", "GST Rate", "Purchase Rate", "Sales Rate", "Opening Qty", "Opening Rate"],
                 ["ITEM-01", "Widget", "PCS", "General", "1234", "GST 18%", "100", "150", "50", "100"],
                 new Dictionary<string, string>
@@ -75,7 +75,7 @@ public static class MigrationTemplates
                     ["openingQty"] = "Opening Qty",
                     ["openingRate"] = "Opening Rate"
                 }),
-            [MigrationEntityType.CustomerInvoices] = new(
+            [MigrationEntityType.OpeningInvoice] = new(
                 ["Customer Code", "Invoice No", "Invoice Date", "Amount", "Received"],
                 ["CUST-01", "INV-1001", "2025-04-01", "50000", "20000"],
                 new Dictionary<string, string>
@@ -86,7 +86,7 @@ public static class MigrationTemplates
                     ["amount"] = "Amount",
                     ["receivedAmount"] = "Received"
                 }),
-            [MigrationEntityType.SupplierBills] = new(
+            [MigrationEntityType.OpeningPurchase] = new(
                 ["Supplier Code", "Invoice No", "Invoice Date", "Amount", "Paid"],
                 ["SUPP-01", "BILL-1001", "2025-04-01", "30000", "10000"],
                 new Dictionary<string, string>

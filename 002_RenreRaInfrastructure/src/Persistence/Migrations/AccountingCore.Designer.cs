@@ -8,7 +8,9 @@ using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
-    partial class AccountingCore
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260921164500_AccountingCore")]
+    public partial class AccountingCore : Migration
     {
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)

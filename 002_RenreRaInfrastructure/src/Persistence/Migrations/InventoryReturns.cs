@@ -1,8 +1,13 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260921174500_InventoryReturns")]
     public partial class InventoryReturns : Migration
     {
         /// <inheritdoc />

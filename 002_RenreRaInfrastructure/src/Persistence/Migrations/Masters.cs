@@ -4,6 +4,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
 {
     [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(FinanceDbContext))]
     [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20260921165802_Masters")]
+    /// <inheritdoc />
     public partial class Masters : Migration
     {
         protected override void Down(MigrationBuilder migrationBuilder)

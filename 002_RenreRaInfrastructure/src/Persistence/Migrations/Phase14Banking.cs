@@ -1,9 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Pomelo.EntityFrameworkCore.MySql.Metadata;
 
 #nullable disable
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
+    /// <inheritdoc />
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260921181500_Phase14Banking")]
     public partial class Phase14Banking : Migration
     {
         /// <inheritdoc />

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260921184500_Phase16Statutory")]
     public partial class Phase16Statutory : Migration
     {
         /// <inheritdoc />

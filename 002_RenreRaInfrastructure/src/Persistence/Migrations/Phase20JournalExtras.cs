@@ -1,9 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260921194500_Phase20JournalExtras")]
     public partial class Phase20JournalExtras : Migration
     {
         /// <inheritdoc />

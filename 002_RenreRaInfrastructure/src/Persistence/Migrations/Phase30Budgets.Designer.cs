@@ -10,6 +10,8 @@ using MySqlConnector;
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260923031500_Phase30Budgets")]
     public partial class Phase30Budgets : Migration
     {
         /// <inheritdoc />

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
+using RenreRa.Infrastructure.Persistence;
 
 #nullable disable
 
@@ -16,7 +17,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Every position, page size and font size is decimal(6,2): up to four digits before
+            // Every position and cheque size is decimal(6,2): up to four digits before
             // the point and two after, so the largest value is 9999.99 and a third decimal place
             // is rounded on save. All are required, so a new layout must supply every field.
             migrationBuilder.CreateTable(
@@ -32,13 +33,13 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                     payee_y = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
                     amount_words_x = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
                     amount_words_y = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
-                    amount_words_line2_x = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
                     amount_words_line2_y = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
                     amount_figures_x = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
                     amount_figures_y = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
-                    page_width = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
-                    page_height = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
-                    font_size = table.Column<decimal>(type: "decimal(6,2)", nullable: false)
+                    ac_payee_x = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
+                    ac_payee_y = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
+                    cheque_width_mm = table.Column<decimal>(type: "decimal(6,2)", nullable: false),
+                    cheque_height_mm = table.Column<decimal>(type: "decimal(6,2)", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -1,9 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260924090000_Phase37BackupRestore")]
     public partial class Phase37BackupRestore : Migration
     {
         /// <summary>

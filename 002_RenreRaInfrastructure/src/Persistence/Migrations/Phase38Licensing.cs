@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(FinanceDbContext))]
+    [Migration("20260924120103_Phase38Licensing")]
     public partial class Phase38Licensing : Migration
     {
         /// <inheritdoc />

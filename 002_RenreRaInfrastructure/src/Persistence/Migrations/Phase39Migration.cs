@@ -1,5 +1,9 @@
 #nullable disable
 
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using RenreRa.Infrastructure.Persistence;
+
 namespace RenreRa.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
@@ -50,8 +54,8 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                 type: "bigint unsigned",
                 nullable: true);
 
-            // Each batch belongs to one company and one financial year. The string columns status,
-            // entity_type and source_format start at "staged" and "csv" when no value is given.
+            // Each batch belongs to one company and one financial year. The string columns status
+            // and source_system start at "pending" and "csv" when no value is given.
             // The four row counters default to zero, so a new batch reads as empty until rows are
             // counted.
             migrationBuilder.CreateTable(
@@ -64,22 +68,22 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                     financial_year_id = table.Column<ulong>(type: "bigint unsigned", nullable: false),
                     entity_type = table.Column<string>(type: "varchar(30)", maxLength: 30, nullable: false)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    source_format = table.Column<string>(type: "varchar(30)", maxLength: 30, nullable: false, defaultValue: "csv")
+                    source_system = table.Column<string>(type: "varchar(30)", maxLength: 30, nullable: false, defaultValue: "csv")
                         .Annotation("MySql:CharSet", "utf8mb4"),
                     file_hash = table.Column<string>(type: "char(64)", fixedLength: true, maxLength: 64, nullable: true)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    column_mapping_json = table.Column<string>(type: "json", nullable: true)
+                    mapping = table.Column<string>(type: "json", nullable: true)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    notes = table.Column<string>(type: "longtext", nullable: true)
+                    raw_data = table.Column<string>(type: "longtext", nullable: true)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    status = table.Column<string>(type: "varchar(15)", maxLength: 15, nullable: false, defaultValue: "staged")
+                    status = table.Column<string>(type: "varchar(15)", maxLength: 15, nullable: false, defaultValue: "pending")
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    total_rows = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
-                    success_rows = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
-                    failure_rows = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
-                    duplicate_rows = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
-                    created_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
-                    committed_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: true),
+                    total_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
+                    successful_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
+                    failed_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
+                    warning_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
+                    started_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    completed_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: true),
                     rolled_back_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: true),
                     created_by = table.Column<ulong>(type: "bigint unsigned", nullable: true)
                 },
@@ -119,8 +123,8 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                 })
                 .Annotation("MySql:CharSet", "utf8mb4");
 
-            // Each row keeps its source record in raw_json, which cannot be null. match_status
-            // starts at "new" and status starts at "pending". The status column holds at most 10
+            // Each row keeps its source record in raw_data, which cannot be null. match_status
+            // and validation_status start at "pending". The validation_status column holds at most 10
             // characters, unlike the batch status which holds 15.
             migrationBuilder.CreateTable(
                 name: "tbl_fin_migration_row",
@@ -130,20 +134,20 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                         .Annotation("MySql:ValueGenerationStrategy", Microsoft.EntityFrameworkCore.Metadata.MySqlValueGenerationStrategy.IdentityColumn),
                     batch_id = table.Column<ulong>(type: "bigint unsigned", nullable: false),
                     row_no = table.Column<uint>(type: "int unsigned", nullable: false),
-                    raw_json = table.Column<string>(type: "json", nullable: false)
+                    raw_data = table.Column<string>(type: "json", nullable: false)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    match_status = table.Column<string>(type: "varchar(15)", maxLength: 15, nullable: false, defaultValue: "new")
+                    match_status = table.Column<string>(type: "varchar(15)", maxLength: 15, nullable: false, defaultValue: "pending")
                         .Annotation("MySql:CharSet", "utf8mb4"),
                     matched_entity_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
-                    status = table.Column<string>(type: "varchar(10)", maxLength: 10, nullable: false, defaultValue: "pending")
+                    validation_status = table.Column<string>(type: "varchar(10)", maxLength: 10, nullable: false, defaultValue: "pending")
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    errors_json = table.Column<string>(type: "json", nullable: true)
+                    errors = table.Column<string>(type: "json", nullable: true)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    xml_lines_json = table.Column<string>(type: "json", nullable: true)
+                    warnings = table.Column<string>(type: "json", nullable: true)
                         .Annotation("MySql:CharSet", "utf8mb4"),
-                    source_ref_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
-                    target_ref_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
-                    updated_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
+                    committed_entity_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    committed_voucher_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    created_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
                 },
                 constraints: table =>
                 {
@@ -274,6 +278,98 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                 principalTable: "tbl_fin_migration_batch",
                 principalColumn: "Id",
                 onDelete: Microsoft.EntityFrameworkCore.Migrations.ReferentialAction.SetNull);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Foreign keys go first: the batch table cannot be dropped while other tables still
+            // reference it, and MySQL will not drop an index that a foreign key still uses.
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_company_tbl_fin_ledger_migration_opening_balance_led~",
+                table: "tbl_fin_company");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_item_tbl_fin_migration_batch_migration_batch_id",
+                table: "tbl_fin_item");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_ledger_tbl_fin_migration_batch_migration_batch_id",
+                table: "tbl_fin_ledger");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_ledger_opening_balance_tbl_fin_migration_batch_migra~",
+                table: "tbl_fin_ledger_opening_balance");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_purchase_invoice_tbl_fin_migration_batch_migration_b~",
+                table: "tbl_fin_purchase_invoice");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_tbl_fin_sales_invoice_tbl_fin_migration_batch_migration_batc~",
+                table: "tbl_fin_sales_invoice");
+
+            // Rows are dropped before batches, so the batch table has no dependent table left when
+            // it is removed.
+            migrationBuilder.DropTable(
+                name: "tbl_fin_migration_row");
+
+            migrationBuilder.DropTable(
+                name: "tbl_fin_migration_batch");
+
+            // These indexes can only go after their foreign keys above, and must go before their
+            // columns below.
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_sales_invoice_migration_batch_id",
+                table: "tbl_fin_sales_invoice");
+
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_purchase_invoice_migration_batch_id",
+                table: "tbl_fin_purchase_invoice");
+
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_ledger_opening_balance_migration_batch_id",
+                table: "tbl_fin_ledger_opening_balance");
+
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_ledger_migration_batch_id",
+                table: "tbl_fin_ledger");
+
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_item_migration_batch_id",
+                table: "tbl_fin_item");
+
+            migrationBuilder.DropIndex(
+                name: "IX_tbl_fin_company_migration_opening_balance_ledger_id",
+                table: "tbl_fin_company");
+
+            // Dropping these columns permanently loses each record's batch link. A later Up cannot
+            // restore it.
+            migrationBuilder.DropColumn(
+                name: "migration_batch_id",
+                table: "tbl_fin_sales_invoice");
+
+            migrationBuilder.DropColumn(
+                name: "migration_batch_id",
+                table: "tbl_fin_purchase_invoice");
+
+            migrationBuilder.DropColumn(
+                name: "migration_batch_id",
+                table: "tbl_fin_ledger_opening_balance");
+
+            migrationBuilder.DropColumn(
+                name: "migration_batch_id",
+                table: "tbl_fin_ledger");
+
+            migrationBuilder.DropColumn(
+                name: "migration_batch_id",
+                table: "tbl_fin_item");
+
+            // Names ending in "~" above are shortened forms that fit MySQL's 64-character
+            // identifier limit. They must match the database exactly.
+            migrationBuilder.DropColumn(
+                name: "migration_opening_balance_ledger_id",
+                table: "tbl_fin_company");
         }
     }
 }

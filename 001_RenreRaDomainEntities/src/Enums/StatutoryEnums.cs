@@ -1,0 +1,5 @@
+namespace RenreRa.Domain.Enums;
+
+public enum TdsDeducteeType { Individual, Company }
+
+public enum TdsDeductionStatus { Deducted, Deposited }

@@ -1,0 +1,3 @@
+namespace RenreRa.Application.Exceptions;
+
+public sealed class ForbiddenException(string message) : Exception(message);
