@@ -11,6 +11,7 @@ public class User
     public string Email { get; set; } = string.Empty;
     public string FullName { get; set; } = string.Empty;
     public string PasswordHash { get; set; } = string.Empty;
+    public string SecurityStamp { get; set; } = string.Empty;
     public long RoleId { get; set; }
     public long? BranchId { get; set; }
     public UserStatus Status { get; set; }

@@ -132,13 +132,13 @@ public class FinanceDbContext(DbContextOptions<FinanceDbContext> options) : DbCo
         modelBuilder.Entity<TcsCategory>().HasIndex(x => new { x.CompanyId, x.CategoryCode, x.EffectiveFrom }).IsUnique();
         modelBuilder.Entity<User>().HasIndex(x => x.Username).IsUnique();
         modelBuilder.Entity<User>().HasIndex(x => x.Email).IsUnique();
-        modelBuilder.Entity<BankStatementLine>().HasIndex(x => new { x.BankLedgerId, x.TxnDate, x.Reference, x.Debit, x.Credit }).IsUnique();
+        modelBuilder.Entity<BankStatementLine>().HasIndex(x => new { x.BankLedgerId, x.TxnDate, x.Reference, x.Debit, x.Credit, x.Balance }).IsUnique();
 
         // Naming for entities without a configuration: tbl_fin_<snake_case> tables, snake_case columns,
         // unsigned ids, lowercase enum text and the money/quantity/rate decimals.
         foreach (var entity in modelBuilder.Model.GetEntityTypes())
         {
-            if (entity.FindAnnotation(RelationalAnnotationNames.TableName) is null)
+            if (entity.GetTableName()?.StartsWith("tbl_fin_") != true)
                 entity.SetTableName("tbl_fin_" + SnakeCase(entity.ClrType.Name));
             foreach (var p in entity.GetProperties())
             {
@@ -158,7 +158,7 @@ public class FinanceDbContext(DbContextOptions<FinanceDbContext> options) : DbCo
                 else if (type == typeof(decimal) && p.GetPrecision() is null)
                 {
                     var (precision, scale) = Regex.IsMatch(p.Name, "Qty|Stock$|ReorderLevel|ConversionFactor") ? (15, 3)
-                        : Regex.IsMatch(p.Name, "(Gst|Cess|Depreciation)Rate$|RateApplied|Pct$") || p.Name == "Rate" && entity.ClrType.Name is nameof(TdsSection) or nameof(TcsCategory) ? (5, 2)
+                        : Regex.IsMatch(p.Name, "(Cgst|Sgst|Igst|Cess|Depreciation)Rate$|RateApplied|Pct$") || p.Name == "Rate" && entity.ClrType.Name is nameof(TdsSection) or nameof(TcsCategory) ? (5, 2)
                         : (15, 2);
                     p.SetPrecision(precision);
                     p.SetScale(scale);

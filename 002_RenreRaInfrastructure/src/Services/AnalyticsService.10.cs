@@ -3,6 +3,7 @@ using RenreRa.Application.DTOs.Analytics;
 using RenreRa.Application.DTOs.Banking;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
@@ -16,10 +17,10 @@ public sealed partial class AnalyticsService : IAnalyticsService
         DateOnly? toDate,
         CancellationToken cancellationToken)
     {
-        var q = db.PurchaseInvoices.Where(pi =>
+        var q = _dbContext.PurchaseInvoices.Where(pi =>
             pi.CompanyId == companyId
             && pi.FinancialYearId == financialYearId
-            && (int)pi.Status == 1);
+            && pi.Status == VoucherStatus.Posted);
 
         if (fromDate.HasValue)
             q = q.Where(pi => pi.InvoiceDate >= fromDate.Value);
@@ -55,7 +56,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
 
         var supplierIds = bySupplier.Keys.ToList();
 
-        var names = await db.Ledgers
+        var names = await _dbContext.Ledgers
             .Where(l => supplierIds.Contains(l.Id))
             .ToDictionaryAsync(l => l.Id, l => l.Name, cancellationToken);
 
@@ -67,7 +68,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
             var b = bySupplier[supplierId];
             // The balance is the sum of all outstanding rows for this supplier, so fromDate and
             // toDate do not limit it.
-            var os = await outstanding.ListSupplierOutstandingAsync(
+            var os = await _outstanding.ListSupplierOutstandingAsync(
                 companyId,
                 financialYearId,
                 supplierId,
@@ -78,17 +79,17 @@ public sealed partial class AnalyticsService : IAnalyticsService
 
             // This runs one query per supplier. Item value is summed from TaxableValue, while
             // TotalPurchase sums GrandTotal, so the two figures need not agree.
-            var productRows = await db.PurchaseInvoiceItems
+            var productRows = await _dbContext.PurchaseInvoiceItems
                 .Where(pii =>
-                    db.PurchaseInvoices.Any(pi =>
+                    _dbContext.PurchaseInvoices.Any(pi =>
                         pi.Id == pii.InvoiceId
                         && pi.SupplierLedgerId == supplierId
                         && pi.CompanyId == companyId
-                        && (int)pi.Status == 1
+                        && pi.Status == VoucherStatus.Posted
                         && (fromDate == null || pi.InvoiceDate >= fromDate.Value)
                         && (toDate == null || pi.InvoiceDate <= toDate.Value)))
                 .Join(
-                    db.Items,
+                    _dbContext.Items,
                     pii => pii.ItemId,
                     i => i.Id,
                     (pii, i) => new { i.Id, i.Name, pii.TaxableValue })

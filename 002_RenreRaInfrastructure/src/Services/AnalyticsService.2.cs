@@ -431,45 +431,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
         // Ranking by sales value happens after classification, so topN cuts the list only after
         // every item has its movement and margin set.
         return summary.Rows
-            .Select(row =>
-            {
-                var txns = txnByItem.GetValueOrDefault(row.ItemId);
-                // Zero invoices means NonMoving. Otherwise an item is Fast when it reaches
-                // fastMovingMinTxns, and Slow when it is below that.
-                var movement = txns == 0
-                    ? ItemMovement.NonMoving
-                    : txns >= fastMovingMinTxns
-                        ? ItemMovement.Fast
-                        : ItemMovement.Slow;
-
-                // Margin is gross profit over sales, rounded to 2 places. For example, profit 25
-                // on sales 200 gives 12.50. It is null when there are no positive sales, which
-                // avoids dividing by zero.
-                var marginPct = row.SalesValue > 0
-                    ? Math.Round(row.GrossProfit / row.SalesValue * 100m, 2)
-                    : (decimal?)null;
-
-                return new ItemAnalyticsRowDto(
-                    row.ItemId,
-                    row.Code,
-                    row.Name,
-                    row.OpeningQty,
-                    row.PurchaseQty,
-                    row.PurchaseValue,
-                    row.SalesQty,
-                    row.SalesValue,
-                    row.SalesReturnQty,
-                    row.SalesReturnValue,
-                    row.PurchaseReturnQty,
-                    row.PurchaseReturnValue,
-                    row.ClosingQty,
-                    row.ClosingValue,
-                    row.Cogs,
-                    row.GrossProfit,
-                    txns,
-                    movement,
-                    marginPct);
-            })
+            .Select(row => BuildItemAnalyticsRow(row, txnByItem, fastMovingMinTxns))
             .OrderByDescending(row => row.SalesValue)
             .Take(topN)
             .ToList();

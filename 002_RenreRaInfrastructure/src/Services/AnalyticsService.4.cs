@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Analytics;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
@@ -16,10 +17,10 @@ public sealed partial class AnalyticsService : IAnalyticsService
         long companyId, long financialYearId, DateOnly? fromDate, DateOnly? toDate,
         CancellationToken cancellationToken)
     {
-        var query = _db.SalesInvoices
+        var query = _dbContext.SalesInvoices
             .Where(si => si.CompanyId == companyId
                 && si.FinancialYearId == financialYearId
-                && si.Status == InvoiceStatus.Posted);
+                && si.Status == VoucherStatus.Posted);
         if (fromDate.HasValue)
             query = query.Where(si => si.InvoiceDate >= fromDate.Value);
         if (toDate.HasValue)
@@ -46,7 +47,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
         if (byCustomer.Count == 0) return Array.Empty<CustomerAnalyticsRowDto>();
 
         var customerIds = byCustomer.Keys.ToList();
-        var names = await _db.Ledgers
+        var names = await _dbContext.Ledgers
             .Where(l => customerIds.Contains(l.Id))
             .ToDictionaryAsync(l => l.Id, l => l.Name, cancellationToken);
 
@@ -65,12 +66,12 @@ public sealed partial class AnalyticsService : IAnalyticsService
 
             // Revenue uses line taxable value, not GrandTotal, so the margin is not inflated by
             // tax or invoice-level charges.
-            var revenue = await _db.SalesInvoiceItems
-                .Where(ii => _db.SalesInvoices.Any(si => si.Id == ii.InvoiceId
+            var revenue = await _dbContext.SalesInvoiceItems
+                .Where(ii => _dbContext.SalesInvoices.Any(si => si.Id == ii.InvoiceId
                     && si.CustomerLedgerId == customerId
                     && si.CompanyId == companyId
                     && si.FinancialYearId == financialYearId
-                    && si.Status == InvoiceStatus.Posted
+                    && si.Status == VoucherStatus.Posted
                     && (fromDate == null || si.InvoiceDate >= fromDate)
                     && (toDate == null || si.InvoiceDate <= toDate)))
                 .SumAsync(ii => (decimal?)ii.TaxableValue, cancellationToken) ?? 0m;
@@ -78,27 +79,27 @@ public sealed partial class AnalyticsService : IAnalyticsService
             // Margin is taxable item value minus stock-layer cost consumed by these invoices, both
             // under the same invoice filter; e.g. revenue 1,000 and consumed 4 at 150 gives margin
             // 400. With no rows either sum yields null and falls back to 0.
-            var cost = await _db.StockLayerConsumptions
+            var cost = await _dbContext.StockLayerConsumptions
                 .Where(c => c.ReferenceType == "sales_invoice"
-                    && _db.SalesInvoices.Any(si => si.Id == c.ReferenceId
+                    && _dbContext.SalesInvoices.Any(si => si.Id == c.ReferenceId
                         && si.CustomerLedgerId == customerId
                         && si.CompanyId == companyId
                         && si.FinancialYearId == financialYearId
-                        && si.Status == InvoiceStatus.Posted
+                        && si.Status == VoucherStatus.Posted
                         && (fromDate == null || si.InvoiceDate >= fromDate)
                         && (toDate == null || si.InvoiceDate <= toDate)))
                 .SumAsync(c => (decimal?)(c.Qty * c.Rate), cancellationToken) ?? 0m;
 
             // Top 3 products by revenue for this customer.
-            var topProducts = (await _db.SalesInvoiceItems
-                    .Where(ii => _db.SalesInvoices.Any(si => si.Id == ii.InvoiceId
+            var topProducts = (await _dbContext.SalesInvoiceItems
+                    .Where(ii => _dbContext.SalesInvoices.Any(si => si.Id == ii.InvoiceId
                         && si.CustomerLedgerId == customerId
                         && si.CompanyId == companyId
                         && si.FinancialYearId == financialYearId
-                        && si.Status == InvoiceStatus.Posted
+                        && si.Status == VoucherStatus.Posted
                         && (fromDate == null || si.InvoiceDate >= fromDate)
                         && (toDate == null || si.InvoiceDate <= toDate)))
-                    .Join(_db.Items, ii => ii.ItemId, i => i.Id, (ii, i) => new { i.Id, i.Name, ii.TaxableValue })
+                    .Join(_dbContext.Items, ii => ii.ItemId, i => i.Id, (ii, i) => new { i.Id, i.Name, ii.TaxableValue })
                     .ToListAsync(cancellationToken))
                 .GroupBy(x => new { x.Id, x.Name })
                 .Select(g => new TopProductDto(g.Key.Name, g.Sum(x => x.TaxableValue)))

@@ -10,9 +10,9 @@ public sealed partial class AnalyticsService : IAnalyticsService
 {
     public async Task<ExpenseAnalysisDto> GetExpenseAnalysisAsync(long companyId, long financialYearId, DateOnly? fromDate, DateOnly? toDate, CancellationToken cancellationToken)
     {
-        // Only active debit postings count as spending here.
-        IQueryable<VoucherEntry> entries = this.dbContext.VoucherEntries
-            .Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherEntryStatus.Active && ve.EntryType == VoucherEntryType.Debit);
+        // Only posted debit postings count as spending here.
+        IQueryable<VoucherEntry> entries = _dbContext.VoucherEntries
+            .Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherStatus.Posted && ve.EntryType == BalanceType.Debit);
 
         if (fromDate.HasValue)
         {
@@ -25,13 +25,13 @@ public sealed partial class AnalyticsService : IAnalyticsService
         }
 
         // Inner joins drop postings whose ledger or account group has no matching row.
-        var flattened = await entries.Join(this.dbContext.Ledgers, ve => ve.LedgerId, l => l.Id, (ve, l) => new
+        var flattened = await entries.Join(_dbContext.Ledgers, ve => ve.LedgerId, l => l.Id, (ve, l) => new
         {
             ve,
             l,
         })
         .Where(x => x.l.LedgerType == LedgerType.Expense)
-        .Join(this.dbContext.AccountGroups,
+        .Join(_dbContext.AccountGroups,
             x => x.l.AccountGroupId,
             ag => ag.Id,
             (x, ag) => new

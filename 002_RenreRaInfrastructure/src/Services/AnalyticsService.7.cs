@@ -3,7 +3,7 @@ using RenreRa.Application.DTOs.Analytics;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
 using RenreRa.Domain.Enums;
-using RenreRa.Infrastructure.Persistence.DbContext;
+using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
 
@@ -16,43 +16,42 @@ public sealed partial class AnalyticsService : IAnalyticsService
     {
         // Both date bounds are inclusive. With no matching rows the nullable sum yields null, so
         // the result falls back to 0.
-        var salesTotal = await _ctx.SalesInvoices
+        var salesTotal = await _dbContext.SalesInvoices
             .Where(si => si.CompanyId == companyId &&
-                         (int)si.Status == 1 &&
+                         si.Status == VoucherStatus.Posted &&
                          si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate)
-            .SumAsync(si => si.GrandTotal, cancellationToken) ?? 0;
+            .SumAsync(si => (decimal?)si.GrandTotal, cancellationToken) ?? 0;
 
-        var purchasesTotal = await _ctx.PurchaseInvoices
+        var purchasesTotal = await _dbContext.PurchaseInvoices
             .Where(pi => pi.CompanyId == companyId &&
-                         (int)pi.Status == 1 &&
+                         pi.Status == VoucherStatus.Posted &&
                          pi.InvoiceDate >= fromDate && pi.InvoiceDate <= toDate)
-            .SumAsync(pi => pi.GrandTotal, cancellationToken) ?? 0;
+            .SumAsync(pi => (decimal?)pi.GrandTotal, cancellationToken) ?? 0;
 
         // Consumption rows are not filtered by company here; the join to sales invoices limits
-        // them to this company's invoices with status 1, and only rows tagged "sales_invoice"
+        // them to this company's posted invoices, and only rows tagged "sales_invoice"
         // count.
-        var cogsFromLayers = await _ctx.StockLayerConsumptions
+        var cogsFromLayers = await _dbContext.StockLayerConsumptions
             .Where(c => c.ReferenceType == "sales_invoice"
                         && c.TxnDate >= fromDate && c.TxnDate <= toDate)
-            .Join(_ctx.SalesInvoices,
+            .Join(_dbContext.SalesInvoices,
                   c => c.ReferenceId,
                   si => si.Id,
                   (c, si) => new { c, si })
-            .Where(x => x.si.CompanyId == companyId && (int)x.si.Status == 1)
+            .Where(x => x.si.CompanyId == companyId && x.si.Status == VoucherStatus.Posted)
             .SumAsync(x => (decimal?)(x.c.Qty * x.c.Rate), cancellationToken) ?? 0;
 
-        // Only entries with entry type 0 on ledgers of type 5 are summed, and only those with
-        // status 1.
-        var expensesOpex = await _ctx.VoucherEntries
+        // Only debit entries on expense ledgers are summed, and only posted ones.
+        var expensesOpex = await _dbContext.VoucherEntries
             .Where(ve => ve.CompanyId == companyId &&
-                         (int)ve.Status == 1 &&
-                         (int)ve.EntryType == 0 &&
+                         ve.Status == VoucherStatus.Posted &&
+                         ve.EntryType == BalanceType.Debit &&
                          ve.VoucherDate >= fromDate && ve.VoucherDate <= toDate)
-            .Join(_ctx.Ledgers,
+            .Join(_dbContext.Ledgers,
                   ve => ve.LedgerId,
                   l => l.Id,
                   (ve, l) => new { ve.Amount, l.LedgerType })
-            .Where(x => (int)x.LedgerType == 5)
+            .Where(x => x.LedgerType == LedgerType.Expense)
             .SumAsync(x => (decimal?)x.Amount, cancellationToken) ?? 0;
 
         // Purchases are reported but take no part in profit. For example, sales 1000, cost of

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Analytics;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 /// <summary>
@@ -12,28 +13,28 @@ using RenreRa.Infrastructure.Persistence;
 /// sales invoices (quantity x rate). Category rollup resolves item_categories in one
 /// batched query.
 /// </summary>
-public sealed class AnalyticsService(FinanceDbContext db) : IAnalyticsService
+public sealed partial class AnalyticsService : IAnalyticsService
 {
     /// <summary>
     /// Returns revenue, cost and profit per group, highest profit first. An unknown groupBy throws
     /// ArgumentOutOfRangeException.
     /// </summary>
     public async Task<IReadOnlyList<ProfitabilityRowDto>> GetProfitabilityAsync(
-        long companyId, long financialYearId, DateOnly? fromDate, DateOnly? toDate,
-        ProfitabilityGroupBy groupBy, CancellationToken cancellationToken)
+        long companyId, long financialYearId, ProfitabilityGroupBy groupBy,
+        DateOnly? fromDate, DateOnly? toDate, CancellationToken cancellationToken)
     {
-        // The filter keeps only lines of invoices for this company and financial year with status
-        // 1, inside the optional inclusive date range. A null bound leaves that side open.
-        var rows = await db.SalesInvoiceItems
-            .Where(sii => db.SalesInvoices.Any(si => si.Id == sii.InvoiceId
+        // The filter keeps only lines of posted invoices for this company and financial year,
+        // inside the optional inclusive date range. A null bound leaves that side open.
+        var rows = await _dbContext.SalesInvoiceItems
+            .Where(sii => _dbContext.SalesInvoices.Any(si => si.Id == sii.InvoiceId
                 && si.CompanyId == companyId && si.FinancialYearId == financialYearId
-                && (int)si.Status == 1
+                && si.Status == VoucherStatus.Posted
                 && (fromDate == null || si.InvoiceDate >= fromDate.Value)
                 && (toDate == null || si.InvoiceDate <= toDate.Value)))
-            .Join(db.SalesInvoices, sii => sii.InvoiceId, si => si.Id, (sii, si) => new { sii, si })
-            .Join(db.Ledgers, x => x.si.CustomerLedgerId, l => l.Id,
+            .Join(_dbContext.SalesInvoices, sii => sii.InvoiceId, si => si.Id, (sii, si) => new { sii, si })
+            .Join(_dbContext.Ledgers, x => x.si.CustomerLedgerId, l => l.Id,
                 (x, l) => new { x.sii, x.si, CustomerName = l.Name })
-            .Join(db.Items, x => x.sii.ItemId, i => i.Id, (x, i) => new
+            .Join(_dbContext.Items, x => x.sii.ItemId, i => i.Id, (x, i) => new
             {
                 TaxableValue = x.sii.TaxableValue,
                 ItemId = i.Id,
@@ -49,7 +50,7 @@ public sealed class AnalyticsService(FinanceDbContext db) : IAnalyticsService
         // Category names are fetched in one query for the distinct ids instead of one lookup per
         // row.
         var categoryIds = rows.Where(r => r.CategoryId != null).Select(r => r.CategoryId!.Value).Distinct().ToList();
-        var categoryNames = await db.ItemCategories.Where(c => categoryIds.Contains(c.Id))
+        var categoryNames = await _dbContext.ItemCategories.Where(c => categoryIds.Contains(c.Id))
             .ToDictionaryAsync(c => c.Id, c => c.Name, cancellationToken);
 
         // Uncategorized items use Id 0 so their cost, grouped by CategoryId ?? 0, lands on the
@@ -72,16 +73,16 @@ public sealed class AnalyticsService(FinanceDbContext db) : IAnalyticsService
 
         // Cost: quantity x rate of every stock-layer consumption posted against a
         // confirmed sales invoice of this company and period.
-        var cogsRows = await db.StockLayerConsumptions
+        var cogsRows = await _dbContext.StockLayerConsumptions
             .Where(c => c.ReferenceType == "sales_invoice")
-            .Join(db.StockCostLayers, c => c.LayerId, sc => sc.Id, (c, sc) => new { c, sc })
+            .Join(_dbContext.StockCostLayers, c => c.LayerId, sc => sc.Id, (c, sc) => new { c, sc })
             .Where(x => x.sc.CompanyId == companyId)
-            .Join(db.SalesInvoices, x => x.c.ReferenceId, si => si.Id, (x, si) => new { x.c, x.sc, si })
+            .Join(_dbContext.SalesInvoices, x => x.c.ReferenceId, si => si.Id, (x, si) => new { x.c, x.sc, si })
             .Where(x => x.si.FinancialYearId == financialYearId
-                && (int)x.si.Status == 1
+                && x.si.Status == VoucherStatus.Posted
                 && (fromDate == null || x.si.InvoiceDate >= fromDate.Value)
                 && (toDate == null || x.si.InvoiceDate <= toDate.Value))
-            .Join(db.Items, x => x.sc.ItemId, i => i.Id, (x, i) => new
+            .Join(_dbContext.Items, x => x.sc.ItemId, i => i.Id, (x, i) => new
             {
                 Cost = x.c.Qty * x.c.Rate,
                 ItemId = i.Id,

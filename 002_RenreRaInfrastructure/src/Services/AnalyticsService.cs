@@ -6,7 +6,7 @@ using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
 
-public sealed class AnalyticsService : IAnalyticsService
+public sealed partial class AnalyticsService : IAnalyticsService
 {
     private readonly FinanceDbContext _dbContext;
     private readonly IOutstandingService _outstanding;
@@ -39,345 +39,6 @@ public sealed class AnalyticsService : IAnalyticsService
         return Math.Round((current - previous) / previous * 100m, 2);
     }
 
-    public async Task<IReadOnlyList<CustomerAnalyticsRowDto>> GetCustomerAnalyticsAsync(long companyId, long financialYearId,
-        DateOnly? fromDate = null, DateOnly? toDate = null, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate?.ToDateTime(TimeOnly.MinValue);
-        // TimeOnly.MaxValue makes the upper bound include the whole of toDate, not just its
-        // midnight.
-        var toDt = toDate?.ToDateTime(TimeOnly.MaxValue);
-
-        var trialBalance = await _accountingReports.GetTrialBalanceAsync(companyId, financialYearId, cancellationToken);
-        // ToDictionary throws if the trial balance repeats a LedgerId. Ledgers missing from it
-        // default to an opening balance of 0 in TryGetValue below.
-        var openingBalances = trialBalance.Rows
-            .Where(r => r.LedgerType == LedgerType.Customer || r.LedgerType == LedgerType.Supplier)
-            .ToDictionary(r => r.LedgerId, r => r.OpeningBalance);
-
-        // Rows come from the ageing statement as of toDate, so every customer listed there appears
-        // even with no sales or receipts in the range. fromDate does not limit them.
-        var rows = await _outstanding.AgeingStatementAsync(companyId, financialYearId, ledgerType: LedgerType.Customer, asOfDate: toDate, cancellationToken: cancellationToken);
-
-        var salesQuery = _dbContext.Invoices
-            .Where(inv => inv.CompanyId == companyId && inv.FinancialYearId == financialYearId &&
-                inv.Status == InvoiceStatus.Posted && inv.InvoiceType == InvoiceType.Sales);
-        if (fromDt != null) salesQuery = salesQuery.Where(inv => inv.InvoiceDate >= fromDt);
-        if (toDt != null) salesQuery = salesQuery.Where(inv => inv.InvoiceDate <= toDt);
-        var salesByLedger = await salesQuery
-            .GroupBy(inv => inv.LedgerId)
-            .Select(g => new { CustomerLedgerId = g.Key, Total = g.Sum(inv => inv.NetAmount), Count = g.Count() })
-            .ToDictionaryAsync(x => x.CustomerLedgerId, cancellationToken);
-
-        var receiptQuery = _dbContext.Vouchers
-            .Where(v => v.CompanyId == companyId && v.FinancialYearId == financialYearId &&
-                v.Status == VoucherStatus.Posted && v.VoucherType == VoucherType.Receipt);
-        if (fromDt != null) receiptQuery = receiptQuery.Where(v => v.VoucherDate >= fromDt);
-        if (toDt != null) receiptQuery = receiptQuery.Where(v => v.VoucherDate <= toDt);
-        // Receipts are the debit-side lines of posted receipt vouchers, kept only when the line's
-        // ledger is a customer. Count is distinct vouchers, so a voucher with two lines for one
-        // customer counts once.
-        var receiptsByLedger = await _dbContext.VoucherLines
-            .Where(l => receiptQuery.Any(v => v.Id == l.VoucherId && l.DebitAmount > 0))
-            .Join(_dbContext.Ledgers.Where(l => l.LedgerType == LedgerType.Customer),
-                l => l.LedgerId, l => l.Id, (l, _) => l)
-            .GroupBy(l => l.LedgerId)
-            .Select(g => new { CustomerLedgerId = g.Key, Total = g.Sum(l => l.DebitAmount), Count = g.Select(l => l.VoucherId).Distinct().Count() })
-            .ToDictionaryAsync(x => x.CustomerLedgerId, cancellationToken);
-
-        return rows.Select(r =>
-        {
-            openingBalances.TryGetValue(r.LedgerId, out var opening);
-            var expected = opening + r.Total;
-            // Exact decimal comparison, so a difference of 0.001 already reports "Higher" or
-            // "Lower".
-            var variance = r.Exposure == expected ? "Matches" : r.Exposure > expected ? "Higher" : "Lower";
-            // A positive expected balance makes the 0.75 factor lose to the one-paisa tolerance.
-            // For expected 100, 0.75 × 100 = 75 is below 99.99, so "Yes" needs an exposure between
-            // 99.99 and 100.01.
-            var important = r.Exposure >= Math.Max(expected * 0.75m, expected - 0.01m) && r.Exposure <= expected + 0.01m
-                ? "Yes" : "No";
-
-            salesByLedger.TryGetValue(r.LedgerId, out var sales);
-            receiptsByLedger.TryGetValue(r.LedgerId, out var receipts);
-            // "Yes" needs at least one posted sales invoice and one receipt in the window, and an
-            // exact match of exposure to expected. A customer with no activity in the window is
-            // always "Needs Review".
-            var genuine = sales is not null && receipts is not null && r.Exposure == expected ? "Yes" : "Needs Review";
-
-            string? category = null;
-            r.BillWiseOutstanding.TryGetValue(r.LedgerId, out var ledgerBills);
-            if (ledgerBills is not null && ledgerBills.Count > 0)
-            {
-                var grouped = ledgerBills
-                    .GroupBy(b => b.Classification?.Trim()
-                            ?? (b.IsAdvanceRow || b.Balance < 0 ? "On Account" : "Uncategorised"))
-                    .Select(g => new { Category = g.Key, Balance = g.Sum(b => b.Balance) })
-                    .OrderByDescending(x => x.Balance).ToList();
-                // The category is the group with the largest summed balance, and only when that
-                // balance is positive. A ledger whose bills are all credits or net to zero gets no
-                // category.
-                if (grouped.Count > 0 && grouped[0].Balance > 0) category = grouped[0].Category;
-            }
-
-            return new CustomerAnalyticsRowDto(r.LedgerId, r.LedgerName,
-                sales?.Count ?? 0, receipts?.Count ?? 0,
-                sales?.Total ?? 0m, receipts?.Total ?? 0m, expected, r.Exposure,
-                variance, important, genuine, category);
-        }).ToList();
-    }
-
-    public async Task<IReadOnlyList<SupplierAnalyticsRowDto>> GetSupplierAnalyticsAsync(long companyId, long financialYearId,
-        DateOnly? fromDate = null, DateOnly? toDate = null, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate?.ToDateTime(TimeOnly.MinValue);
-        var toDt = toDate?.ToDateTime(TimeOnly.MaxValue);
-
-        var trialBalance = await _accountingReports.GetTrialBalanceAsync(companyId, financialYearId, cancellationToken);
-        var openingBalances = trialBalance.Rows
-            .Where(r => r.LedgerType == LedgerType.Supplier)
-            .ToDictionary(r => r.LedgerId, r => r.OpeningBalance);
-
-        var rows = await _outstanding.AgeingStatementAsync(companyId, financialYearId, ledgerType: LedgerType.Supplier, asOfDate: toDate, cancellationToken: cancellationToken);
-
-        var purchaseQuery = _dbContext.Invoices
-            .Where(inv => inv.CompanyId == companyId && inv.FinancialYearId == financialYearId &&
-                inv.Status == InvoiceStatus.Posted && inv.InvoiceType == InvoiceType.Purchase);
-        if (fromDt != null) purchaseQuery = purchaseQuery.Where(inv => inv.InvoiceDate >= fromDt);
-        if (toDt != null) purchaseQuery = purchaseQuery.Where(inv => inv.InvoiceDate <= toDt);
-        var purchasesByLedger = await purchaseQuery
-            .GroupBy(inv => inv.LedgerId)
-            .Select(g => new { SupplierLedgerId = g.Key, Total = g.Sum(inv => inv.NetAmount), Count = g.Count() })
-            .ToDictionaryAsync(x => x.SupplierLedgerId, cancellationToken);
-
-        var voucherQuery = _dbContext.Vouchers
-            .Where(v => v.CompanyId == companyId && v.FinancialYearId == financialYearId &&
-                v.Status == VoucherStatus.Posted);
-        if (fromDt != null) voucherQuery = voucherQuery.Where(v => v.VoucherDate >= fromDt);
-        if (toDt != null) voucherQuery = voucherQuery.Where(v => v.VoucherDate <= toDt);
-
-        // Payment and Contra vouchers both count as payments to a supplier when the supplier line
-        // is a debit.
-        var paymentsByLedger = await _dbContext.VoucherLines
-            .Where(l => voucherQuery.Any(v => v.Id == l.VoucherId &&
-                (v.VoucherType == VoucherType.Payment || v.VoucherType == VoucherType.Contra) && l.DebitAmount > 0))
-            .Join(_dbContext.Ledgers.Where(l => l.LedgerType == LedgerType.Supplier),
-                l => l.LedgerId, l => l.Id, (l, _) => l)
-            .GroupBy(l => l.LedgerId)
-            .Select(g => new { SupplierLedgerId = g.Key, Total = g.Sum(l => l.DebitAmount), Count = g.Select(l => l.VoucherId).Distinct().Count() })
-            .ToDictionaryAsync(x => x.SupplierLedgerId, cancellationToken);
-
-        // Credit notes are summed separately and do not affect "genuine". A supplier without one
-        // passes 0 here, the default of TryGetValue.
-        var creditNotesByLedger = await _dbContext.VoucherLines
-            .Where(l => voucherQuery.Any(v => v.Id == l.VoucherId && v.VoucherType == VoucherType.CreditNote && l.DebitAmount > 0))
-            .Join(_dbContext.Ledgers.Where(l => l.LedgerType == LedgerType.Supplier),
-                l => l.LedgerId, l => l.Id, (l, _) => l)
-            .GroupBy(l => l.LedgerId)
-            .Select(g => new { SupplierLedgerId = g.Key, Total = g.Sum(l => l.DebitAmount) })
-            .ToDictionaryAsync(x => x.SupplierLedgerId, x => x.Total, cancellationToken);
-
-        return rows.Select(r =>
-        {
-            openingBalances.TryGetValue(r.LedgerId, out var opening);
-            var expected = opening + r.Total;
-            var variance = r.Exposure == expected ? "Matches" : r.Exposure > expected ? "Higher" : "Lower";
-            var important = r.Exposure >= Math.Max(expected * 0.75m, expected - 0.01m) && r.Exposure <= expected + 0.01m
-                ? "Yes" : "No";
-
-            purchasesByLedger.TryGetValue(r.LedgerId, out var purchases);
-            paymentsByLedger.TryGetValue(r.LedgerId, out var payments);
-            creditNotesByLedger.TryGetValue(r.LedgerId, out var creditNotes);
-            // Same rule as for customers: the supplier needs both a purchase and a payment in the
-            // window plus an exact balance match.
-            var genuine = purchases is not null && payments is not null && r.Exposure == expected ? "Yes" : "Needs Review";
-
-            string? category = null;
-            r.BillWiseOutstanding.TryGetValue(r.LedgerId, out var ledgerBills);
-            if (ledgerBills is not null && ledgerBills.Count > 0)
-            {
-                var grouped = ledgerBills
-                    .GroupBy(b => b.Classification?.Trim()
-                            ?? (b.IsAdvanceRow || b.Balance < 0 ? "On Account" : "Uncategorised"))
-                    .Select(g => new { Category = g.Key, Balance = g.Sum(b => b.Balance) })
-                    .OrderByDescending(x => x.Balance).ToList();
-                if (grouped.Count > 0 && grouped[0].Balance > 0) category = grouped[0].Category;
-            }
-
-            return new SupplierAnalyticsRowDto(r.LedgerId, r.LedgerName,
-                purchases?.Count ?? 0, payments?.Count ?? 0,
-                purchases?.Total ?? 0m, payments?.Total ?? 0m, creditNotes,
-                expected, r.Exposure, variance, important, genuine, category);
-        }).ToList();
-    }
-
-    public async Task<IReadOnlyList<ItemAnalyticsRowDto>> GetItemAnalyticsAsync(long companyId, long financialYearId,
-        DateOnly? fromDate = null, DateOnly? toDate = null, int fastMovingMinTxns = 5, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate?.ToDateTime(TimeOnly.MinValue);
-        var toDt = toDate?.ToDateTime(TimeOnly.MaxValue);
-
-        var base_ = _dbContext.InvoiceLines
-            .Where(l => l.CompanyId == companyId && l.FinancialYearId == financialYearId &&
-                l.Invoice.Status == InvoiceStatus.Posted);
-        if (fromDt != null) base_ = base_.Where(l => l.Invoice.InvoiceDate >= fromDt);
-        if (toDt != null) base_ = base_.Where(l => l.Invoice.InvoiceDate <= toDt);
-
-        // Lines are materialised before grouping, so every matching line is loaded into memory.
-        // The inner join drops lines whose ItemId has no item row.
-        var summed = await base_
-            .Join(_dbContext.Items.Include(i => i.Unit),
-                l => l.ItemId, i => i.Id,
-                (l, i) => new
-                {
-                    ItemId = i.Id, ItemName = i.Name, i.Sku, UnitAbbreviation = i.Unit.Abbreviation, i.SaleRate,
-                    l.InvoiceId, InvoiceType = l.Invoice.InvoiceType, l.Quantity, l.Amount
-                })
-            .ToListAsync(cancellationToken);
-
-        // The group key includes name, SKU, unit and rate, so all lines of one item land in one
-        // group because those come from the single joined item row.
-        return summed.GroupBy(x => new { x.ItemId, x.ItemName, x.Sku, x.UnitAbbreviation, x.SaleRate })
-            .Select(g =>
-            {
-                var sales = g.Where(x => x.InvoiceType == InvoiceType.Sales).ToList();
-                var purchases = g.Where(x => x.InvoiceType == InvoiceType.Purchase).ToList();
-                // Movement counts distinct invoices, not lines. With the default threshold of 5,
-                // an item on 5 invoices is "Fast-Moving" and one on 4 is "Slow-Moving". Sales and
-                // purchase invoices both count.
-                var txnCount = g.Select(x => x.InvoiceId).Distinct().Count();
-                var fastMove = txnCount >= fastMovingMinTxns ? "Fast-Moving"
-                    : txnCount == 0 ? "No Movement" : "Slow-Moving";
-                return new ItemAnalyticsRowDto(g.Key.ItemId, g.Key.ItemName, g.Key.Sku, g.Key.UnitAbbreviation, g.Key.SaleRate,
-                    sales.Sum(x => x.Quantity), purchases.Sum(x => x.Quantity), sales.Sum(x => x.Amount), purchases.Sum(x => x.Amount),
-                    txnCount, fastMove);
-            })
-            .OrderByDescending(r => r.SalesRevenue + r.PurchaseValue)
-            .ToList();
-    }
-
-    public async Task<IReadOnlyList<ProfitabilityRowDto>> GetProfitabilityAsync(long companyId, long financialYearId,
-        ProfitabilityGroupBy groupBy, DateOnly? fromDate = null, DateOnly? toDate = null, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate?.ToDateTime(TimeOnly.MinValue);
-        var toDt = toDate?.ToDateTime(TimeOnly.MaxValue);
-
-        // The null checks sit inside the predicate so one query shape serves both filtered and
-        // open date ranges.
-        var query = _dbContext.InvoiceLines
-            .Where(l => l.CompanyId == companyId && l.FinancialYearId == financialYearId &&
-                l.Invoice.Status == InvoiceStatus.Posted &&
-                (fromDt == null || l.Invoice.InvoiceDate >= fromDt) &&
-                (toDt == null || l.Invoice.InvoiceDate <= toDt))
-            .Select(l => new
-            {
-                l.CrossCutting1Id, l.CrossCutting2Id,
-                l.InvoiceId, IsSales = l.Invoice.InvoiceType == InvoiceType.Sales,
-                Revenue = l.Invoice.InvoiceType == InvoiceType.Sales ? l.Amount : 0m,
-                Cost = l.Invoice.InvoiceType == InvoiceType.Purchase ? l.Amount : 0m
-            });
-
-        var data = await query.ToListAsync(cancellationToken);
-
-        var ccNames = await _dbContext.CrossCuttingValues
-            .Select(v => new { v.Id, v.Name, v.CrossCuttingDefinitionId }).ToDictionaryAsync(v => v.Id, cancellationToken);
-
-        // A null bucket id or one not found among the values is named "Unassigned".
-        Func<long?, string> nameOf = id => id != null && ccNames.TryGetValue(id.Value, out var v) ? v.Name : "Unassigned";
-
-        // Expense allocation: total Expense-category ledger transactions in the period, allocated by invoice-share of revenue per bucket.
-        var totalExpense = await _dbContext.Transactions
-            .Where(t => t.CompanyId == companyId && t.FinancialYearId == financialYearId &&
-                t.TransactionType == Domain.Enums.TransactionType.Debit &&
-                t.Ledger.LedgerType == LedgerType.Expense &&
-                (fromDt == null || t.TransactionDate >= fromDt) && (toDt == null || t.TransactionDate <= toDt))
-            .SumAsync(t => (decimal?)t.Amount, cancellationToken) ?? 0m;
-
-        // Buckets come only from sales lines. Purchase cost sitting in a bucket that has no sales
-        // in the period does not produce a row.
-        var revenueByBucket = data.Where(d => d.IsSales).GroupBy(d => new {
-                BucketId = groupBy == ProfitabilityGroupBy.ByCategory ? d.CrossCutting1Id : d.CrossCutting2Id,
-                Name = groupBy == ProfitabilityGroupBy.ByCategory ? nameOf(d.CrossCutting1Id) : nameOf(d.CrossCutting2Id)
-            })
-            .Select(g => new { g.Key.BucketId, g.Key.Name, Revenue = g.Sum(x => x.Revenue) })
-            .ToList();
-        var totalRevenueAllBuckets = revenueByBucket.Sum(r => r.Revenue);
-
-        return revenueByBucket.Select(rev =>
-        {
-            // A null bucket id equals null here, so purchase cost without a bucket is matched to
-            // the "Unassigned" sales bucket.
-            var cost = data.Where(d => !d.IsSales && ((groupBy == ProfitabilityGroupBy.ByCategory ? d.CrossCutting1Id : d.CrossCutting2Id) == rev.BucketId))
-                .Sum(x => x.Cost);
-            // Expense is shared in proportion to revenue. With total expense 1,000 and this bucket
-            // holding 250 of 1,000 revenue, it gets 250.00. When total revenue is zero, nothing is
-            // allocated, which avoids dividing by zero.
-            var allocated = totalRevenueAllBuckets == 0m ? 0m : Math.Round(totalExpense * (rev.Revenue / totalRevenueAllBuckets), 2);
-            return new ProfitabilityRowDto(rev.BucketId, rev.Name, rev.Revenue, cost, allocated, rev.Revenue - cost - allocated);
-        }).OrderByDescending(r => r.NetProfit).ToList();
-    }
-
-    public async Task<ExpenseAnalysisDto> GetExpenseAnalysisAsync(long companyId, long financialYearId,
-        DateOnly? fromDate = null, DateOnly? toDate = null, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate?.ToDateTime(TimeOnly.MinValue);
-        var toDt = toDate?.ToDateTime(TimeOnly.MaxValue);
-
-        var expenseEntries = await _dbContext.Transactions
-            .Where(t => t.CompanyId == companyId && t.FinancialYearId == financialYearId &&
-                t.TransactionType == Domain.Enums.TransactionType.Debit &&
-                t.Ledger.LedgerType == LedgerType.Expense &&
-                (fromDt == null || t.TransactionDate >= fromDt) && (toDt == null || t.TransactionDate <= toDt))
-            .Select(t => new { t.LedgerId, t.Ledger.Name, t.Amount, t.TransactionDate, t.CrossCutting1Id, t.CrossCutting2Id })
-            .ToListAsync(cancellationToken);
-
-        var ccNames = await _dbContext.CrossCuttingValues.Select(v => new { v.Id, v.Name })
-            .ToDictionaryAsync(v => v.Id, cancellationToken);
-        // Same naming rule as in profitability: a missing or unknown id becomes "Unassigned".
-        string nameOf(long? id) => id != null && ccNames.TryGetValue(id.Value, out var n) ? n.Name : "Unassigned";
-
-        var summary = new ExpenseAnalysisDto(
-            expenseEntries.GroupBy(t => new { t.LedgerId, t.Name }).Select(g => new ExpenseByLedgerDto(g.Key.LedgerId, g.Key.Name, g.Sum(x => x.Amount))).OrderByDescending(e => e.Amount).ToList(),
-            expenseEntries.GroupBy(t => nameOf(t.CrossCutting1Id)).Select(g => new ExpenseByBucketDto(g.Key, g.Sum(x => x.Amount))).OrderByDescending(e => e.Amount).ToList(),
-            expenseEntries.GroupBy(t => nameOf(t.CrossCutting2Id)).Select(g => new ExpenseByBucketDto(g.Key, g.Sum(x => x.Amount))).OrderByDescending(e => e.Amount).ToList(),
-            expenseEntries.GroupBy(t => t.TransactionDate.ToString("yyyy-MM")).Select(g => new ExpenseMonthlyTrendDto(g.Key, g.Sum(x => x.Amount))).OrderBy(e => e.Month).ToList());
-
-        return summary;
-    }
-
-    public async Task<PeriodSummaryDto> GetPeriodSummaryAsync(long companyId, DateOnly fromDate, DateOnly toDate, CancellationToken cancellationToken = default)
-    {
-        var fromDt = fromDate.ToDateTime(TimeOnly.MinValue);
-        var toDt = toDate.ToDateTime(TimeOnly.MaxValue);
-
-        // No financial-year filter is applied here, so a range crossing a year boundary includes
-        // invoices from both years.
-        var invoices = await _dbContext.Invoices
-            .Where(i => i.CompanyId == companyId && i.Status == InvoiceStatus.Posted && i.InvoiceDate >= fromDt && i.InvoiceDate <= toDt)
-            .Select(i => new { i.InvoiceType, i.Id })
-            .ToListAsync(cancellationToken);
-        var invoiceIds = invoices.Select(i => i.Id).ToList();
-        // invoiceIds is sent as an IN list, so very long periods produce a long query.
-        var lines = await _dbContext.InvoiceLines
-            .Where(l => invoiceIds.Contains(l.InvoiceId))
-            .Select(l => new { l.InvoiceId, l.Amount })
-            .ToListAsync(cancellationToken);
-
-        // Sales and purchases are totals of line amounts, not of invoice NetAmount. An invoice
-        // with no lines contributes 0 through GetValueOrDefault.
-        var lineTotalByInvoice = lines.GroupBy(l => l.InvoiceId).ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
-        var sales = invoices.Where(i => i.InvoiceType == InvoiceType.Sales).Sum(i => lineTotalByInvoice.GetValueOrDefault(i.Id));
-        var purchases = invoices.Where(i => i.InvoiceType == InvoiceType.Purchase).Sum(i => lineTotalByInvoice.GetValueOrDefault(i.Id));
-
-        var expenses = await _dbContext.Transactions
-            .Where(t => t.CompanyId == companyId && t.TransactionType == Domain.Enums.TransactionType.Debit &&
-                t.Ledger.LedgerType == LedgerType.Expense && t.TransactionDate >= fromDt && t.TransactionDate <= toDt)
-            .SumAsync(t => (decimal?)t.Amount, cancellationToken) ?? 0m;
-
-        // The results are, in order: gross profit = sales − purchases, and net profit = gross
-        // profit − expenses.
-        return new PeriodSummaryDto(sales, purchases, sales - purchases, expenses, sales - purchases - expenses);
-    }
-
     public async Task<MonthlyBusinessSummaryDto> GetMonthlyBusinessSummaryAsync(long companyId, long financialYearId, DateOnly monthDate, CancellationToken cancellationToken = default)
     {
         var monthStart = new DateOnly(monthDate.Year, monthDate.Month, 1);
@@ -405,31 +66,98 @@ public sealed class AnalyticsService : IAnalyticsService
             receivables.Sum(r => r.Outstanding), payables.Sum(r => r.Outstanding));
     }
 
-    public async Task<CashFlowDto> GetCashFlowAsync(long companyId, long financialYearId,
-        DateOnly? fromDate = null, DateOnly? toDate = null, CancellationToken cancellationToken = default)
+    public async Task<CashFlowDto> GetCashFlowAsync(
+        long companyId,
+        long financialYearId,
+        DateOnly? fromDate,
+        DateOnly? toDate,
+        CancellationToken cancellationToken = default)
     {
-        // Direct method derived from the Cash Flow Statement's per-category rows:
-        // operating = Revenue + Cost categories; investing = Assets + category "Investments";
-        // financing = Liabilities + Capital (excluding retained net profit/loss rows).
-        var cashFlow = await _reporting.GetCashFlowStatementAsync(companyId, financialYearId, fromDate, toDate, cancellationToken);
+        // Only posted entries count here.
+        var query = _dbContext.VoucherEntries
+            .Where(ve => ve.CompanyId == companyId
+                && ve.FinancialYearId == financialYearId
+                && ve.Status == VoucherStatus.Posted);
 
-        // Report types are matched ignoring case, so "revenue" and "Revenue" are summed together.
-        decimal Sum(string type) => cashFlow.Rows.Where(r => string.Equals(r.ReportType, type, StringComparison.OrdinalIgnoreCase)).Sum(r => r.Amount);
-        decimal SumInvestments() => cashFlow.Rows.Where(r => string.Equals(r.ReportType, "Assets", StringComparison.OrdinalIgnoreCase) &&
-            r.Category.Name.Contains("investment", StringComparison.OrdinalIgnoreCase)).Sum(r => r.Amount);
-        decimal SumFinanceRows() => cashFlow.Rows.Where(r =>
-            (string.Equals(r.ReportType, "Liabilities", StringComparison.OrdinalIgnoreCase) || string.Equals(r.ReportType, "Capital", StringComparison.OrdinalIgnoreCase)) &&
-            !r.Category.Name.Contains("net profit", StringComparison.OrdinalIgnoreCase) &&
-            !r.Category.Name.Contains("net loss", StringComparison.OrdinalIgnoreCase)).Sum(r => r.Amount);
+        if (fromDate.HasValue)
+        {
+            query = query.Where(ve => ve.VoucherDate >= fromDate.Value);
+        }
 
-        var operating = Sum("Revenue") + Sum("Cost");
-        var investing = Sum("Assets") + SumInvestments();
-        var financing = SumFinanceRows();
-        // The net change is taken from the statement's totals, not from the three buckets, so the
-        // two need not add up to the same figure.
-        var netChange = cashFlow.TotalInflow - cashFlow.TotalOutflow;
+        if (toDate.HasValue)
+        {
+            query = query.Where(ve => ve.VoucherDate <= toDate.Value);
+        }
 
-        return new CashFlowDto(operating, investing, financing, cashFlow.TotalInflow, cashFlow.TotalOutflow, netChange);
+        // Join each cash/bank entry to the other entries of the same voucher and
+        // classify the cash movement by the counter ledger's account group.
+        var rows = await query
+            .Join(_dbContext.Ledgers,
+                ve => ve.LedgerId,
+                cb => cb.Id,
+                (ve, cb) => new { ve, cb })
+            .Where(x => x.cb.LedgerType == LedgerType.Bank || x.cb.LedgerType == LedgerType.Cash)
+            .Join(_dbContext.VoucherEntries,
+                x => x.ve.VoucherId,
+                other => other.VoucherId,
+                (x, other) => new { x.ve, other })
+            .Where(x => x.other.Id != x.ve.Id)
+            .Join(_dbContext.Ledgers,
+                x => x.other.LedgerId,
+                otherL => otherL.Id,
+                (x, otherL) => new { x.ve, otherL })
+            .Join(_dbContext.AccountGroups,
+                x => x.otherL.AccountGroupId,
+                otherAg => otherAg.Id,
+                (x, otherAg) => new { x.ve.VoucherId, x.ve.EntryType, x.ve.Amount, OtherGroupName = otherAg.Name })
+            .ToListAsync(cancellationToken);
+
+        decimal operating = 0;
+        decimal investing = 0;
+        decimal financing = 0;
+        var seenInflow = new HashSet<string>();
+
+        foreach (var row in rows)
+        {
+            // Deduplicate counter-entry rows: when multiple counterparty entries
+            // in the same voucher are on the cash-flow side (e.g., two different
+            // account groups), each cash entry would be matched multiple times,
+            // inflating that group's net. Dedup by voucher+entry-type+amount.
+            var inflowKey = $"{row.VoucherId}:{row.EntryType}:{row.Amount}";
+            // The key is voucher, cash side and amount. Two separate cash entries of the same type
+            // and amount in one voucher collapse to one. A cash entry with several counter entries
+            // is classified by whichever counter row arrives first.
+            if (!seenInflow.Add(inflowKey))
+            {
+                continue;
+            }
+
+            // cash debit = inflow (+), cash credit = outflow (−)
+            var cashFlowBenefit = row.EntryType == BalanceType.Debit ? row.Amount : -row.Amount;
+
+            // This is an exact, case-sensitive match on the literal group name. Sub-groups of
+            // fixed assets fall through to operating.
+            if (row.OtherGroupName == "Fixed Assets")
+            {
+                investing += cashFlowBenefit;
+                continue;
+            }
+            // "Loan" is a case-sensitive substring test, so any group with Loan in its name is
+            // financing. Capital and reserves need an exact name.
+            var isFinancing = row.OtherGroupName.Contains("Loan")
+                || row.OtherGroupName is "Capital Account" or "Reserves & Surplus";
+            if (isFinancing)
+            {
+                financing += cashFlowBenefit;
+                continue;
+            }
+            operating += cashFlowBenefit;
+        }
+
+        // Sign convention: NetChange = operating + investing + financing.
+        // Inflow comes from entries debited to a cash/bank ledger (cash increases).
+        // Outflow comes from entries credited to a cash/bank ledger (cash decreases).
+        return new CashFlowDto(operating, investing, financing, operating + investing + financing);
     }
 
     public async Task<FundsFlowDto> GetFundsFlowAsync(long companyId, long financialYearId,

@@ -14,7 +14,7 @@ public sealed partial class OutstandingService : IOutstandingService
     /// invoice that would take the customer over their limit, unless the customer
     /// has no limit set.
     /// </summary>
-    public async Task ApplyCreditPolicyAsync(
+    public async Task EnsureWithinCreditLimitAsync(
         long companyId,
         long customerLedgerId,
         decimal newInvoiceAmount,
@@ -38,7 +38,7 @@ public sealed partial class OutstandingService : IOutstandingService
         var invoices = await _db.SalesInvoices
             .Where(si =>
                 si.CustomerLedgerId == customerLedgerId
-                && si.Status == (sbyte)DocumentStatus.Active)
+                && si.Status == VoucherStatus.Posted)
             .Select(si => new
             {
                 si.Id,
@@ -61,14 +61,14 @@ public sealed partial class OutstandingService : IOutstandingService
             var allocated = await _db.ReceiptAllocations
                 .Where(ra => ids.Contains(ra.SalesInvoiceId)
                     && _db.Receipts.Any(r => r.Id == ra.ReceiptId
-                        && r.Status == (sbyte)DocumentStatus.Active))
+                        && r.Status == ReceiptPaymentStatus.Posted))
                 .GroupBy(ra => ra.SalesInvoiceId)
                 .Select(g => new { SalesInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
                 .ToDictionaryAsync(x => x.SalesInvoiceId, x => x.Allocated, cancellationToken);
 
             // An ACTIVE credit note settles the invoice it names.
             var credited = await _db.SalesReturns
-                .Where(sr => ids.Contains(sr.OriginalInvoiceId) && sr.Status == (sbyte)DocumentStatus.Active)
+                .Where(sr => ids.Contains(sr.OriginalInvoiceId) && sr.Status == VoucherStatus.Posted)
                 .GroupBy(sr => sr.OriginalInvoiceId)
                 .Select(g => new { OriginalInvoiceId = g.Key, Credited = g.Sum(x => x.GrandTotal) })
                 .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Credited, cancellationToken);

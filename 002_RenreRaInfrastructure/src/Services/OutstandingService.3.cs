@@ -13,7 +13,7 @@ public sealed partial class OutstandingService : IOutstandingService
     /// Returns one row per supplier whose selected bills still have a positive balance, summing
     /// those balances and flagging suppliers with no account number or IFSC.
     /// </summary>
-    public async Task<IReadOnlyList<BulkPaymentBeneficiaryDto>> GetPurchaseDueBeneficiariesAsync(
+    public async Task<IReadOnlyList<BulkPaymentBeneficiaryDto>> GetBulkPaymentBeneficiariesAsync(
         long companyId, IReadOnlyList<long> purchaseInvoiceIds, CancellationToken cancellationToken)
     {
         // An empty selection returns at once without touching the database.
@@ -37,7 +37,7 @@ public sealed partial class OutstandingService : IOutstandingService
         // leave the balance untouched.
         var allocated = await _db.PaymentAllocations
             .Where(pa => invoiceIds.Contains(pa.PurchaseInvoiceId)
-                         && _db.Payments.Any(p => p.Id == pa.PaymentId && (int)p.Status == 1))
+                         && _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted))
             .GroupBy(pa => pa.PurchaseInvoiceId)
             .Select(g => new { PurchaseInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.PurchaseInvoiceId, x => x.Allocated, cancellationToken);
@@ -45,7 +45,7 @@ public sealed partial class OutstandingService : IOutstandingService
         // Posted returns reduce what is owed on the bill they were raised against; their grand
         // totals are summed per original bill.
         var returned = await _db.PurchaseReturns
-            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && (int)pr.Status == 1)
+            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && pr.Status == VoucherStatus.Posted)
             .GroupBy(pr => pr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Debited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Debited, cancellationToken);

@@ -13,7 +13,7 @@ public sealed partial class OutstandingService : IOutstandingService
     /// that have bills.
     /// </summary>
     public async Task<IReadOnlyList<OutstandingReconciliationRowDto>>
-        ReconcileAgainstLedgerAsync(
+        GetOutstandingReconciliationAsync(
             long companyId, long financialYearId,
             LedgerType partyType, DateOnly asOfDate,
             CancellationToken cancellationToken = default)
@@ -30,7 +30,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             // The first bill seen for a party fixes the name kept for that party, and the total
             // starts at zero.
-            var cur = byParty.GetValueOrDefault(inv.PartyId, (inv.PartyName, 0m));
+            var cur = byParty.GetValueOrDefault(inv.PartyId, (Name: inv.PartyName, Total: 0m));
             byParty[inv.PartyId] = (cur.Name, cur.Total + inv.Outstanding);
         }
 
@@ -44,7 +44,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             var receipts = await _db.Receipts
                 .Where(r => r.CompanyId == companyId
-                         && r.FinancialYearId == financialYearId && r.Status == 1)
+                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted)
                 .Select(r => new { r.Id, r.CustomerLedgerId, r.Amount })
                 .ToListAsync(cancellationToken);
             // Allocations are summed across every receipt with no company or year filter. Only
@@ -68,7 +68,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             var payments = await _db.Payments
                 .Where(r => r.CompanyId == companyId
-                         && r.FinancialYearId == financialYearId && r.Status == 1)
+                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted)
                 .Select(r => new { r.Id, r.SupplierLedgerId, r.Amount })
                 .ToListAsync(cancellationToken);
             var allocSums = await _db.PaymentAllocations
@@ -93,7 +93,7 @@ public sealed partial class OutstandingService : IOutstandingService
             decimal unalloc = rxUnallocated.GetValueOrDefault(ledgerId);
             decimal reportOutstanding = meta.Total - unalloc;
 
-            var ledger = await _accounting.GetLedgerReportAsync(
+            var ledger = await _accountingReports.GetLedgerReportAsync(
                 companyId, financialYearId, ledgerId,
                 cancellationToken: cancellationToken);
 

@@ -8,20 +8,21 @@ namespace RenreRa.Infrastructure.Services;
 
 public sealed partial class OutstandingService : IOutstandingService
 {
-    public async Task<IReadOnlyList<PartyInvoiceOutstandingDto>> GetAsync(
-        long companyId, long financialYearId, long? customerId, DateOnly? asOfDate, bool includeSettled, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<PartyInvoiceOutstandingDto>> ListCustomerOutstandingAsync(
+        long companyId, long financialYearId, long? customerId = null, bool includeSettled = false,
+        DateOnly? asOfDate = null, CancellationToken cancellationToken = default)
     {
-        var invoiceQuery = dbContext.SalesInvoices
+        var invoiceQuery = _db.SalesInvoices
             .Where(i => i.CompanyId == companyId
                 && i.FinancialYearId == financialYearId
-                && (int)i.Status == (int)InvoiceStatus.Posted);
+                && i.Status == VoucherStatus.Posted);
 
         if (customerId.HasValue)
             invoiceQuery = invoiceQuery.Where(i => i.CustomerLedgerId == customerId.Value);
 
         // Ordering by date and then id keeps invoices sharing a date in a stable order.
         var invoices = await invoiceQuery
-            .Join(dbContext.Ledgers, i => i.CustomerLedgerId, l => l.Id,
+            .Join(_db.Ledgers, i => i.CustomerLedgerId, l => l.Id,
                 (i, l) => new { i, l })
             .OrderBy(x => x.i.InvoiceDate)
             .ThenBy(x => x.i.Id)
@@ -46,15 +47,15 @@ public sealed partial class OutstandingService : IOutstandingService
 
         // Only allocations whose receipt is posted count; invoices with none are absent from the
         // dictionary and read as zero.
-        var allocatedByInvoice = await dbContext.ReceiptAllocations
+        var allocatedByInvoice = await _db.ReceiptAllocations
             .Where(ra => invoiceIds.Contains(ra.SalesInvoiceId)
-                && dbContext.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptStatus.Posted))
+                && _db.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptPaymentStatus.Posted))
             .GroupBy(ra => ra.SalesInvoiceId)
             .Select(g => new { SalesInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.SalesInvoiceId, x => x.Allocated, cancellationToken);
 
-        var creditedByInvoice = await dbContext.SalesReturns
-            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == SalesReturnStatus.Posted)
+        var creditedByInvoice = await _db.SalesReturns
+            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == VoucherStatus.Posted)
             .GroupBy(sr => sr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Credited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Credited, cancellationToken);

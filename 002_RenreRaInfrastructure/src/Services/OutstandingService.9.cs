@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Banking;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
@@ -13,19 +14,19 @@ namespace RenreRa.Infrastructure.Services;
 /// from posted (Status == 1) payments, minus the sum of return-note credits (posted PurchaseReturns citing it).
 /// Returns are loaded separately and merged in.
 /// </summary>
-public sealed partial class OutstandingService(FinanceDbContext db) : IOutstandingService
+public sealed partial class OutstandingService : IOutstandingService
 {
-    public async Task<IReadOnlyList<PartyInvoiceOutstandingDto>> GetPayablesAsync(
-        long companyId, long financialYearId, DateOnly? asOfDate, long? supplierId, bool includeSettled,
-        CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<PartyInvoiceOutstandingDto>> ListSupplierOutstandingAsync(
+        long companyId, long financialYearId, long? supplierId = null, bool includeSettled = false,
+        DateOnly? asOfDate = null, CancellationToken cancellationToken = default)
     {
         // The inner join on Ledgers drops any invoice whose supplier ledger row is missing;
         // ordering is by invoice date, then Id, so invoices on the same date keep a stable order.
-        var invoices = await db.PurchaseInvoices
+        var invoices = await _db.PurchaseInvoices
             .Where(i => i.CompanyId == companyId && i.FinancialYearId == financialYearId
-                        && (int)i.Status == 1)
+                        && i.Status == VoucherStatus.Posted)
             .Where(i => !supplierId.HasValue || i.SupplierLedgerId == supplierId.Value)
-            .Join(db.Ledgers, i => i.SupplierLedgerId, l => l.Id, (i, l) => new { i, l })
+            .Join(_db.Ledgers, i => i.SupplierLedgerId, l => l.Id, (i, l) => new { i, l })
             .OrderBy(x => x.i.InvoiceDate).ThenBy(x => x.i.Id)
             .Select(x => new
             {
@@ -47,16 +48,16 @@ public sealed partial class OutstandingService(FinanceDbContext db) : IOutstandi
         var invoiceIds = invoices.Select(i => i.Id).ToList();
 
         // SUM over allocations of confirmed payments, grouped by invoice. A "confirmed" payment is Status == 1.
-        var adjustments = await db.PaymentAllocations
+        var adjustments = await _db.PaymentAllocations
             .Where(pa => invoiceIds.Contains(pa.PurchaseInvoiceId)
-                         && db.Payments.Any(p => p.Id == pa.PaymentId && (int)p.Status == 1))
+                         && _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted))
             .GroupBy(pa => pa.PurchaseInvoiceId)
             .Select(g => new { PurchaseInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.PurchaseInvoiceId, x => x.Allocated, cancellationToken);
 
         // Sum of PurchaseReturn.GrandTotal per invoice, posted returns only.
-        var noteCredits = await db.PurchaseReturns
-            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && (int)pr.Status == 1)
+        var noteCredits = await _db.PurchaseReturns
+            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && pr.Status == VoucherStatus.Posted)
             .GroupBy(pr => pr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Debited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Debited, cancellationToken);

@@ -88,7 +88,7 @@ public sealed class PaymentService : IPaymentService
                 });
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            await _audit.LogAsync(userId, "create", "payment", payment.Id, CompanyId: request.CompanyId, CancellationToken: cancellationToken);
+            await _audit.LogAsync(userId, "create", "payment", payment.Id, companyId: request.CompanyId, cancellationToken: cancellationToken);
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
             return new CreatePaymentResult(payment.Id, WasDuplicate: false);
         }
@@ -219,7 +219,7 @@ public sealed class PaymentService : IPaymentService
             payment.PostedAt = DateTime.UtcNow;
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            await _audit.LogAsync(userId, "post", "payment", paymentId, OldValues: null, NewValues: new { posted.VoucherNumber }, CompanyId: payment.CompanyId, CancellationToken: cancellationToken);
+            await _audit.LogAsync(userId, "post", "payment", paymentId, oldValues: null, newValues: new { posted.VoucherNumber }, companyId: payment.CompanyId, cancellationToken: cancellationToken);
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
             return new PostPaymentResult(paymentId, posted.VoucherNumber);
         }
@@ -257,7 +257,7 @@ public sealed class PaymentService : IPaymentService
             payment.CancelReason = reason;
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            await _audit.LogAsync(userId, "cancel", "payment", paymentId, OldValues: null, NewValues: new { ReversalVoucherNumber = reversal.ReversalNumber }, Reason: reason, CompanyId: payment.CompanyId, CancellationToken: cancellationToken);
+            await _audit.LogAsync(userId, "cancel", "payment", paymentId, oldValues: null, newValues: new { ReversalVoucherNumber = reversal.ReversalNumber }, reason: reason, companyId: payment.CompanyId, cancellationToken: cancellationToken);
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
             return new CancelPaymentResult(paymentId, reversal.ReversalNumber);
         }
@@ -299,7 +299,7 @@ public sealed class PaymentService : IPaymentService
             payment.CancelReason = reason;
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            await _audit.LogAsync(userId, "cancel", "payment", paymentId, OldValues: null, NewValues: new { ReversalVoucherNumber = reversal.ReversalNumber, Cheque = "cheque_bounced" }, Reason: reason, CompanyId: payment.CompanyId, CancellationToken: cancellationToken);
+            await _audit.LogAsync(userId, "cancel", "payment", paymentId, oldValues: null, newValues: new { ReversalVoucherNumber = reversal.ReversalNumber, Cheque = "cheque_bounced" }, reason: reason, companyId: payment.CompanyId, cancellationToken: cancellationToken);
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
             return new BouncePaymentResult(paymentId, reversal.ReversalNumber);
         }
@@ -350,7 +350,7 @@ public sealed class PaymentService : IPaymentService
             cheque.UpdatedAt = DateTime.UtcNow;
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            await _audit.LogAsync(userId, "update", "cheque", chequeId, OldValues: null, NewValues: new { status = "cleared", clearingVoucherId = voucherResult.Id }, CompanyId: cheque.CompanyId, CancellationToken: cancellationToken);
+            await _audit.LogAsync(userId, "update", "cheque", chequeId, oldValues: null, newValues: new { status = "cleared", clearingVoucherId = voucherResult.Id }, companyId: cheque.CompanyId, cancellationToken: cancellationToken);
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
             return new ClearChequeResult(chequeId, voucherResult.Id);
         }

@@ -463,8 +463,8 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
 
             await _auditService.LogAsync(
                 userId, "post", "purchase_return", returnId,
-                before: null, after: new { return_number = posted.VoucherNumber },
-                reason: null, ipAddress: null, deviceId: null,
+                oldValues: null, newValues: new { return_number = posted.VoucherNumber },
+                reason: null, ipAddress: null, userAgent: null,
                 companyId: purchaseReturn.CompanyId, cancellationToken);
 
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);
@@ -555,8 +555,8 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
 
             await _auditService.LogAsync(
                 userId, "cancel", "purchase_return", returnId,
-                before: null, after: new { reversal_number = reversal.ReversalNumber },
-                reason: reason, ipAddress: null, deviceId: null,
+                oldValues: null, newValues: new { reversal_number = reversal.ReversalNumber },
+                reason: reason, ipAddress: null, userAgent: null,
                 companyId: purchaseReturn.CompanyId, cancellationToken);
 
             if (ownsTransaction) await transaction!.CommitAsync(cancellationToken);

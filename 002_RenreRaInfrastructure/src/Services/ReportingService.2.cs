@@ -25,11 +25,11 @@ public sealed partial class ReportingService : IReportingService
             // Cr 500, Dr 120 gives 380.
             var income = await _db.VoucherEntries.Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherStatus.Posted && ve.CostCentreId == cc.Id)
                 .Join(_db.Ledgers, ve => ve.LedgerId, l => l.Id, (ve, l) => new { ve, l })
-                .Where(x => x.l.LedgerType == LedgerType.Income).SumAsync(x => x.ve.EntryType == VoucherEntryType.Cr ? x.ve.Amount : -x.ve.Amount, cancellationToken);
+                .Where(x => x.l.LedgerType == LedgerType.Income).SumAsync(x => x.ve.EntryType == BalanceType.Credit ? x.ve.Amount : -x.ve.Amount, cancellationToken);
             // Expense is signed the opposite way, debit minus credit on Expense ledgers.
             var expense = await _db.VoucherEntries.Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherStatus.Posted && ve.CostCentreId == cc.Id)
                 .Join(_db.Ledgers, ve => ve.LedgerId, l => l.Id, (ve, l) => new { ve, l })
-                .Where(x => x.l.LedgerType == LedgerType.Expense).SumAsync(x => x.ve.EntryType == VoucherEntryType.Dr ? x.ve.Amount : -x.ve.Amount, cancellationToken);
+                .Where(x => x.l.LedgerType == LedgerType.Expense).SumAsync(x => x.ve.EntryType == BalanceType.Debit ? x.ve.Amount : -x.ve.Amount, cancellationToken);
             rows.Add(new CostCentreReportRowDto(cc.Id, cc.Name, income, expense, income - expense));
         }
         return rows;

@@ -6,19 +6,13 @@ using RenreRa.Domain.Enums;
 
 namespace RenreRa.Infrastructure.Services;
 
-public sealed partial class ReportingService(
-    IAccountingReportService accounting,
-    IAccountingDocumentService accountingDocuments,
-    IAccountingVoucherService accountingVouchers,
-    ICompanyFileService companyFiles,
-    IValuationService valuation,
-    RenreRaDbContext db) : IReportingService
+public sealed partial class ReportingService : IReportingService
 {
     /// <summary>
     /// Runs each consistency check in turn and collects findings without stopping at the first
     /// failure.
     /// </summary>
-    public async Task<IReadOnlyList<RenreRa.Application.DTOs.Reporting.DiagnosticProblemDto>> RunDiagnosticsAsync(
+    public async Task<IReadOnlyList<RenreRa.Application.DTOs.Reporting.DiagnosticProblemDto>> GetFinancialDiagnosticsAsync(
         long companyId,
         long financialYearId,
         DateOnly asOfDate,
@@ -30,29 +24,29 @@ public sealed partial class ReportingService(
 
         // Trial Balance / Balance Sheet own sums, and each side's ledger balance against the
         // invoice-wise outstanding recomputation.
-        var trial = await accounting.GetTrialBalanceAsync(companyId, financialYearId, asOfDate, cancellationToken);
+        var trial = await _accountingReports.GetTrialBalanceAsync(companyId, financialYearId, asOfDate, cancellationToken);
         if (!trial.Balanced)
         {
-            diagnostics.Add(new DiagnosticProblemDto("Trial Balance out of balance", $"Dr {trial.Totals.ClosingDebit:F2} vs Cr {trial.Totals.ClosingCredit:F2}", DiagnosticImpact.Blocking, Remediation: "Investigate unbalanced postings — this should be impossible if only the accounting engine ever wrote vouchers."));
+            diagnostics.Add(new DiagnosticProblemDto("Trial Balance out of balance", $"Dr {trial.Totals.ClosingDebit:F2} vs Cr {trial.Totals.ClosingCredit:F2}", DiagnosticImpact.Critical, Remediation: "Investigate unbalanced postings — this should be impossible if only the accounting engine ever wrote vouchers."));
         }
-        var bs = await accounting.GetBalanceSheetAsync(companyId, financialYearId, asOfDate, cancellationToken);
+        var bs = await _accountingReports.GetBalanceSheetAsync(companyId, financialYearId, asOfDate, cancellationToken);
         if (!bs.Balanced)
         {
-            diagnostics.Add(new DiagnosticProblemDto("Balance Sheet does not balance (Assets ≠ Liabilities + Equity)", $"Assets {bs.TotalAssets:F2} vs L+E {bs.TotalLiabilitiesSide:F2}", DiagnosticImpact.Blocking, Remediation: "Check account-group nature assignment for any ledger."));
+            diagnostics.Add(new DiagnosticProblemDto("Balance Sheet does not balance (Assets ≠ Liabilities + Equity)", $"Assets {bs.TotalAssets:F2} vs L+E {bs.TotalLiabilitiesSide:F2}", DiagnosticImpact.Critical, Remediation: "Check account-group nature assignment for any ledger."));
         }
         // Only the rows the reconciliation marks as flagged are reported, one warning per ledger,
         // using the same asOfDate as the trial balance.
-        foreach (var row in (await accountingVouchers.GetOutstandingReconciliationAsync(companyId, financialYearId, LedgerType.Debtor, asOfDate, cancellationToken)).Where(x => x.Flagged))
+        foreach (var row in (await _outstanding.GetOutstandingReconciliationAsync(companyId, financialYearId, LedgerType.Customer, asOfDate, cancellationToken)).Where(x => x.Flagged))
         {
             diagnostics.Add(new DiagnosticProblemDto("Customer ledger balance does not match invoice-wise outstanding", row.Name, DiagnosticImpact.Warning, Remediation: $"Difference of ₹{row.Difference:F2} — check for a receipt allocated to the wrong invoice."));
         }
-        foreach (var row in (await accountingVouchers.GetOutstandingReconciliationAsync(companyId, financialYearId, LedgerType.Creditor, asOfDate, cancellationToken)).Where(x => x.Flagged))
+        foreach (var row in (await _outstanding.GetOutstandingReconciliationAsync(companyId, financialYearId, LedgerType.Supplier, asOfDate, cancellationToken)).Where(x => x.Flagged))
         {
             diagnostics.Add(new DiagnosticProblemDto("Supplier ledger balance does not match invoice-wise outstanding", row.Name, DiagnosticImpact.Warning, Remediation: $"Difference of ₹{row.Difference:F2} — check for a payment allocated to the wrong invoice."));
         }
 
         // Company ledger roles / required configuration.
-        var company = await db.Companies.FirstAsync(c => c.Id == companyId, cancellationToken);
+        var company = await _db.Companies.FirstAsync(c => c.Id == companyId, cancellationToken);
         // Every null role produces its own warning, so a fresh company can report up to six rows
         // here.
         foreach (var (field, label) in new[] { (company.SalesLedgerId, "Sales ledger"), (company.PurchaseLedgerId, "Purchase ledger"), (company.RoundOffLedgerId, "Round Off ledger"), (company.DefaultGodownId, "Default godown"), (company.InventoryLedgerId, "Inventory ledger"), (company.CogsLedgerId, "COGS ledger") })
@@ -66,16 +60,16 @@ public sealed partial class ReportingService(
         // Valuation of active items vs the Inventory ledger balance.
         if (company.InventoryLedgerId is { } inventoryLedgerId)
         {
-            var itemIds = await db.Items.Where(i => i.CompanyId == companyId && i.IsActive).Select(i => i.Id).ToListAsync(cancellationToken);
+            var itemIds = await _db.Items.Where(i => i.CompanyId == companyId && i.IsActive).Select(i => i.Id).ToListAsync(cancellationToken);
             decimal stockValue = 0;
             foreach (var itemId in itemIds)
             {
                 // Each active item is valued separately, so the cost grows with the item count;
                 // the null argument asks for the valuation across all godowns, not as of asOfDate.
-                var summary = await valuation.GetValuationSummaryAsync(companyId, itemId, null, cancellationToken);
+                var summary = await _valuation.GetValuationSummaryAsync(companyId, itemId, null, cancellationToken);
                 stockValue += summary.Value;
             }
-            var ledger = await accounting.GetLedgerReportAsync(companyId, financialYearId, inventoryLedgerId, null, asOfDate, cancellationToken);
+            var ledger = await _accountingReports.GetLedgerReportAsync(companyId, financialYearId, inventoryLedgerId, null, asOfDate, cancellationToken);
             // Credit-side closing balances become negative, so both figures share a debit-positive
             // sign; this assumes the report for the company's own inventory ledger is never null.
             var ledgerBalance = ledger!.Closing.Side == "Dr" ? ledger.Closing.Amount : -ledger.Closing.Amount;
@@ -88,19 +82,19 @@ public sealed partial class ReportingService(
         }
 
         // Negative stock per item and godown.
-        var negative = await db.StockLedgers.Where(sl => sl.CompanyId == companyId).GroupBy(sl => new { sl.ItemId, sl.GodownId }).Select(g => new { g.Key.ItemId, g.Key.GodownId, OnHand = g.Sum(x => x.QtyIn) - g.Sum(x => x.QtyOut) }).Where(x => x.OnHand < 0).ToListAsync(cancellationToken);
+        var negative = await _db.StockLedgers.Where(sl => sl.CompanyId == companyId).GroupBy(sl => new { sl.ItemId, sl.GodownId }).Select(g => new { g.Key.ItemId, g.Key.GodownId, OnHand = g.Sum(x => x.QtyIn) - g.Sum(x => x.QtyOut) }).Where(x => x.OnHand < 0).ToListAsync(cancellationToken);
         if (negative.Count > 0)
         {
             // Both name lookups are keyed by id; an item with no name match shows an empty name
             // rather than throwing.
-            var itemNames = await db.Items.Where(i => negative.Select(n => n.ItemId).Contains(i.Id)).ToDictionaryAsync(i => i.Id, i => i.Name, cancellationToken);
-            var godownNames = await db.Godowns.Where(g => negative.Select(n => n.GodownId).Contains(g.Id)).ToDictionaryAsync(g => g.Id, g => g.Name, cancellationToken);
+            var itemNames = await _db.Items.Where(i => negative.Select(n => n.ItemId).Contains(i.Id)).ToDictionaryAsync(i => i.Id, i => i.Name, cancellationToken);
+            var godownNames = await _db.Godowns.Where(g => negative.Select(n => n.GodownId).Contains(g.Id)).ToDictionaryAsync(g => g.Id, g => g.Name, cancellationToken);
             foreach (var row in negative)
             {
                 // A null or unmatched godown id falls back to the "unspecified godown" label in
                 // the message.
                 var godown = row.GodownId is null || !godownNames.TryGetValue(row.GodownId.Value, out var g) ? null : g;
-                diagnostics.Add(new DiagnosticProblemDto("Negative stock", $"{itemNames.GetValueOrDefault(row.ItemId)} @ {godown ?? "unspecified godown"}", DiagnosticImpact.Blocking, Remediation: $"On hand: {row.OnHand}. Check the company's negative stock policy and recent transactions."));
+                diagnostics.Add(new DiagnosticProblemDto("Negative stock", $"{itemNames.GetValueOrDefault(row.ItemId)} @ {godown ?? "unspecified godown"}", DiagnosticImpact.Critical, Remediation: $"On hand: {row.OnHand}. Check the company's negative stock policy and recent transactions."));
             }
         }
 

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Reporting;
 using RenreRa.Application.Interfaces;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
@@ -30,32 +31,32 @@ public sealed partial class ReportingService : IReportingService
             // Grouping on a constant folds all matching lines into one aggregate row; when none
             // match the query yields null and the fallback supplies zero quantity and value.
             var pStats = await _db.PurchaseInvoiceItems
-                .Where(pii => pii.ItemId == item.Id && _db.PurchaseInvoices.Any(pi => pi.Id == pii.InvoiceId && pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && (int)pi.Status == 1 && (fromDate == null || pi.InvoiceDate >= fromDate.Value) && (toDate == null || pi.InvoiceDate <= toDate.Value)))
+                .Where(pii => pii.ItemId == item.Id && _db.PurchaseInvoices.Any(pi => pi.Id == pii.InvoiceId && pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && pi.Status == VoucherStatus.Posted && (fromDate == null || pi.InvoiceDate >= fromDate.Value) && (toDate == null || pi.InvoiceDate <= toDate.Value)))
                 .GroupBy(x => 1)
                 .Select(g => new { Qty = g.Sum(x => x.Qty), Value = g.Sum(x => x.TaxableValue) })
                 .FirstOrDefaultAsync(cancellationToken) ?? new { Qty = 0m, Value = 0m };
 
             var sStats = await _db.SalesInvoiceItems
-                .Where(sii => sii.ItemId == item.Id && _db.SalesInvoices.Any(si => si.Id == sii.InvoiceId && si.CompanyId == companyId && si.FinancialYearId == financialYearId && (int)si.Status == 1 && (fromDate == null || si.InvoiceDate >= fromDate.Value) && (toDate == null || si.InvoiceDate <= toDate.Value)))
+                .Where(sii => sii.ItemId == item.Id && _db.SalesInvoices.Any(si => si.Id == sii.InvoiceId && si.CompanyId == companyId && si.FinancialYearId == financialYearId && si.Status == VoucherStatus.Posted && (fromDate == null || si.InvoiceDate >= fromDate.Value) && (toDate == null || si.InvoiceDate <= toDate.Value)))
                 .GroupBy(x => 1)
                 .Select(g => new { Qty = g.Sum(x => x.Qty), Value = g.Sum(x => x.TaxableValue) })
                 .FirstOrDefaultAsync(cancellationToken) ?? new { Qty = 0m, Value = 0m };
 
             var sRetStats = await _db.SalesReturnItems
-                .Where(sri => sri.ItemId == item.Id && _db.SalesReturns.Any(sr => sr.Id == sri.ReturnId && sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && (int)sr.Status == 1 && (fromDate == null || sr.ReturnDate >= fromDate.Value) && (toDate == null || sr.ReturnDate <= toDate.Value)))
+                .Where(sri => sri.ItemId == item.Id && _db.SalesReturns.Any(sr => sr.Id == sri.ReturnId && sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && sr.Status == VoucherStatus.Posted && (fromDate == null || sr.ReturnDate >= fromDate.Value) && (toDate == null || sr.ReturnDate <= toDate.Value)))
                 .GroupBy(x => 1)
                 .Select(g => new { Qty = g.Sum(x => x.Qty), Value = g.Sum(x => x.TaxableValue) })
                 .FirstOrDefaultAsync(cancellationToken) ?? new { Qty = 0m, Value = 0m };
 
             var pRetStats = await _db.PurchaseReturnItems
-                .Where(pri => pri.ItemId == item.Id && _db.PurchaseReturns.Any(pr => pr.Id == pri.ReturnId && pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && (int)pr.Status == 1 && (fromDate == null || pr.ReturnDate >= fromDate.Value) && (toDate == null || pr.ReturnDate <= toDate.Value)))
+                .Where(pri => pri.ItemId == item.Id && _db.PurchaseReturns.Any(pr => pr.Id == pri.ReturnId && pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && pr.Status == VoucherStatus.Posted && (fromDate == null || pr.ReturnDate >= fromDate.Value) && (toDate == null || pr.ReturnDate <= toDate.Value)))
                 .GroupBy(x => 1)
                 .Select(g => new { Qty = g.Sum(x => x.Qty), Value = g.Sum(x => x.TaxableValue) })
                 .FirstOrDefaultAsync(cancellationToken) ?? new { Qty = 0m, Value = 0m };
 
             // Current valuation is requested with no date, so the stock value ignores the report's
             // date range while the quantities honour it.
-            var valSummary = await _valuationService.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
+            var valSummary = await _valuation.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
             
             // Closing quantity adds opening stock and purchases and customer returns, then removes
             // sales and supplier returns. Example: 10 + 50 - 30 - 5 + 2 = 27.
@@ -68,11 +69,11 @@ public sealed partial class ReportingService : IReportingService
                 .SumAsync(c => c.Qty * c.Rate, cancellationToken);
 
             var cValue = await _db.StockCostLayers
-                .Where(l => l.CompanyId == companyId && l.ItemId == item.Id && (int)l.SourceType == 4 && (fromDate == null || l.TxnDate >= fromDate.Value) && (toDate == null || l.TxnDate <= toDate.Value))
+                .Where(l => l.CompanyId == companyId && l.ItemId == item.Id && l.SourceType == StockCostLayerSourceType.Return && (fromDate == null || l.TxnDate >= fromDate.Value) && (toDate == null || l.TxnDate <= toDate.Value))
                 .SumAsync(l => l.QtyOriginal * l.Rate, cancellationToken);
 
             // Net cost of goods for the item: cost drawn from stock layers by sales invoices, less
-            // the cost of layers with source type 4. Example: 30 units consumed at 10 (300) and 5
+            // the cost of layers with source type Return. Example: 30 units consumed at 10 (300) and 5
             // units layered at 10 (50) give an adjustment of 250.
             var sAdj = sCogs - cValue;
             // Gross profit is net sales value less the cost adjustment, so with sales 500, sales

@@ -36,9 +36,7 @@ public sealed partial class ReportingService : IReportingService
 
         if (status.HasValue)
         {
-            // Status is compared as int on both sides so the enum comparison is expressed as a
-            // plain integer match in the query.
-            invoiceQuery = invoiceQuery.Where(i => (int)i.Status == (int)status.Value);
+            invoiceQuery = invoiceQuery.Where(i => i.Status == status.Value);
         }
 
         // Inner join: an invoice whose supplier ledger id matches no ledger is left out of the
@@ -79,14 +77,14 @@ public sealed partial class ReportingService : IReportingService
         // Sum active payment allocations against each invoice.
         var paymentAllocated = await _db.PaymentAllocations
             .Where(pa => invoiceIds.Contains(pa.PurchaseInvoiceId) &&
-                         _db.Payments.Any(p => p.Id == pa.PaymentId && (int)p.Status == (int)PaymentStatus.Active))
+                         _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted))
             .GroupBy(pa => pa.PurchaseInvoiceId)
             .Select(g => new { PurchaseInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.PurchaseInvoiceId, x => x.Allocated, cancellationToken);
 
         // Sum debit notes issued against each invoice.
         var debited = await _db.PurchaseReturns
-            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && (int)pr.Status == (int)VoucherStatus.Active)
+            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && pr.Status == VoucherStatus.Posted)
             .GroupBy(pr => pr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Debited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Debited, cancellationToken);

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RenreRa.Application.Common;
 using RenreRa.Application.DTOs.Reporting;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Enums;
@@ -7,12 +6,12 @@ using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
 
-public sealed class ReportingService(FinanceDbContext db) : IReportingService
+public sealed partial class ReportingService : IReportingService
 {
-    public async Task<IReadOnlyList<SalesRegisterRowDto>> SalesRegisterAsync(
-        long companyId, short financialYearId, DateOnly? fromDate, DateOnly? toDate, VoucherStatus? status, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<SalesRegisterRowDto>> GetSalesRegisterAsync(
+        long companyId, long financialYearId, DateOnly? fromDate, DateOnly? toDate, VoucherStatus? status, CancellationToken cancellationToken)
     {
-        var q = db.SalesInvoices.Where(i => i.CompanyId == companyId && i.FinancialYearId == financialYearId);
+        var q = _db.SalesInvoices.Where(i => i.CompanyId == companyId && i.FinancialYearId == financialYearId);
         if (fromDate.HasValue) q = q.Where(i => i.InvoiceDate >= fromDate.Value);
         if (toDate.HasValue) q = q.Where(i => i.InvoiceDate <= toDate.Value);
         if (status.HasValue) q = q.Where(i => i.Status == status.Value);
@@ -20,7 +19,7 @@ public sealed class ReportingService(FinanceDbContext db) : IReportingService
         // The inner join drops any invoice whose CustomerLedgerId matches no ledger. Ordering by
         // Id after date keeps rows on the same date in a stable order.
         var invoices = await q
-            .Join(db.Ledgers, i => i.CustomerLedgerId, l => l.Id, (i, l) => new { i, CustomerName = l.Name })
+            .Join(_db.Ledgers, i => i.CustomerLedgerId, l => l.Id, (i, l) => new { i, CustomerName = l.Name })
             .OrderBy(x => x.i.InvoiceDate).ThenBy(x => x.i.Id)
             .Select(x => new
             {
@@ -34,19 +33,19 @@ public sealed class ReportingService(FinanceDbContext db) : IReportingService
         if (invoices.Count == 0) return [];
         var invoiceIds = invoices.Select(i => i.Id).ToList();
 
-        // Only allocations whose receipt has status value 1 are summed. Allocations on receipts
+        // Only allocations whose receipt is posted are summed. Allocations on receipts
         // with any other status are left out of the total.
-        var allocated = await db.ReceiptAllocations
+        var allocated = await _db.ReceiptAllocations
             .Where(ra => invoiceIds.Contains(ra.SalesInvoiceId)
-                         && db.Receipts.Any(r => r.Id == ra.ReceiptId && (int)r.Status == 1))
+                         && _db.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptPaymentStatus.Posted))
             .GroupBy(ra => ra.SalesInvoiceId)
             .Select(g => new { SalesInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.SalesInvoiceId, x => x.Allocated, cancellationToken);
 
-        // Returns count against their original invoice only when their status is 1, the same value
-        // the receipt filter uses.
-        var credited = await db.SalesReturns
-            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && (int)sr.Status == 1)
+        // Returns count against their original invoice only when posted, as the receipt filter
+        // requires.
+        var credited = await _db.SalesReturns
+            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == VoucherStatus.Posted)
             .GroupBy(sr => sr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Credited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Credited, cancellationToken);

@@ -7,27 +7,7 @@ namespace RenreRa.Infrastructure.Services;
 
 public sealed partial class ReportingService
 {
-    public async Task<IReadOnlyList<SalesRegisterRowDto>> GetSalesRegisterAsync(long companyId, DateOnly fromDate,
-        DateOnly toDate, CancellationToken cancellationToken = default)
-    {
-        var rows = await _db.TaxInvoices
-            .Where(i => i.CompanyId == companyId && i.InvoiceDate >= fromDate && i.InvoiceDate <= toDate)
-            .OrderBy(i => i.InvoiceDate)
-            .ThenBy(i => i.InvoiceNumber)
-            .ToListAsync(cancellationToken);
-
-        return rows.Select(i => new SalesRegisterRowDto(
-            i.Id,
-            i.InvoiceNumber,
-            i.InvoiceDate,
-            i.CustomerName,
-            i.TotalAmount,
-            i.TotalTax,
-            i.GrandTotal,
-            i.Status)).ToList();
-    }
-
-    public async Task<StockLedgerReportDto> GetStockLedgerForItemAsync(long companyId, long itemId, long? godownId,
+    public async Task<StockLedgerReportDto> GetStockLedgerReportAsync(long companyId, long itemId, long? godownId,
         DateOnly? fromDate, DateOnly? toDate, CancellationToken cancellationToken = default)
     {
         // Scoping by company stops a caller from reading another company's item.

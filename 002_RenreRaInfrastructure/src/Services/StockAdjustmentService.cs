@@ -251,7 +251,7 @@ public sealed class StockAdjustmentService : IStockAdjustmentService
             await this.dbContext.SaveChangesAsync(cancellationToken);
 
             await this.audit.LogAsync(userId, "post", "stock_adjustment", adjustmentId,
-                after: new { number = adjustmentNumber, adjustment.Reason }, companyId: adjustment.CompanyId,
+                newValues: new { number = adjustmentNumber, adjustment.Reason }, companyId: adjustment.CompanyId,
                 cancellationToken: cancellationToken);
 
             if (ownsTransaction)

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using RenreRa.Application.Exceptions;
 using RenreRa.Application.Interfaces;
 using RenreRa.Web.Models;
+using IAuthenticationService = RenreRa.Application.Interfaces.IAuthenticationService;
 
 namespace RenreRa.Web.Controllers;
 

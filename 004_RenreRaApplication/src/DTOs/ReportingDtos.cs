@@ -3,12 +3,11 @@ using RenreRa.Domain.Enums;
 
 namespace RenreRa.Application.DTOs.Reporting;
 
-// Year close is refused while any Critical problem remains; Blocking problems count as Critical.
+// Year close is refused while any Critical problem remains.
 public enum DiagnosticImpact
 {
     Warning,
-    Critical,
-    Blocking = Critical
+    Critical
 }
 
 public sealed record DiagnosticProblemDto(string Problem, string Detail, DiagnosticImpact Impact, string Remediation);
@@ -21,7 +20,7 @@ public sealed record SalesRegisterRowDto(long Id, string InvoiceNumber, DateOnly
 
 public sealed record PurchaseRegisterRowDto(long Id, string InvoiceNumber, string? SupplierInvoiceNumber, DateOnly InvoiceDate, VoucherStatus Status, decimal TaxableTotal, decimal CgstTotal, decimal SgstTotal, decimal IgstTotal, decimal GrandTotal, decimal AmountPaid, decimal Allocated, decimal Debited, string SupplierName, string? SupplierGstin);
 
-// Cogs is the net cost drawn from stock layers for the period (sales consumption less source type 4 layers).
+// Cogs is the net cost drawn from stock layers for the period (sales consumption less Return layers).
 public sealed record ItemWiseReportRowDto(long ItemId, string Code, string Name, decimal OpeningQty, decimal PurchaseQty, decimal PurchaseValue, decimal SalesQty, decimal SalesValue, decimal SalesReturnQty, decimal SalesReturnValue, decimal PurchaseReturnQty, decimal PurchaseReturnValue, decimal ClosingQty, decimal ClosingValue, decimal Cogs, decimal GrossProfit);
 
 public sealed record StockValuationRowDto(long ItemId, string Code, string Name, decimal Qty, decimal Value, decimal AvgRate);

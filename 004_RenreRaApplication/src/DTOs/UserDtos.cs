@@ -9,6 +9,7 @@ public sealed record RoleDto
     public bool IsSystem { get; init; }
     public DateTime? CreatedAt { get; init; }
     public DateTime? UpdatedAt { get; init; }
+    public IReadOnlyList<string> Permissions { get; init; } = [];
 }
 
 public sealed record UserDto

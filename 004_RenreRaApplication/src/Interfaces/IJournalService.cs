@@ -19,7 +19,9 @@ public sealed record RecurringJournalListItem(long Id, string Name, RecurringJou
 
 public sealed record RecurringJournalRunItem(long Id, DateOnly RunDate, long? VoucherId);
 
-public sealed record RecurringJournalDetail(RecurringJournalListItem Journal, string? Narration, IReadOnlyList<JournalEntryInput> Entries,
+public sealed record RecurringJournalEntryItem(long LedgerId, string LedgerName, BalanceType EntryType, decimal Amount);
+
+public sealed record RecurringJournalDetail(RecurringJournalListItem Journal, string? Narration, IReadOnlyList<RecurringJournalEntryItem> Entries,
     IReadOnlyList<RecurringJournalRunItem> Runs);
 
 public sealed record GenerateOccurrenceResult(DateOnly RunDate, long VoucherId, bool Posted);

@@ -1,9 +1,11 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
+using RenreRa.Stubs.LicenseServer;
 using Xunit;
 
 namespace RenreRa.Tests.Support;
@@ -14,28 +16,56 @@ namespace RenreRa.Tests.Support;
 /// </summary>
 public class AppFactory : WebApplicationFactory<Program>, IAsyncLifetime
 {
-    public const string Server = "Server=127.0.0.1;Port=3306;User=renrera;Password=renrera";
+    public const string DatabaseServer = "Server=127.0.0.1;Port=3306;User=renrera;Password=renrera";
 
     public string DatabaseName { get; } = "renrera_test_" + Guid.NewGuid().ToString("N")[..12];
 
-    public string ConnectionString => $"{Server};Database={DatabaseName}";
+    public string ConnectionString => $"{DatabaseServer};Database={DatabaseName}";
+
+    /// <summary>The licence-server stand-in of stubs/LicenseServer, on a loopback port of its own.</summary>
+    public string LicenseServerUrl { get; } = $"http://127.0.0.1:{FreePort()}/";
+
+    private WebApplication? _licenseServer;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+        builder.UseSetting("License:ServerUrl", LicenseServerUrl);
     }
 
-    public Task InitializeAsync() => Task.CompletedTask;
+    public Task InitializeAsync() => StartLicenseServerAsync();
+
+    public async Task StartLicenseServerAsync()
+    {
+        _licenseServer = LicenseServerStub.Build(["--urls", LicenseServerUrl]);
+        await _licenseServer.StartAsync();
+    }
+
+    public async Task StopLicenseServerAsync()
+    {
+        await _licenseServer!.StopAsync();
+        await _licenseServer.DisposeAsync();
+    }
 
     async Task IAsyncLifetime.DisposeAsync()
     {
         await base.DisposeAsync();
+        await StopLicenseServerAsync();
         await DropDatabaseAsync(DatabaseName);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static async Task DropDatabaseAsync(string name)
     {
-        await using var connection = new MySqlConnection(Server);
+        await using var connection = new MySqlConnection(DatabaseServer);
         await connection.OpenAsync();
         await using var command = new MySqlCommand($"DROP DATABASE IF EXISTS `{name}`", connection);
         await command.ExecuteNonQueryAsync();

@@ -2,6 +2,7 @@
 using RenreRa.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using MySqlConnector;
@@ -14,6 +15,63 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
     [Migration("20260923031500_Phase30Budgets")]
     public partial class Phase30Budgets : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "tbl_fin_budget",
+                columns: table => new
+                {
+                    Id = table.Column<ulong>(type: "bigint unsigned", nullable: false).Annotation("MySql:ValueGenerationStrategy", MySqlValueGenerationStrategy.IdentityColumn),
+                    company_id = table.Column<ulong>(type: "bigint unsigned", nullable: false),
+                    financial_year_id = table.Column<ulong>(type: "bigint unsigned", nullable: false),
+                    name = table.Column<string>(type: "varchar(120)", maxLength: 120, nullable: false).Annotation("MySql:CharSet", "utf8mb4"),
+                    description = table.Column<string>(type: "longtext", nullable: true).Annotation("MySql:CharSet", "utf8mb4"),
+                    ledger_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    account_group_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    cost_centre_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    branch_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    alert_threshold_pct = table.Column<decimal>(type: "decimal(5,2)", nullable: true),
+                    block_over_budget = table.Column<bool>(type: "tinyint(1)", nullable: false, defaultValue: false),
+                    created_by = table.Column<ulong>(type: "bigint unsigned", nullable: true),
+                    created_at = table.Column<DateTime>(type: "datetime(6)", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_tbl_fin_budget", x => x.Id);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_account_group_account_group_id", x => x.account_group_id, "tbl_fin_account_group", "Id", onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_branch_branch_id", x => x.branch_id, "tbl_fin_branch", "Id", onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_cost_centre_cost_centre_id", x => x.cost_centre_id, "tbl_fin_cost_centre", "Id", onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_financial_year_financial_year_id", x => x.financial_year_id, "tbl_fin_financial_year", "Id", onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_company_company_id", x => x.company_id, "tbl_fin_company", "Id", onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey("FK_tbl_fin_budget_tbl_fin_ledger_ledger_id", x => x.ledger_id, "tbl_fin_ledger", "Id", onDelete: ReferentialAction.Restrict);
+                })
+                .Annotation("MySql:CharSet", "utf8mb4");
+
+            migrationBuilder.CreateTable(
+                name: "tbl_fin_budget_line",
+                columns: table => new
+                {
+                    Id = table.Column<ulong>(type: "bigint unsigned", nullable: false).Annotation("MySql:ValueGenerationStrategy", MySqlValueGenerationStrategy.IdentityColumn),
+                    budget_id = table.Column<ulong>(type: "bigint unsigned", nullable: false),
+                    period_month = table.Column<string>(type: "char(7)", fixedLength: true, maxLength: 7, nullable: false).Annotation("MySql:CharSet", "utf8mb4"),
+                    amount = table.Column<decimal>(type: "decimal(15,2)", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_tbl_fin_budget_line", x => x.Id);
+                    table.ForeignKey("FK_tbl_fin_budget_line_tbl_fin_budget_budget_id", x => x.budget_id, "tbl_fin_budget", "Id", onDelete: ReferentialAction.Restrict);
+                })
+                .Annotation("MySql:CharSet", "utf8mb4");
+
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_account_group_id", "tbl_fin_budget", "account_group_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_branch_id", "tbl_fin_budget", "branch_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_company_id", "tbl_fin_budget", "company_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_cost_centre_id", "tbl_fin_budget", "cost_centre_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_financial_year_id", "tbl_fin_budget", "financial_year_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_ledger_id", "tbl_fin_budget", "ledger_id");
+            migrationBuilder.CreateIndex("IX_tbl_fin_budget_line_budget_id_period_month", "tbl_fin_budget_line", new[] { "budget_id", "period_month" }, unique: true);
+        }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
