@@ -134,6 +134,12 @@ public class FinanceDbContext(DbContextOptions<FinanceDbContext> options) : DbCo
         modelBuilder.Entity<User>().HasIndex(x => x.Email).IsUnique();
         modelBuilder.Entity<BankStatementLine>().HasIndex(x => new { x.BankLedgerId, x.TxnDate, x.Reference, x.Debit, x.Credit, x.Balance }).IsUnique();
 
+        // Document numbers are the voucher numbers given at posting, so a draft has none yet.
+        foreach (var (type, number) in new[] { (typeof(SalesInvoice), "InvoiceNumber"), (typeof(PurchaseInvoice), "InvoiceNumber"),
+                     (typeof(SalesReturn), "ReturnNumber"), (typeof(PurchaseReturn), "ReturnNumber"), (typeof(StockAdjustment), "AdjustmentNumber"),
+                     (typeof(StockTransfer), "TransferNumber"), (typeof(Payment), "PaymentNumber"), (typeof(Receipt), "ReceiptNumber") })
+            modelBuilder.Entity(type).Property(number).IsRequired(false);
+
         // Naming for entities without a configuration: tbl_fin_<snake_case> tables, snake_case columns,
         // unsigned ids, lowercase enum text and the money/quantity/rate decimals.
         foreach (var entity in modelBuilder.Model.GetEntityTypes())

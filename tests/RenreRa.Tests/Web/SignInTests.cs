@@ -31,6 +31,10 @@ public sealed class SignInTests(AppFactory factory)
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("The username or password is incorrect.", await response.Content.ReadAsStringAsync());
 
+        var inactive = await CreateUserAsync("suspended", "some-pass-1");
+        response = await AppFactory.PostFormAsync(client, "/Account/Login", new() { ["Identifier"] = inactive, ["Password"] = "some-pass-1" });
+        Assert.Contains("The account is suspended.", await response.Content.ReadAsStringAsync());
+
         var anonymous = await client.GetAsync("/Ledger/Index");
         Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
         Assert.StartsWith("/Account/Login", anonymous.Headers.Location!.PathAndQuery);
@@ -39,16 +43,7 @@ public sealed class SignInTests(AppFactory factory)
     [Fact]
     public async Task A_user_without_the_permission_is_refused_and_a_changed_password_ends_the_old_sign_in()
     {
-        string username = "viewer" + Guid.NewGuid().ToString("N")[..6];
-        await using (var scope = factory.Scope())
-        {
-            var roles = await scope.ServiceProvider.GetRequiredService<IRoleManagementService>().ListAsync();
-            await scope.ServiceProvider.GetRequiredService<IUserManagementService>().CreateAsync(new CreateUserRequest
-            {
-                Username = username, Email = username + "@example.test", FullName = "View Only",
-                Password = "first-pass-1", RoleId = roles.Single(r => r.Slug == "viewer").Id, Status = "active",
-            }, actorId: null);
-        }
+        var username = await CreateUserAsync("active", "first-pass-1");
 
         var client = await factory.SignInAsync(username, "first-pass-1");
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/Company/Index")).StatusCode);
@@ -90,6 +85,19 @@ public sealed class SignInTests(AppFactory factory)
         page = await client.GetStringAsync("/");
         Assert.Contains("value=\"2025-01-15\"", page);
         Assert.Contains("Reset to", page);
+    }
+
+    private async Task<string> CreateUserAsync(string status, string password)
+    {
+        var username = "viewer" + Guid.NewGuid().ToString("N")[..6];
+        await using var scope = factory.Scope();
+        var roles = await scope.ServiceProvider.GetRequiredService<IRoleManagementService>().ListAsync();
+        await scope.ServiceProvider.GetRequiredService<IUserManagementService>().CreateAsync(new CreateUserRequest
+        {
+            Username = username, Email = username + "@example.test", FullName = "View Only",
+            Password = password, RoleId = roles.Single(r => r.Slug == "viewer").Id, Status = status,
+        }, actorId: null);
+        return username;
     }
 
     private async Task<long> CreateSecondCompanyAsync()
