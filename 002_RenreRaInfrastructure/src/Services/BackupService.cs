@@ -283,9 +283,12 @@ public sealed class BackupService : IBackupService
             // Milliseconds keep names distinct when two runs start within the same second.
             var dumpFile = Path.Combine(config.BackupDir, $"veenapro-{backupType.ToString().ToLowerInvariant()}-{stamp}.sql");
 
+            // The backup and restore history stays out of the dump, so a live restore keeps the
+            // rows of the runs in progress (and the dump never holds this run as Running).
             await RunAsync(
                 ToolPath("mysqldump"),
-                DbArgs(new[] { "--single-transaction", "--routines", "--triggers", "--add-drop-table", $"--result-file={dumpFile}", _connectionInfo.Database }),
+                DbArgs(new[] { "--single-transaction", "--routines", "--triggers", "--add-drop-table", $"--result-file={dumpFile}",
+                    $"--ignore-table={_connectionInfo.Database}.tbl_fin_backup_run", $"--ignore-table={_connectionInfo.Database}.tbl_fin_restore_run", _connectionInfo.Database }),
                 null, cancellationToken);
 
             // mysqldump can exit 0 and still leave an empty file. Without this check, an empty

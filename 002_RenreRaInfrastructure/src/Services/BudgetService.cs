@@ -17,8 +17,7 @@ public sealed class BudgetService : IBudgetService
     }
 
     /// <summary>
-    /// The budget is saved without lines or a ledger, group or cost-centre dimension; those are set
-    /// elsewhere. The generated Id is read back after SaveChangesAsync.
+    /// The generated Id is read back after SaveChangesAsync and given to each monthly line.
     /// </summary>
     public async Task<long> CreateBudgetAsync(CreateBudgetRequest request, long? userId, CancellationToken cancellationToken = default)
     {
@@ -27,6 +26,9 @@ public sealed class BudgetService : IBudgetService
             CompanyId = request.CompanyId,
             FinancialYearId = request.FinancialYearId,
             BranchId = request.BranchId,
+            LedgerId = request.LedgerId,
+            AccountGroupId = request.AccountGroupId,
+            CostCentreId = request.CostCentreId,
             Name = request.Name,
             Description = request.Description,
             AlertThresholdPct = request.AlertThresholdPct,
@@ -34,6 +36,9 @@ public sealed class BudgetService : IBudgetService
             CreatedBy = userId
         };
         _dbContext.Budgets.Add(budget);
+        await _dbContext.SaveChangesAsync(cancellationToken);
+        foreach (var line in request.MonthlyAmounts)
+            _dbContext.BudgetLines.Add(new BudgetLine { BudgetId = budget.Id, PeriodMonth = line.Label, Amount = line.Amount });
         await _dbContext.SaveChangesAsync(cancellationToken);
         return budget.Id;
     }

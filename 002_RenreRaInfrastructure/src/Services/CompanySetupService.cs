@@ -378,9 +378,18 @@ public sealed class CompanySetupService : ICompanySetupService
             Name = request.Name,
             LedgerType = request.LedgerType,
             Gstin = request.Gstin,
+            Pan = request.Pan,
             State = request.State,
+            StateCode = request.StateCode,
+            City = request.City,
+            Address = request.Address,
+            Pincode = request.Pincode,
             CreditLimit = request.CreditLimit,
+            CreditDays = request.CreditDays,
             BankAccountNo = request.BankAccountNo,
+            BankIfsc = request.BankIfsc,
+            BankName = request.BankName,
+            BankBranch = request.BankBranch,
             IsDefaultBank = request.IsDefaultBank,
             CreatedBy = userId
         };

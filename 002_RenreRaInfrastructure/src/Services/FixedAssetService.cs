@@ -473,6 +473,8 @@ public sealed class FixedAssetService : IFixedAssetService
                 new() { LedgerId = category.AccumulatedDepreciationLedgerId.Value, EntryType = BalanceType.Debit, Amount = accumulatedDep, Narration = $"Disposal — {asset.AssetName}" },
                 new() { LedgerId = category.AssetLedgerId.Value, EntryType = BalanceType.Credit, Amount = cost, Narration = $"Disposal — {asset.AssetName}" },
             };
+            // An asset never depreciated has no accumulated depreciation to clear, and a zero line is refused.
+            if (accumulatedDep == 0) entries.RemoveAt(0);
             if (request.SaleProceeds > 0)
             {
                 entries.Add(new VoucherEntryInput { LedgerId = request.ReceiptLedgerId!.Value, EntryType = BalanceType.Debit, Amount = request.SaleProceeds, Narration = $"Disposal proceeds — {asset.AssetName}" });

@@ -63,9 +63,11 @@ public sealed partial class ReportingService : IReportingService
             var closingQty = item.OpeningQty + pStats.Qty - sStats.Qty - pRetStats.Qty + sRetStats.Qty;
             
             // Layers are filtered by company and item here because consumption rows are tied to
-            // them only through the layer id.
+            // them only through the layer id. A cancelled invoice keeps its consumption rows, so
+            // only those of posted invoices count.
             var sCogs = await _db.StockLayerConsumptions
-                .Where(c => c.ReferenceType == "sales_invoice" && _db.StockCostLayers.Any(l => l.Id == c.LayerId && l.CompanyId == companyId && l.ItemId == item.Id) && (fromDate == null || c.TxnDate >= fromDate.Value) && (toDate == null || c.TxnDate <= toDate.Value))
+                .Where(c => c.ReferenceType == "sales_invoice" && _db.StockCostLayers.Any(l => l.Id == c.LayerId && l.CompanyId == companyId && l.ItemId == item.Id) && (fromDate == null || c.TxnDate >= fromDate.Value) && (toDate == null || c.TxnDate <= toDate.Value)
+                    && _db.SalesInvoices.Any(si => si.Id == c.ReferenceId && si.Status == VoucherStatus.Posted))
                 .SumAsync(c => c.Qty * c.Rate, cancellationToken);
 
             var cValue = await _db.StockCostLayers

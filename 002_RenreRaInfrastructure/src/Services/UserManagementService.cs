@@ -33,13 +33,13 @@ public sealed class UserManagementService : IUserManagementService
     }
 
     /// <summary>
-    /// Lists every non-system user in name order. System accounts stay hidden from the list, but
+    /// Lists every non-system user not deleted, in name order. System accounts stay hidden from the list, but
     /// FindAsync can still return them by id.
     /// </summary>
     public async Task<IReadOnlyList<UserDto>> ListAsync(CancellationToken cancellationToken = default)
     {
         var users = await _dbContext.Users
-            .Where(u => !u.IsSystem)
+            .Where(u => !u.IsSystem && u.DeletedAt == null)
             .OrderBy(u => u.FullName)
             .ToListAsync(cancellationToken);
 

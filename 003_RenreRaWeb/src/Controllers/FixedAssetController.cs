@@ -36,7 +36,23 @@ public sealed class FixedAssetController : Controller
         if (!_companyContext.CompanyId.HasValue) { TempData["Error"] = "Select a company first."; return RedirectToAction("Index", "Company"); }
         ViewBag.Categories = await _assets.ListAssetCategoriesAsync(_companyContext.CompanyId.Value, cancellationToken);
         ViewBag.Suppliers = await _masterData.ListSuppliersAsync(_companyContext.CompanyId.Value, cancellationToken);
+        ViewBag.Ledgers = await _companySetup.ListLedgersAsync(_companyContext.CompanyId.Value, cancellationToken);
         return View(new CreateAssetViewModel());
+    }
+
+    /// <summary>The category an asset is registered under carries the ledgers its postings use.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    public async Task<IActionResult> Category(CreateAssetCategoryRequest request, CancellationToken cancellationToken)
+    {
+        if (!_companyContext.CompanyId.HasValue) { TempData["Error"] = "Select a company first."; return RedirectToAction("Index", "Company"); }
+        try
+        {
+            await _assets.CreateAssetCategoryAsync(_companyContext.CompanyId.Value, request, cancellationToken);
+            TempData["Success"] = $"Asset category {request.Name} created.";
+        }
+        catch (AccountingException ex) { TempData["Error"] = ex.Message; }
+        return RedirectToAction(nameof(New));
     }
 
     [HttpPost]

@@ -92,7 +92,7 @@ public sealed class PaymentController : Controller
             {
                 var allocations = model.Allocations
                     .Where(a => a.Amount > 0)
-                    .Select(a => new PaymentAllocationInput { PurchaseInvoiceId = a.InvoiceId, Amount = a.Amount })
+                    .Select(a => new PaymentAllocationInput { PurchaseInvoiceId = a.InvoiceId, Amount = a.Amount ?? 0 })
                     .ToList();
 
                 var created = await payments.CreatePaymentAsync(new CreatePaymentRequest

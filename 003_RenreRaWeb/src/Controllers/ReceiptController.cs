@@ -113,7 +113,7 @@ public sealed class ReceiptController : Controller
                     .Select(a => new ReceiptAllocationInput
                     {
                         SalesInvoiceId = a.InvoiceId,
-                        Amount = a.Amount,
+                        Amount = a.Amount ?? 0,
                     })
                     .ToList();
 

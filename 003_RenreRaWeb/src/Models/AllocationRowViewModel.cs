@@ -12,5 +12,5 @@ public sealed class AllocationRowViewModel
     /// <summary>
     /// The amount applied to this invoice, shown next to Outstanding.
     /// </summary>
-    public decimal Amount { get; set; }
+    public decimal? Amount { get; set; }
 }

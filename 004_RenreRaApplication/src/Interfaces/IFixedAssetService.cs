@@ -6,6 +6,7 @@ namespace RenreRa.Application.Interfaces;
 public interface IFixedAssetService
 {
     Task<IReadOnlyList<AssetCategoryDto>> ListAssetCategoriesAsync(long companyId, CancellationToken cancellationToken = default);
+    Task<long> CreateAssetCategoryAsync(long companyId, CreateAssetCategoryRequest request, CancellationToken cancellationToken = default);
     Task<long> CreateAssetAsync(CreateFixedAssetRequest request, long userId, CancellationToken cancellationToken = default);
     Task<CapitalizeAssetResult> CapitalizeAssetAsync(long assetId, CapitalizeAssetRequest request, long userId, string? ipAddress = null, CancellationToken cancellationToken = default);
     Task<RunDepreciationResult> RunDepreciationAsync(long assetId, RunDepreciationRequest request, long userId, string? ipAddress = null, CancellationToken cancellationToken = default);
