@@ -185,6 +185,7 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
         var supplier = await masters.CreateSupplierAsync(companyId, new CreatePartyRequest { Code = "S" + tag, Name = "Supplier " + tag, StateCode = "21" }, userId);
         var supplierLedger = await db.Ledgers.SingleAsync(l => l.Id == supplier.LedgerId);
         (supplierLedger.BankAccountNo, supplierLedger.BankIfsc) = ("50100" + tag[..4], "HDFC0001234");
+        await db.SaveChangesAsync();
         var vendor = await masters.CreateSupplierAsync(companyId, new CreatePartyRequest { Code = "V" + tag, Name = "Vendor " + tag, StateCode = "21" }, userId);
         var costCentre = await masters.CreateCostCentreAsync(companyId, new CreateCostCentreRequest { Name = "Centre " + tag });
         var vouchers = sp.GetRequiredService<IVoucherService>();
@@ -223,17 +224,13 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
             Allocations = [new() { PurchaseInvoiceId = purchase.Id, Amount = 1000m }] }, userId);
         var paymentNumber = (await payments.PostPaymentAsync(payment.Id, userId, new PostPaymentOptions())).VoucherNumber;
         await Journal(new(2025, 6, 30), rent, cash, 300m, costCentre);
-        var assetCategory = new AssetCategory
-        {
-            CompanyId = companyId, Name = "Furniture", AssetLedgerId = await Ledger("FURN", "Furniture " + tag, "Fixed Assets", LedgerType.General),
-            AccumulatedDepreciationLedgerId = await Ledger("ACCDEP", "Acc Dep " + tag, "Fixed Assets", LedgerType.General),
-            DepreciationExpenseLedgerId = await Ledger("DEP", "Depreciation " + tag, "Indirect Expenses", LedgerType.General), DefaultDepreciationMethod = DepreciationMethod.StraightLine,
-        };
-        db.AssetCategories.Add(assetCategory);
-        await db.SaveChangesAsync();
         var assets = sp.GetRequiredService<IFixedAssetService>();
+        var assetCategory = await assets.CreateAssetCategoryAsync(companyId, new CreateAssetCategoryRequest { Name = "Furniture",
+            AssetLedgerId = await Ledger("FURN", "Furniture " + tag, "Fixed Assets", LedgerType.General),
+            AccumulatedDepreciationLedgerId = await Ledger("ACCDEP", "Acc Dep " + tag, "Fixed Assets", LedgerType.General),
+            DepreciationExpenseLedgerId = await Ledger("DEP", "Depreciation " + tag, "Indirect Expenses", LedgerType.General) });
         var assetId = await assets.CreateAssetAsync(new CreateFixedAssetRequest { CompanyId = companyId, AssetCode = "FA-" + tag, AssetName = "Desk " + tag,
-            CategoryId = assetCategory.Id, PurchaseDate = new(2025, 7, 1), SupplierLedgerId = vendor.LedgerId, PurchaseValue = 12000m, UsefulLifeYears = 10m,
+            CategoryId = assetCategory, PurchaseDate = new(2025, 7, 1), SupplierLedgerId = vendor.LedgerId, PurchaseValue = 12000m, UsefulLifeYears = 10m,
             DepreciationMethod = DepreciationMethod.StraightLine }, userId);
         await assets.CapitalizeAssetAsync(assetId, new CapitalizeAssetRequest(new(2025, 7, 1), fyId, null), userId);
         await assets.RunDepreciationAsync(assetId, new RunDepreciationRequest(new(2025, 7, 1), new(2025, 7, 31), fyId), userId);
