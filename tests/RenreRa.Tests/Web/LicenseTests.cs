@@ -36,6 +36,9 @@ public sealed class LicenseTests(AppFactory factory)
     [InlineData("/Migration/Index")]
     [InlineData("/Migration/New")]
     [InlineData("/Migration/Certification")]
+    [InlineData("/Migration/View/1")]
+    [InlineData("/Migration/Reconciliation/1")]
+    [InlineData("/Migration/Template?entityType=Ledger")]
     public async Task Migration_pages_answer_feature_locked(string url)
     {
         var client = await factory.SignInAsync();
