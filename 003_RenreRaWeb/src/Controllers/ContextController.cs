@@ -23,7 +23,7 @@ public sealed class ContextController : Controller
             HttpContext.Session.Remove(WorkingDateSessionKey);
         }
 
-        var returnUrl = Request.Headers.Referer.ToString();
+        var returnUrl = Uri.TryCreate(Request.Headers.Referer.ToString(), UriKind.Absolute, out var referer) ? referer.PathAndQuery : null;
         if (string.IsNullOrEmpty(returnUrl) || !Url.IsLocalUrl(returnUrl))
             return RedirectToAction("Index", "Home");
 

@@ -65,6 +65,7 @@ public sealed class FixedAssetController : Controller
         {
             ViewBag.Categories = await _assets.ListAssetCategoriesAsync(_companyContext.CompanyId.Value, cancellationToken);
             ViewBag.Suppliers = await _masterData.ListSuppliersAsync(_companyContext.CompanyId.Value, cancellationToken);
+            ViewBag.Ledgers = await _companySetup.ListLedgersAsync(_companyContext.CompanyId.Value, cancellationToken);
             return View(model);
         }
 
@@ -94,6 +95,7 @@ public sealed class FixedAssetController : Controller
             ModelState.AddModelError(string.Empty, ex.Message);
             ViewBag.Categories = await _assets.ListAssetCategoriesAsync(_companyContext.CompanyId.Value, cancellationToken);
             ViewBag.Suppliers = await _masterData.ListSuppliersAsync(_companyContext.CompanyId.Value, cancellationToken);
+            ViewBag.Ledgers = await _companySetup.ListLedgersAsync(_companyContext.CompanyId.Value, cancellationToken);
             return View(model);
         }
     }

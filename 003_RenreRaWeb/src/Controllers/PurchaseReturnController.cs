@@ -99,7 +99,7 @@ public sealed class PurchaseReturnController : Controller
                     Lines = usableLines.Select(l => new Application.DTOs.Returns.ReturnLineInput
                     {
                         ItemId = l.ItemId!.Value,
-                        Qty = l.Qty
+                        Qty = l.Qty ?? 0
                     }).ToList()
                 };
 

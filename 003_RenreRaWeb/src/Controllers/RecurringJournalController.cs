@@ -76,7 +76,7 @@ public sealed class RecurringJournalController : Controller
             {
                 LedgerId = e.LedgerId!.Value,
                 EntryType = e.EntryType,
-                Amount = e.Amount
+                Amount = e.Amount ?? 0
             })
             .ToList();
 

@@ -111,9 +111,9 @@ public sealed class SalesInvoiceController : Controller
                     Lines = filledLines.Select(l => new InvoiceLineInput
                     {
                         ItemId = l.ItemId!.Value,
-                        Qty = l.Qty,
-                        Rate = l.Rate,
-                        DiscountAmount = l.DiscountAmount
+                        Qty = l.Qty ?? 0,
+                        Rate = l.Rate ?? 0,
+                        DiscountAmount = l.DiscountAmount ?? 0
                     }).ToList()
                 };
 

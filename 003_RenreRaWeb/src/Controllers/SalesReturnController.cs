@@ -109,7 +109,7 @@ public sealed class SalesReturnController : Controller
                         Lines = populatedLines.Select(l => new ReturnLineInput
                         {
                             ItemId = l.ItemId!.Value,
-                            Qty = l.Qty
+                            Qty = l.Qty ?? 0
                         }).ToList()
                     },
                     _currentUser.UserId!.Value,

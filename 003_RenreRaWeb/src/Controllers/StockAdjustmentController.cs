@@ -106,7 +106,7 @@ public sealed class StockAdjustmentController : Controller
                         Lines = populatedLines.Select(l => new AdjustmentLineInput
                         {
                             ItemId = l.ItemId!.Value,
-                            Qty = l.Qty,
+                            Qty = l.Qty ?? 0,
                             Direction = l.Direction,
                             Rate = l.Rate
                         }).ToList()

@@ -94,7 +94,7 @@ public sealed class StockTransferController(
                         Lines = lines.Select(l => new TransferLineInput
                         {
                             ItemId = l.ItemId!.Value,
-                            Qty = l.Qty
+                            Qty = l.Qty ?? 0
                         }).ToList()
                     },
                     currentUser.UserId!.Value, cancellationToken);

@@ -14,6 +14,7 @@ public sealed class VoucherController : Controller
 {
     private readonly IVoucherService _vouchers;
     private readonly ICompanySetupService _companySetup;
+    private readonly IMasterDataService _masterData;
     private readonly CompanyContext _companyContext;
     private readonly ICurrentUser _currentUser;
     private readonly WorkingDateContext _workingDate;
@@ -22,12 +23,14 @@ public sealed class VoucherController : Controller
     public VoucherController(
         IVoucherService vouchers,
         ICompanySetupService companySetup,
+        IMasterDataService masterData,
         CompanyContext companyContext,
         ICurrentUser currentUser,
         WorkingDateContext workingDate)
     {
         _vouchers = vouchers;
         _companySetup = companySetup;
+        _masterData = masterData;
         _companyContext = companyContext;
         _currentUser = currentUser;
         _workingDate = workingDate;
@@ -110,8 +113,9 @@ public sealed class VoucherController : Controller
                     {
                         LedgerId = e.LedgerId!.Value,
                         EntryType = e.EntryType,
-                        Amount = e.Amount,
+                        Amount = e.Amount ?? 0,
                         Narration = e.Narration,
+                        CostCentreId = e.CostCentreId,
                     }).ToList(),
                 };
 
@@ -196,5 +200,6 @@ public sealed class VoucherController : Controller
     {
         ViewBag.Ledgers = await _companySetup.ListLedgersAsync(_companyContext.CompanyId!.Value, cancellationToken);
         ViewBag.VoucherTypes = await _companySetup.ListVoucherTypesAsync(_companyContext.CompanyId.Value, cancellationToken);
+        ViewBag.CostCentres = await _masterData.ListCostCentresAsync(_companyContext.CompanyId.Value, cancellationToken);
     }
 }

@@ -18,7 +18,7 @@ public sealed class RecurringJournalEntryRowViewModel
     /// Amount is kept positive in meaning; EntryType decides debit or credit, so debits and credits
     /// balance only if totals per side match.
     /// </summary>
-    public decimal Amount { get; set; }
+    public decimal? Amount { get; set; }
 }
 
 public sealed class CreateRecurringJournalViewModel

@@ -12,12 +12,12 @@ public sealed class InvoiceLineRowViewModel
     /// Line total example: qty 2 at rate 50 with discount 10 would give 90 if the discount is a
     /// flat amount.
     /// </summary>
-    public decimal Qty { get; set; }
+    public decimal? Qty { get; set; }
 
-    public decimal Rate { get; set; }
+    public decimal? Rate { get; set; }
 
     [Display(Name = "Discount")]
-    public decimal DiscountAmount { get; set; }
+    public decimal? DiscountAmount { get; set; }
 }
 
 public sealed class CreateSalesInvoiceViewModel

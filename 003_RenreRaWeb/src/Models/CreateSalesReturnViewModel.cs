@@ -8,7 +8,7 @@ public sealed class ReturnLineRowViewModel
     [Display(Name = "Item")]
     public long? ItemId { get; set; }
 
-    public decimal Qty { get; set; }
+    public decimal? Qty { get; set; }
 }
 
 public sealed class CreateSalesReturnViewModel

@@ -11,7 +11,7 @@ public sealed class AdjustmentLineRowViewModel
     /// <summary>
     /// Quantity is unsigned in meaning; Direction says whether stock goes in or out.
     /// </summary>
-    public decimal Qty { get; set; }
+    public decimal? Qty { get; set; }
 
     public AdjustmentDirection Direction { get; set; }
 

@@ -11,7 +11,7 @@ public sealed class TransferLineRowViewModel
     /// <summary>
     /// No range check; zero or negative quantities reach the handler unchanged.
     /// </summary>
-    public decimal Qty { get; set; }
+    public decimal? Qty { get; set; }
 }
 
 public sealed class CreateStockTransferViewModel

@@ -19,9 +19,12 @@ public sealed class VoucherEntryRowViewModel
     /// <summary>
     /// Not range-checked here, so zero or negative amounts reach the caller as posted.
     /// </summary>
-    public decimal Amount { get; set; }
+    public decimal? Amount { get; set; }
 
     public string? Narration { get; set; }
+
+    [Display(Name = "Cost centre")]
+    public long? CostCentreId { get; set; }
 }
 
 /// <summary>Binding model for the create-voucher form.</summary>

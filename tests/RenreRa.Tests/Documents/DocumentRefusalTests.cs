@@ -82,4 +82,21 @@ public sealed class DocumentRefusalTests(AppFactory factory)
         Assert.Contains("already returned 3.000", await Refused("SalesReturn", invoice, 2));
         Assert.Equal((5m, 5m, 250m), await books.StockAsync(factory, item, books.Main));
     }
+
+    [Fact]
+    public async Task A_refused_purchase_bill_keeps_its_lines_and_a_refused_asset_keeps_its_category_ledgers()
+    {
+        var (books, client) = await OpenAsync(factory);
+        var (item, supplier) = (await books.ItemAsync(factory), await books.PartyAsync(factory, customer: false));
+        Dictionary<string, string> Bill() => Form([.. Line(0, item, 2, 50), "Lines[0].DiscountAmount", "", .. Unused("Lines", 1, 6, "ItemId", "", "Qty", "", "Rate", "", "DiscountAmount", ""),
+            "SupplierLedgerId", supplier, "SupplierInvoiceNumber", "D-" + _tag, "InvoiceDate", "2025-08-01", "GodownId", "", "PaymentTermId", "", "Narration", ""]);
+        await CreateAsync(client, "/PurchaseInvoice/Create", Bill());
+        var page = await (await AppFactory.PostFormAsync(client, "/PurchaseInvoice/Create", Bill())).Content.ReadAsStringAsync();
+        Assert.Contains("already been recorded for this supplier", page);
+        Assert.Matches($"<option value=\"{item}\" data-rate=\"[^\"]*\" selected=\"selected\">", page);
+        page = await (await AppFactory.PostFormAsync(client, "/FixedAsset/New", Form("AssetCode", "", "AssetName", "Drill", "CategoryId", "", "SupplierLedgerId", "", "InvoiceReference", "",
+            "PurchaseDate", "2025-04-10", "Location", "", "PurchaseValue", 1000, "GstAmount", 0, "ResidualValue", 0, "UsefulLifeYears", 5, "DepreciationMethod", "0", "DepreciationRate", ""))).Content.ReadAsStringAsync();
+        Assert.Contains("Enter an asset code.", page);
+        Assert.Contains($"<option value=\"{books.Purchase}\">", page);
+    }
 }

@@ -25,11 +25,18 @@ public sealed class DocumentTests(AppFactory factory)
     {
         var (books, client) = await OpenAsync(factory);
         Assert.Contains("<option value=\"PAYMENT\" selected=\"selected\">", await client.GetStringAsync("/Voucher/Create?type=payment"));
-        var id = await CreateAsync(client, "/Voucher/Create", Form([.. Entry(0, books.Purchase, "Debit", 1500), .. Entry(1, books.Cash, "Credit", 1500),
-            "VoucherTypeCode", "JOURNAL", "VoucherDate", "2025-06-10", "Narration", "Office supplies"]));
+        client.DefaultRequestHeaders.Referrer = new Uri(client.BaseAddress!, "/Voucher/Create?type=payment");
+        Assert.Equal("/Voucher/Create?type=payment", (await AppFactory.PostFormAsync(client, "/Context/WorkingDate", Form("workingDate", "2025-06-10"), "/Voucher/Create")).Headers.Location!.OriginalString);
+        var centre = await Use(factory, sp => sp.GetRequiredService<IMasterDataService>().CreateCostCentreAsync(books.CompanyId, new() { Name = "Stores " + _tag }));
+        Assert.Contains($"<option value=\"{centre}\">Stores {_tag}</option>", await client.GetStringAsync("/Voucher/Create"));
+        var id = await CreateAsync(client, "/Voucher/Create", Form([.. Entry(0, books.Purchase, "Debit", 1500), "Entries[0].Narration", "", "Entries[0].CostCentreId", centre,
+            .. Entry(1, books.Cash, "Credit", 1500), "Entries[1].Narration", "", "Entries[1].CostCentreId", "",
+            .. Unused("Entries", 2, 8, "LedgerId", "", "EntryType", "Debit", "Amount", "", "Narration", "", "CostCentreId", ""),
+            "VoucherTypeCode", "JOURNAL", "VoucherDate", "2025-06-10", "ReferenceNumber", "", "PostImmediately", "false", "Narration", "Office supplies"]));
         Assert.Equal(VoucherStatus.Draft, (await VoucherAsync(factory, id)).Status);
         var number = Regex.Match(await ActAsync(client, "Voucher", id, "Post"), @"JRN/2025-26/\d+").Value;
         Assert.NotEmpty(number);
+        Assert.Matches($@"<td>Stores {_tag}</td>\s*<td class=""text-end"">0.00</td>\s*<td class=""text-end"">1,500.00</td>", await client.GetStringAsync("/Reporting/CostCentreReport"));
         Assert.Contains(number, await client.GetStringAsync("/Voucher/Index?status=posted"));
         var (status, entries) = await VoucherAsync(factory, id);
         Assert.Equal(VoucherStatus.Posted, status);
@@ -43,7 +50,8 @@ public sealed class DocumentTests(AppFactory factory)
     {
         var (books, client) = await OpenAsync(factory);
         var id = await CreateAsync(client, "/RecurringJournal/Create", Form([.. Entry(0, books.Purchase, "Debit", 2000), .. Entry(1, books.Bank, "Credit", 2000),
-            "Name", "Rent " + _tag, "Frequency", "0", "StartDate", "2025-05-31", "AutoPost", "true", "Narration", "Monthly rent"]));
+            .. Unused("Entries", 2, 6, "LedgerId", "", "EntryType", "Debit", "Amount", ""),
+            "Name", "Rent " + _tag, "Frequency", "0", "StartDate", "2025-05-31", "EndDate", "", "AutoPost", "true", "Narration", "Monthly rent"]));
         var page = await ActAsync(client, "RecurringJournal", id, "Generate");
         Assert.Contains("31-May-2025", page);
         Assert.Contains("30-Jun-2025", page);
@@ -65,9 +73,12 @@ public sealed class DocumentTests(AppFactory factory)
             new() { CategoryCode = "T" + _tag, Description = "Sale of goods", Rate = 1m, EffectiveFrom = new(2025, 4, 1) }));
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
         var logo = await Use(factory, sp => sp.GetRequiredService<ICompanySetupService>().UploadCompanyLogoAsync(books.CompanyId, new MemoryStream(png), "logo.png", "image/png", png.Length));
-        var id = await CreateAsync(client, "/SalesInvoice/Create", Form([.. Line(0, item, 4, 100), "CustomerLedgerId", customer, "InvoiceDate", "2025-07-15",
-            "GodownId", books.Branch, "PaymentTermId", term, "TcsCategoryId", tcs]));
-        Assert.Contains("posted", await ActAsync(client, "SalesInvoice", id, "Post", Form("AmountReceived", 100, "PaymentLedgerId", books.Cash)));
+        var id = await CreateAsync(client, "/SalesInvoice/Create", Form([.. Line(0, item, 4, 100), "Lines[0].DiscountAmount", "", .. Unused("Lines", 1, 6, "ItemId", "", "Qty", "", "Rate", "", "DiscountAmount", ""),
+            "CustomerLedgerId", customer, "InvoiceDate", "2025-07-15", "GodownId", books.Branch, "PaymentTermId", term, "TcsCategoryId", tcs, "Narration", ""]));
+        await DraftListedAsync(client, "SalesInvoice", id);
+        var details = await ActAsync(client, "SalesInvoice", id, "Post", Form("AmountReceived", 100, "PaymentLedgerId", books.Cash));
+        Assert.Contains("posted", details);
+        Assert.Contains("Grand total</th><th class=\"text-end\">476.00</th>", details);
         var invoice = await Use(factory, sp => sp.GetRequiredService<FinanceDbContext>().SalesInvoices.SingleAsync(i => i.Id == id));
         Assert.Equal((400m, 36m, 36m, 472m, 4m, new DateOnly(2025, 8, 14)), (invoice.TaxableTotal, invoice.CgstTotal, invoice.SgstTotal, invoice.GrandTotal, invoice.TcsAmount, invoice.DueDate!.Value));
         var sale = (await VoucherAsync(factory, invoice.VoucherId!.Value)).Entries;
@@ -77,7 +88,7 @@ public sealed class DocumentTests(AppFactory factory)
         Assert.Equal((6m, 6m, 360m), await books.StockAsync(factory, item, books.Branch));
         Assert.Contains(invoice.InvoiceNumber!, await client.GetStringAsync("/SalesInvoice/Index"));
         var (gst, compact) = (await client.GetStringAsync($"/SalesInvoice/Print/{id}?template=gst"), await client.GetStringAsync($"/SalesInvoice/Print/{id}?template=compact"));
-        foreach (var text in new[] { invoice.InvoiceNumber!, $"<img src=\"{logo}\"", "Goods once sold are not taken back.", "Thank you for your business." })
+        foreach (var text in new[] { invoice.InvoiceNumber!, $"<img src=\"{logo}\"", "Goods once sold are not taken back.", "Thank you for your business.", "Grand total</th><th class=\"r\">476.00</th>" })
             Assert.All(new[] { gst, compact }, print => Assert.Contains(text, print));
         Assert.Contains("Place of supply: 21", gst);
         Assert.DoesNotContain("TAX INVOICE", compact);
@@ -94,8 +105,9 @@ public sealed class DocumentTests(AppFactory factory)
     {
         var (books, client) = await OpenAsync(factory);
         var (item, supplier) = (await books.ItemAsync(factory), await books.PartyAsync(factory, customer: false));
-        var id = await CreateAsync(client, "/PurchaseInvoice/Create", Form([.. Line(0, item, 5, 80), "SupplierLedgerId", supplier, "SupplierInvoiceNumber", "B-" + _tag,
-            "InvoiceDate", "2025-08-01", "GodownId", books.Branch]));
+        var id = await CreateAsync(client, "/PurchaseInvoice/Create", Form([.. Line(0, item, 5, 80), "Lines[0].DiscountAmount", "", .. Unused("Lines", 1, 6, "ItemId", "", "Qty", "", "Rate", "", "DiscountAmount", ""),
+            "SupplierLedgerId", supplier, "SupplierInvoiceNumber", "B-" + _tag, "InvoiceDate", "2025-08-01", "GodownId", books.Branch, "PaymentTermId", "", "Narration", ""]));
+        await DraftListedAsync(client, "PurchaseInvoice", id);
         Assert.Contains("posted", await ActAsync(client, "PurchaseInvoice", id, "Post", Form("AmountPaid", 200, "PaymentLedgerId", books.Bank)));
         var bill = await Use(factory, sp => sp.GetRequiredService<FinanceDbContext>().PurchaseInvoices.SingleAsync(i => i.Id == id));
         var purchase = (await VoucherAsync(factory, bill.VoucherId!.Value)).Entries;
@@ -122,7 +134,9 @@ public sealed class DocumentTests(AppFactory factory)
             ("PurchaseReturn", bill, 2, new[] { (supplier, 142m), (books.Purchase, -120m) }, (4m, 4m, 240m), 708m - 142m),
         })
         {
-            var id = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, qty), "OriginalInvoiceId", original, "ReturnDate", "2025-09-10", "Reason", "Damaged"]));
+            var id = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, qty), .. Unused("Lines", 1, 4, "ItemId", "", "Qty", ""),
+                "OriginalInvoiceId", original, "GodownId", "", "ReturnDate", "2025-09-10", "Reason", "Damaged"]));
+            await DraftListedAsync(client, kind, id);
             Assert.Contains("posted", await ActAsync(client, kind, id, "Post"));
             var (voucherId, number) = await Use(factory, sp => kind == "SalesReturn"
                 ? sp.GetRequiredService<FinanceDbContext>().SalesReturns.Where(r => r.Id == id).Select(r => new ValueTuple<long, string>(r.VoucherId!.Value, r.ReturnNumber!)).SingleAsync()
@@ -144,9 +158,10 @@ public sealed class DocumentTests(AppFactory factory)
         var (books, client) = await OpenAsync(factory);
         var (found, lost) = (await books.ItemAsync(factory), await books.ItemAsync(factory));
         await StockInAsync(client, lost, books.Main, 5, 40);
-        var id = await CreateAsync(client, "/StockAdjustment/Create", Form("GodownId", books.Main, "AdjustmentDate", "2025-10-05", "Reason", "Physical count " + _tag,
+        var id = await CreateAsync(client, "/StockAdjustment/Create", Form(["GodownId", books.Main, "AdjustmentDate", "2025-10-05", "Reason", "Physical count " + _tag,
             "Lines[0].ItemId", found, "Lines[0].Direction", "Increase", "Lines[0].Qty", 8, "Lines[0].Rate", 50,
-            "Lines[1].ItemId", lost, "Lines[1].Direction", "Decrease", "Lines[1].Qty", 2, "Lines[1].Rate", ""));
+            "Lines[1].ItemId", lost, "Lines[1].Direction", "Decrease", "Lines[1].Qty", 2, "Lines[1].Rate", "", .. Unused("Lines", 2, 6, "ItemId", "", "Direction", "Increase", "Qty", "", "Rate", "")]));
+        await DraftListedAsync(client, "StockAdjustment", id);
         Assert.Contains("Posted", await ActAsync(client, "StockAdjustment", id, "Post"));
         Assert.Equal((8m, 8m, 400m), await books.StockAsync(factory, found, books.Main));
         Assert.Equal((3m, 3m, 120m), await books.StockAsync(factory, lost, books.Main));
@@ -162,8 +177,9 @@ public sealed class DocumentTests(AppFactory factory)
         var (books, client) = await OpenAsync(factory);
         var item = await books.ItemAsync(factory);
         await StockInAsync(client, item, books.Main, 10, 70);
-        var id = await CreateAsync(client, "/StockTransfer/Create", Form([.. Line(0, item, 4), "FromGodownId", books.Main, "ToGodownId", books.Branch,
-            "TransferDate", "2025-11-03", "Narration", "Restock " + _tag]));
+        var id = await CreateAsync(client, "/StockTransfer/Create", Form([.. Line(0, item, 4), .. Unused("Lines", 1, 6, "ItemId", "", "Qty", ""),
+            "FromGodownId", books.Main, "ToGodownId", books.Branch, "TransferDate", "2025-11-03", "Narration", "Restock " + _tag]));
+        await DraftListedAsync(client, "StockTransfer", id);
         Assert.Contains("Posted", await ActAsync(client, "StockTransfer", id, "Post"));
         Assert.Equal((6m, 6m, 420m), await books.StockAsync(factory, item, books.Main));
         Assert.Equal((4m, 4m, 280m), await books.StockAsync(factory, item, books.Branch));
@@ -318,6 +334,11 @@ public sealed record Books(long CompanyId, long FyId, long Cash, long Bank, long
         Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => (string)pairs[2 * i]!, i => pairs[2 * i + 1]?.ToString() ?? "");
     public static object?[] Line(int i, long item, decimal qty, decimal rate = 0m) => [$"Lines[{i}].ItemId", item, $"Lines[{i}].Qty", qty, $"Lines[{i}].Rate", rate];
     public static object?[] Entry(int i, long ledger, string side, decimal amount) => [$"Entries[{i}].LedgerId", ledger, $"Entries[{i}].EntryType", side, $"Entries[{i}].Amount", amount];
+    /// <summary>Rows <paramref name="from"/> to <paramref name="to"/> - 1 of a line form left unused, as a browser sends them: each cell as given in (cell, value) pairs.</summary>
+    public static object?[] Unused(string rows, int from, int to, params object?[] cells) =>
+        [.. Enumerable.Range(from, to - from).SelectMany(i => Enumerable.Range(0, cells.Length / 2).SelectMany(c => new[] { $"{rows}[{i}].{cells[2 * c]}", cells[2 * c + 1] }))];
+    public static async Task DraftListedAsync(HttpClient client, string kind, long id) =>
+        Assert.Contains($"<a href=\"/{kind}/Details/{id}\">(draft)</a>", await client.GetStringAsync($"/{kind}/Index"));
 
     public static async Task<long> CreateAsync(HttpClient client, string url, Dictionary<string, string> fields)
     {
