@@ -334,7 +334,7 @@ public sealed record Books(long CompanyId, long FyId, long Cash, long Bank, long
         Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => (string)pairs[2 * i]!, i => pairs[2 * i + 1]?.ToString() ?? "");
     public static object?[] Line(int i, long item, decimal qty, decimal rate = 0m) => [$"Lines[{i}].ItemId", item, $"Lines[{i}].Qty", qty, $"Lines[{i}].Rate", rate];
     public static object?[] Entry(int i, long ledger, string side, decimal amount) => [$"Entries[{i}].LedgerId", ledger, $"Entries[{i}].EntryType", side, $"Entries[{i}].Amount", amount];
-    /// <summary>Rows <paramref name="from"/> to <paramref name="to"/> - 1 of a line form left unused, as a browser sends them: each cell as given in (cell, value) pairs.</summary>
+    /// <summary>The rows from <paramref name="from"/> up to <paramref name="to"/> of a line form, left unused and sent as a browser sends them: each cell with its (cell, value) pair.</summary>
     public static object?[] Unused(string rows, int from, int to, params object?[] cells) =>
         [.. Enumerable.Range(from, to - from).SelectMany(i => Enumerable.Range(0, cells.Length / 2).SelectMany(c => new[] { $"{rows}[{i}].{cells[2 * c]}", cells[2 * c + 1] }))];
     public static async Task DraftListedAsync(HttpClient client, string kind, long id) =>
