@@ -45,16 +45,18 @@ public sealed class AccountingReportService : IAccountingReportService
         // here, so the ledger is treated as debit-normal.
         bool debitNormal = DebitNormal.Contains(natureMap.GetValueOrDefault(ledger.AccountGroupId, AccountNature.Asset).GetValueOrDefault());
 
-        // Opening: the seeded opening balance for the financial year.
+        // Opening: the seeded opening balance for the financial year, plus the year's posted
+        // entries dated before fromDate.
         var openingSeed = await _dbContext.LedgerOpeningBalances
             .Where(ob => ob.FinancialYearId == financialYearId && ob.LedgerId == ledgerId)
             .Select(ob => new { ob.Amount, ob.BalanceType })
             .FirstOrDefaultAsync(cancellationToken);
         decimal openingDebit = openingSeed?.BalanceType == BalanceType.Debit ? openingSeed.Amount : 0m;
         decimal openingCredit = openingSeed?.BalanceType == BalanceType.Credit ? openingSeed.Amount : 0m;
-        // The opening is taken only from the seeded year opening, not from entries before
-        // fromDate, so a statement with fromDate later than the year start opens at the seed
-        // rather than at the balance carried to that date.
+        var priorEntries = _dbContext.VoucherEntries.Where(e => e.LedgerId == ledgerId && e.FinancialYearId == financialYearId
+            && e.Status == VoucherStatus.Posted && fromDate != null && e.VoucherDate < fromDate.Value);
+        openingDebit += await priorEntries.Where(e => e.EntryType == BalanceType.Debit).SumAsync(e => e.Amount, cancellationToken);
+        openingCredit += await priorEntries.Where(e => e.EntryType == BalanceType.Credit).SumAsync(e => e.Amount, cancellationToken);
         decimal runningBalance = SignedBalance(debitNormal, openingDebit, openingCredit);
 
         var (openingBalance, openingSide) = SideOf(runningBalance, debitNormal);

@@ -85,6 +85,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
                         pi.Id == pii.InvoiceId
                         && pi.SupplierLedgerId == supplierId
                         && pi.CompanyId == companyId
+                        && pi.FinancialYearId == financialYearId
                         && pi.Status == VoucherStatus.Posted
                         && (fromDate == null || pi.InvoiceDate >= fromDate.Value)
                         && (toDate == null || pi.InvoiceDate <= toDate.Value)))

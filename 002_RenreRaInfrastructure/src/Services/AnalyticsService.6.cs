@@ -15,12 +15,13 @@ public sealed partial class AnalyticsService : IAnalyticsService
         const int fastMovingMinTxns = 5;
         var reportRows = await _reporting.GetItemWiseReportAsync(companyId, financialYearId, fromDate, toDate, cancellationToken);
 
-        // The invoice filter ignores financialYearId, so counts cover only the company, posted
-        // status and date range; null bounds leave that side open.
+        // Counts cover the company, financial year, posted status and date range; null bounds
+        // leave that side open.
         var invoiceLinks = await _dbContext.SalesInvoiceItems
             .Where(sii => _dbContext.SalesInvoices.Any(si =>
                 si.Id == sii.InvoiceId
                 && si.CompanyId == companyId
+                && si.FinancialYearId == financialYearId
                 && si.Status == VoucherStatus.Posted
                 && (fromDate == null || si.InvoiceDate >= fromDate.Value)
                 && (toDate == null || si.InvoiceDate <= toDate.Value)))

@@ -41,10 +41,12 @@ public sealed partial class AnalyticsService : IAnalyticsService
             .Where(x => x.si.CompanyId == companyId && x.si.Status == VoucherStatus.Posted)
             .SumAsync(x => (decimal?)(x.c.Qty * x.c.Rate), cancellationToken) ?? 0;
 
-        // Only debit entries on expense ledgers are summed, and only posted ones.
+        // Only debit entries on expense ledgers are summed, and only posted ones, leaving out
+        // cancelled vouchers and their reversals.
         var expensesOpex = await _dbContext.VoucherEntries
             .Where(ve => ve.CompanyId == companyId &&
                          ve.Status == VoucherStatus.Posted &&
+                         _dbContext.Vouchers.Any(v => v.Id == ve.VoucherId && v.Status != VoucherStatus.Cancelled && v.ReversalOfVoucherId == null) &&
                          ve.EntryType == BalanceType.Debit &&
                          ve.VoucherDate >= fromDate && ve.VoucherDate <= toDate)
             .Join(_dbContext.Ledgers,

@@ -109,8 +109,11 @@ public sealed partial class AnalyticsService : IAnalyticsService
             .Join(_dbContext.AccountGroups,
                 x => x.otherL.AccountGroupId,
                 otherAg => otherAg.Id,
-                (x, otherAg) => new { x.ve.VoucherId, x.ve.EntryType, x.ve.Amount, OtherGroupName = otherAg.Name })
+                (x, otherAg) => new { x.ve.VoucherId, x.ve.EntryType, x.ve.Amount, OtherGroupId = otherAg.Id, OtherGroupName = otherAg.Name })
             .ToListAsync(cancellationToken);
+        // A group is a fixed-asset group when it or one of its parents is named "Fixed Assets".
+        var groups = await _dbContext.AccountGroups.Where(g => g.CompanyId == companyId).ToDictionaryAsync(g => g.Id, cancellationToken);
+        bool UnderFixedAssets(long? id) => id.HasValue && (groups[id.Value].Name == "Fixed Assets" || UnderFixedAssets(groups[id.Value].ParentGroupId));
 
         decimal operating = 0;
         decimal investing = 0;
@@ -135,9 +138,9 @@ public sealed partial class AnalyticsService : IAnalyticsService
             // cash debit = inflow (+), cash credit = outflow (−)
             var cashFlowBenefit = row.EntryType == BalanceType.Debit ? row.Amount : -row.Amount;
 
-            // This is an exact, case-sensitive match on the literal group name. Sub-groups of
-            // fixed assets fall through to operating.
-            if (row.OtherGroupName == "Fixed Assets")
+            // This is an exact, case-sensitive match on the literal group name, of the group or
+            // one of its parents.
+            if (UnderFixedAssets(row.OtherGroupId))
             {
                 investing += cashFlowBenefit;
                 continue;

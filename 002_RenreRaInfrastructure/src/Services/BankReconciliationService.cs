@@ -292,7 +292,7 @@ public sealed class BankReconciliationService : IBankReconciliationService
             .ToListAsync(cancellationToken);
     }
 
-    /// <summary>The bank position as of <paramref name="asOfDate"/> — book balance plus uncleared deposits minus uncleared payments, compared with the statement's reported balance (the latest imported line carrying a balance). Pure read.</summary>
+    /// <summary>The bank position as of <paramref name="asOfDate"/> — book balance less uncleared deposits plus uncleared payments, compared with the statement's reported balance (the latest imported line carrying a balance). Pure read.</summary>
     public async Task<ReconciliationReportDto> GetReconciliationReportAsync(long companyId, long financialYearId, long bankLedgerId, DateOnly asOfDate, CancellationToken cancellationToken = default)
     {
         var bookLedger = await _accountingReports.GetLedgerReportAsync(companyId, financialYearId, bankLedgerId, null, asOfDate, cancellationToken);
@@ -303,7 +303,7 @@ public sealed class BankReconciliationService : IBankReconciliationService
         var unclearedPaymentRows = uncleared.Where(e => e.EntryType == "credit").ToList();
         var unclearedDeposits = unclearedDepositRows.Sum(e => e.Amount);
         var unclearedPayments = unclearedPaymentRows.Sum(e => e.Amount);
-        var expectedBankPosition = bookBalance + unclearedDeposits - unclearedPayments;
+        var expectedBankPosition = bookBalance - unclearedDeposits + unclearedPayments;
 
         var statementBalance = await _dbContext.BankStatementLines
             .Where(l => l.CompanyId == companyId && l.BankLedgerId == bankLedgerId && l.Balance != null)

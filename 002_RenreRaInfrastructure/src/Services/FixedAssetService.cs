@@ -604,16 +604,14 @@ public sealed class FixedAssetService : IFixedAssetService
             .Join(_db.FixedAssets, e => e.AssetId, a => a.Id, (e, a) => new
             {
                 e.AssetId, a.AssetCode, a.AssetName,
-                e.OpeningValue, e.DepreciationAmount, e.ClosingValue,
+                e.OpeningValue, e.DepreciationAmount, e.ClosingValue, e.PeriodEnd,
             })
             .ToListAsync(cancellationToken);
 
-        // Grouped in memory after loading. The lowest opening and highest closing value across
-        // periods stand for the first opening and last closing only while book value falls every
-        // period.
+        // Grouped in memory after loading: the first period's opening and the last period's closing.
         return rows.GroupBy(r => new { r.AssetId, r.AssetCode, r.AssetName })
             .Select(g => new DepreciationReportRowDto(g.Key.AssetId, g.Key.AssetCode, g.Key.AssetName,
-                g.Min(x => x.OpeningValue), g.Sum(x => x.DepreciationAmount), g.Max(x => x.ClosingValue)))
+                g.MinBy(x => x.PeriodEnd)!.OpeningValue, g.Sum(x => x.DepreciationAmount), g.MaxBy(x => x.PeriodEnd)!.ClosingValue))
             .OrderBy(r => r.AssetCode)
             .ToList();
     }

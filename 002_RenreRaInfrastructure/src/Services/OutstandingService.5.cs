@@ -44,7 +44,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             var receipts = await _db.Receipts
                 .Where(r => r.CompanyId == companyId
-                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted)
+                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted && r.ReceiptDate <= asOfDate)
                 .Select(r => new { r.Id, r.CustomerLedgerId, r.Amount })
                 .ToListAsync(cancellationToken);
             // Allocations are summed across every receipt with no company or year filter. Only
@@ -68,7 +68,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             var payments = await _db.Payments
                 .Where(r => r.CompanyId == companyId
-                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted)
+                         && r.FinancialYearId == financialYearId && r.Status == ReceiptPaymentStatus.Posted && r.PaymentDate <= asOfDate)
                 .Select(r => new { r.Id, r.SupplierLedgerId, r.Amount })
                 .ToListAsync(cancellationToken);
             var allocSums = await _db.PaymentAllocations
@@ -95,7 +95,7 @@ public sealed partial class OutstandingService : IOutstandingService
 
             var ledger = await _accountingReports.GetLedgerReportAsync(
                 companyId, financialYearId, ledgerId,
-                cancellationToken: cancellationToken);
+                toDate: asOfDate, cancellationToken: cancellationToken);
 
             // Folds the Dr/Cr closing into one signed figure, debit positive: a Cr closing of 250
             // becomes −250.

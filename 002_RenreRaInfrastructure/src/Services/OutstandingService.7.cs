@@ -15,7 +15,8 @@ public sealed partial class OutstandingService : IOutstandingService
         var invoiceQuery = _db.SalesInvoices
             .Where(i => i.CompanyId == companyId
                 && i.FinancialYearId == financialYearId
-                && i.Status == VoucherStatus.Posted);
+                && i.Status == VoucherStatus.Posted
+                && (asOfDate == null || i.InvoiceDate <= asOfDate.Value));
 
         if (customerId.HasValue)
             invoiceQuery = invoiceQuery.Where(i => i.CustomerLedgerId == customerId.Value);
@@ -49,13 +50,13 @@ public sealed partial class OutstandingService : IOutstandingService
         // dictionary and read as zero.
         var allocatedByInvoice = await _db.ReceiptAllocations
             .Where(ra => invoiceIds.Contains(ra.SalesInvoiceId)
-                && _db.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptPaymentStatus.Posted))
+                && _db.Receipts.Any(r => r.Id == ra.ReceiptId && r.Status == ReceiptPaymentStatus.Posted && (asOfDate == null || r.ReceiptDate <= asOfDate.Value)))
             .GroupBy(ra => ra.SalesInvoiceId)
             .Select(g => new { SalesInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.SalesInvoiceId, x => x.Allocated, cancellationToken);
 
         var creditedByInvoice = await _db.SalesReturns
-            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == VoucherStatus.Posted)
+            .Where(sr => invoiceIds.Contains(sr.OriginalInvoiceId) && sr.Status == VoucherStatus.Posted && (asOfDate == null || sr.ReturnDate <= asOfDate.Value))
             .GroupBy(sr => sr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Credited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Credited, cancellationToken);
@@ -76,9 +77,9 @@ public sealed partial class OutstandingService : IOutstandingService
             var outstanding = inv.GrandTotal - settledAmount - noteAmount;
             if (!includeSettled && outstanding == 0)
                 continue;
-            // Negative when the due date is after the as-of date; null when nothing is outstanding
-            // or there is no due date. Example: due day 100, as-of day 110 gives 10.
-            var daysOverdue = outstanding > 0 && inv.DueDate.HasValue ? asOf.DayNumber - inv.DueDate.Value.DayNumber : (int?)null;
+            // Negative when the due date is after the as-of date; null when nothing is outstanding.
+            // With no due date the invoice date counts. Example: due day 100, as-of day 110 gives 10.
+            var daysOverdue = outstanding > 0 ? asOf.DayNumber - (inv.DueDate ?? inv.InvoiceDate).DayNumber : (int?)null;
             result.Add(new PartyInvoiceOutstandingDto
             {
                 Id = inv.Id,

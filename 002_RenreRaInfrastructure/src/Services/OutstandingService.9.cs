@@ -24,7 +24,7 @@ public sealed partial class OutstandingService : IOutstandingService
         // ordering is by invoice date, then Id, so invoices on the same date keep a stable order.
         var invoices = await _db.PurchaseInvoices
             .Where(i => i.CompanyId == companyId && i.FinancialYearId == financialYearId
-                        && i.Status == VoucherStatus.Posted)
+                        && i.Status == VoucherStatus.Posted && (asOfDate == null || i.InvoiceDate <= asOfDate.Value))
             .Where(i => !supplierId.HasValue || i.SupplierLedgerId == supplierId.Value)
             .Join(_db.Ledgers, i => i.SupplierLedgerId, l => l.Id, (i, l) => new { i, l })
             .OrderBy(x => x.i.InvoiceDate).ThenBy(x => x.i.Id)
@@ -50,14 +50,14 @@ public sealed partial class OutstandingService : IOutstandingService
         // SUM over allocations of confirmed payments, grouped by invoice. A "confirmed" payment is Status == 1.
         var adjustments = await _db.PaymentAllocations
             .Where(pa => invoiceIds.Contains(pa.PurchaseInvoiceId)
-                         && _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted))
+                         && _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted && (asOfDate == null || p.PaymentDate <= asOfDate.Value)))
             .GroupBy(pa => pa.PurchaseInvoiceId)
             .Select(g => new { PurchaseInvoiceId = g.Key, Allocated = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.PurchaseInvoiceId, x => x.Allocated, cancellationToken);
 
         // Sum of PurchaseReturn.GrandTotal per invoice, posted returns only.
         var noteCredits = await _db.PurchaseReturns
-            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && pr.Status == VoucherStatus.Posted)
+            .Where(pr => invoiceIds.Contains(pr.OriginalInvoiceId) && pr.Status == VoucherStatus.Posted && (asOfDate == null || pr.ReturnDate <= asOfDate.Value))
             .GroupBy(pr => pr.OriginalInvoiceId)
             .Select(g => new { OriginalInvoiceId = g.Key, Debited = g.Sum(x => x.GrandTotal) })
             .ToDictionaryAsync(x => x.OriginalInvoiceId, x => x.Debited, cancellationToken);
@@ -82,10 +82,10 @@ public sealed partial class OutstandingService : IOutstandingService
             // is still listed when includeSettled is false.
             if (!includeSettled && outstanding == 0m) continue;
 
-            // DaysOverdue is null when nothing is owed (zero or overpaid) or there is no due date;
-            // otherwise it can be negative before the due date. Example: as-of day 10 after a due
-            // date gives 10, five days before it gives -5.
-            var daysOverdue = outstanding <= 0m || i.DueDate is null ? (int?)null : effectiveAsOf.DayNumber - i.DueDate.Value.DayNumber;
+            // DaysOverdue is null when nothing is owed (zero or overpaid); with no due date the
+            // invoice date counts. It can be negative before the due date. Example: as-of day 10
+            // after a due date gives 10, five days before it gives -5.
+            var daysOverdue = outstanding <= 0m ? (int?)null : effectiveAsOf.DayNumber - (i.DueDate ?? i.InvoiceDate).DayNumber;
 
             all.Add(new PartyInvoiceOutstandingDto
             {

@@ -175,7 +175,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             if (!grouped.TryGetValue(row.PartyId, out var g))
                 g = (row.PartyName, [], 0m);
-            // Rows with null days, meaning settled or not yet due, are treated as -1 and land in
+            // Rows with null days, meaning nothing is outstanding, are treated as -1 and land in
             // Current.
             var label = BucketLabel(row.DaysOverdue ?? -1, buckets);
             g.Amounts[label] = (g.Amounts.GetValueOrDefault(label)) + row.Outstanding;

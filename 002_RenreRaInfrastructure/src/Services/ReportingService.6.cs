@@ -58,9 +58,12 @@ public sealed partial class ReportingService : IReportingService
             // date range while the quantities honour it.
             var valSummary = await _valuation.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
             
+            // The opening is the quantity carried to fromDate, as the stock ledger report counts it.
+            var openingQty = item.OpeningQty + await _db.StockLedgers.Where(s => s.CompanyId == companyId && s.ItemId == item.Id && fromDate != null && s.TxnDate < fromDate.Value)
+                .SumAsync(s => s.QtyIn - s.QtyOut, cancellationToken);
             // Closing quantity adds opening stock and purchases and customer returns, then removes
             // sales and supplier returns. Example: 10 + 50 - 30 - 5 + 2 = 27.
-            var closingQty = item.OpeningQty + pStats.Qty - sStats.Qty - pRetStats.Qty + sRetStats.Qty;
+            var closingQty = openingQty + pStats.Qty - sStats.Qty - pRetStats.Qty + sRetStats.Qty;
             
             // Layers are filtered by company and item here because consumption rows are tied to
             // them only through the layer id. A cancelled invoice keeps its consumption rows, so
@@ -83,7 +86,7 @@ public sealed partial class ReportingService : IReportingService
             var grossProfit = sStats.Value - sRetStats.Value - sAdj;
 
             rows.Add(new ItemWiseReportRowDto(
-                item.Id, item.Code, item.Name, item.OpeningQty,
+                item.Id, item.Code, item.Name, openingQty,
                 pStats.Qty, pStats.Value,
                 sStats.Qty, sStats.Value,
                 sRetStats.Qty, sRetStats.Value,
