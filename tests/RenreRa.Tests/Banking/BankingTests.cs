@@ -212,6 +212,9 @@ public sealed partial class BankingTests(AppFactory factory)
         Assert.Contains(await DbAsync(sp => rec(sp).ListImportMappingsAsync(s.CompanyId)), m => m.Name == "Bank " + _tag && m.DateCol == "Txn Date" && m.BankLedgerId == s.Bank);
         Task<BankStatementLineDto> Line(string prefix) => DbAsync(async sp => (await rec(sp).ListStatementLinesAsync(s.CompanyId, s.Bank)).Single(l => l.Reference == prefix + _tag));
         var reconcile = $"/BankReconciliation/Reconcile?bankLedgerId={s.Bank}";
+        // Nothing matched yet: the books' -400.00 less the 300.00 deposit plus the 700.00 payment is what the bank shows.
+        Assert.Contains("books -400.00 Less: deposits not yet credited by the bank 300.00 Add: payments not yet debited by the bank 700.00 Expected balance as per bank 0.00",
+            Regex.Replace(Regex.Replace(await client.GetStringAsync(reconcile), "<[^>]+>", " "), @"\s+", " "));
         Dictionary<string, string> LineForm(BankStatementLineDto l) => new() { ["LineId"] = $"{l.Id}", ["BankLedgerId"] = $"{s.Bank}" };
 
         await PostAsync(client, "/BankReconciliation/AutoMatch", new() { ["bankLedgerId"] = $"{s.Bank}" }, reconcile);

@@ -40,11 +40,13 @@ public sealed class ReportRulesTests(AppFactory factory)
             FROM tbl_fin_sales_invoice si WHERE si.customer_ledger_id = {s.CustomerId} AND si.status = 'posted'"));
     }
 
+    /// <summary>As of 12 June neither the receipt (20 June) nor the payment (25 June) had been made.</summary>
     [Theory]
-    [InlineData("2025-06-12", "Current", "1-15")]
-    [InlineData("2025-07-20", "16-45", "16-45")]
-    [InlineData("2025-07-28", "16-45", "46+")]
-    public async Task Ageing_buckets_come_from_the_company_setting(string asOf, string customerBucket, string supplierBucket)
+    [InlineData("2025-06-12", "Current", 590, "1-15", 2360)]
+    [InlineData("2025-07-20", "16-45", 390, "16-45", 1360)]
+    [InlineData("2025-07-28", "16-45", 390, "46+", 1360)]
+    public async Task Ageing_buckets_come_from_the_company_setting_and_count_the_documents_of_the_as_of_date(string asOf, string customerBucket, decimal customerAmount,
+        string supplierBucket, decimal supplierAmount)
     {
         var s = await ReportScenario.GetAsync(factory);
         await using var scope = factory.Scope();
@@ -56,8 +58,8 @@ public sealed class ReportRulesTests(AppFactory factory)
 
         Assert.Equal(["[15,45]"], await Sql<string>(scope, $"SELECT ageing_buckets AS Value FROM tbl_fin_company WHERE id = {s.CompanyId}"));
         Assert.Equal(["Current", "1-15", "16-45", "46+"], customers.BucketLabels);
-        Assert.Equal(customers.BucketLabels.ToDictionary(l => l, l => l == customerBucket ? 390m : 0m), Assert.Single(customers.Rows).Buckets);
-        Assert.Equal(suppliers.BucketLabels.ToDictionary(l => l, l => l == supplierBucket ? 1360m : 0m), Assert.Single(suppliers.Rows).Buckets);
+        Assert.Equal(customers.BucketLabels.ToDictionary(l => l, l => l == customerBucket ? customerAmount : 0m), Assert.Single(customers.Rows).Buckets);
+        Assert.Equal(suppliers.BucketLabels.ToDictionary(l => l, l => l == supplierBucket ? supplierAmount : 0m), Assert.Single(suppliers.Rows).Buckets);
     }
 
     [Fact]
@@ -101,6 +103,61 @@ public sealed class ReportRulesTests(AppFactory factory)
             WHERE si.company_id = {s.CompanyId} AND si.status = 'posted'"));
     }
 
+    [Fact]
+    public async Task An_invoice_and_a_bill_without_a_due_date_age_from_their_own_date()
+    {
+        var s = await ReportScenario.BuildAsync(factory);
+        await using var scope = factory.Scope();
+        await PostDocumentAsync(scope.ServiceProvider, s, s.FyId, new(2025, 8, 1), sale: true);
+        await PostDocumentAsync(scope.ServiceProvider, s, s.FyId, new(2025, 8, 1), sale: false);
+        var outstanding = scope.ServiceProvider.GetRequiredService<IOutstandingService>();
+
+        var customers = await outstanding.GetCustomerAgeingAsync(s.CompanyId, s.FyId, new(2025, 9, 10));
+        var suppliers = await outstanding.GetSupplierAgeingAsync(s.CompanyId, s.FyId, new(2025, 9, 10));
+
+        // 40 days from 1 August; the scenario's own documents are past 45 days from their due dates.
+        Assert.Equal(new Dictionary<string, decimal> { ["Current"] = 0m, ["1-15"] = 0m, ["16-45"] = 118m, ["46+"] = 390m }, Assert.Single(customers.Rows).Buckets);
+        Assert.Equal(new Dictionary<string, decimal> { ["Current"] = 0m, ["1-15"] = 0m, ["16-45"] = 118m, ["46+"] = 1360m }, Assert.Single(suppliers.Rows).Buckets);
+    }
+
+    [Fact]
+    public async Task Last_years_documents_stay_out_of_the_supplier_and_item_analytics()
+    {
+        var s = await ReportScenario.BuildAsync(factory);
+        await using var scope = factory.Scope();
+        var lastYear = await scope.ServiceProvider.GetRequiredService<ICompanySetupService>().CreateFinancialYearAsync(s.CompanyId,
+            new CreateFinancialYearRequest { Code = "2024-25", StartDate = new(2024, 4, 1), EndDate = new(2025, 3, 31) });
+        await PostDocumentAsync(scope.ServiceProvider, s, lastYear, new(2024, 6, 1), sale: false);
+        await PostDocumentAsync(scope.ServiceProvider, s, lastYear, new(2024, 7, 1), sale: true);
+        var analytics = scope.ServiceProvider.GetRequiredService<IAnalyticsService>();
+
+        var supplier = Assert.Single(await analytics.GetSupplierAnalyticsAsync(s.CompanyId, s.FyId, null, null));
+        var item = Assert.Single(await analytics.GetItemAnalyticsAsync(s.CompanyId, s.FyId, null, null, 10));
+
+        Assert.Equal([new TopProductDto(s.Item, 2000m)], supplier.TopProducts);
+        Assert.Equal(1, item.Transactions);
+    }
+
+    /// <summary>Posts a sale to the scenario's customer or a bill from its supplier of one unit of the item at 100 (118 with GST), with no due date.</summary>
+    private static async Task PostDocumentAsync(IServiceProvider sp, ReportScenario s, long fyId, DateOnly date, bool sale)
+    {
+        var db = sp.GetRequiredService<FinanceDbContext>();
+        var userId = await db.Users.Where(u => u.IsSystem).Select(u => u.Id).FirstAsync();
+        var godown = await db.Godowns.Where(g => g.CompanyId == s.CompanyId).Select(g => g.Id).SingleAsync();
+        if (sale)
+        {
+            var sales = sp.GetRequiredService<ISalesInvoiceService>();
+            var invoice = await sales.CreateSalesInvoiceAsync(new CreateSalesInvoiceRequest { CompanyId = s.CompanyId, FinancialYearId = fyId, InvoiceDate = date,
+                CustomerLedgerId = s.CustomerId, GodownId = godown, Lines = [new() { ItemId = s.ItemId, Qty = 1m, Rate = 100m }] }, userId);
+            await sales.PostSalesInvoiceAsync(invoice.Id, userId, new PostSalesInvoiceOptions());
+            return;
+        }
+        var purchases = sp.GetRequiredService<IPurchaseInvoiceService>();
+        var bill = await purchases.CreatePurchaseInvoiceAsync(new CreatePurchaseInvoiceRequest { CompanyId = s.CompanyId, FinancialYearId = fyId, InvoiceDate = date,
+            SupplierLedgerId = s.SupplierId, SupplierInvoiceNumber = $"SB-{date:yyMMdd}", GodownId = godown, Lines = [new() { ItemId = s.ItemId, Qty = 1m, Rate = 100m }] }, userId);
+        await purchases.PostPurchaseInvoiceAsync(bill.Id, userId, new PostPurchaseInvoiceOptions());
+    }
+
     private static Task<List<T>> Sql<T>(AsyncServiceScope scope, FormattableString sql) =>
         scope.ServiceProvider.GetRequiredService<FinanceDbContext>().Database.SqlQuery<T>(sql).ToListAsync();
 }
@@ -109,7 +166,8 @@ public sealed class ReportRulesTests(AppFactory factory)
 /// A company of its own with a few posted documents, arranged once through the program's services:
 /// capital of 40,000 in bank and 10,000 in cash; a purchase of 20 units at 100 (+18% GST = 2,360, 1,000 paid);
 /// sale A of 2 units at 250 (590, 200 received); sale B of 1 unit at 300 (354), posted and then cancelled;
-/// rent of 300 paid in cash to a cost centre; a desk of 12,000 capitalised and depreciated for July.
+/// rent of 300 paid in cash to a cost centre, and 1,500 of rent posted and then cancelled; a desk of 12,000 capitalised and depreciated
+/// for July and August; chairs of 8,000 bought by bank on a ledger of the Furniture &amp; Fixtures sub-group of Fixed Assets.
 /// </summary>
 public sealed record ReportScenario(long CompanyId, long FyId, string Tag, string Gstin, long CustomerId, long SupplierId, long ItemId, long CategoryId, long CashId, long BankId,
     (long Id, string Number) SaleA, (long Id, string Number) SaleB, (long Id, string Number) Purchase, string ReceiptNumber, string PaymentNumber, string AssetCode)
@@ -134,7 +192,8 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
         return client;
     }
 
-    private static async Task<ReportScenario> BuildAsync(AppFactory factory)
+    /// <summary>A fresh company, for a test that adds documents of its own.</summary>
+    public static async Task<ReportScenario> BuildAsync(AppFactory factory)
     {
         await using var scope = factory.Scope();
         var sp = scope.ServiceProvider;
@@ -152,6 +211,7 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
             ("Duties & Taxes", AccountNature.Liability), ("Direct Income", AccountNature.Income), ("Direct Expenses", AccountNature.Expense), ("Indirect Expenses", AccountNature.Expense) })
             groups[name] = await setup.CreateAccountGroupAsync(companyId, new CreateAccountGroupRequest { Name = name, Nature = nature,
                 AffectsPl = nature is AccountNature.Income or AccountNature.Expense }, userId);
+        groups["Furniture & Fixtures"] = await setup.CreateAccountGroupAsync(companyId, new CreateAccountGroupRequest { Name = "Furniture & Fixtures", ParentGroupId = groups["Fixed Assets"] }, userId);
         async Task<long> Ledger(string code, string name, string group, LedgerType type) => await setup.CreateLedgerAsync(companyId,
             new CreateLedgerRequest { AccountGroupId = groups[group], Code = code, Name = name, LedgerType = type }, userId);
         var cash = await Ledger("CASH", "Cash", "Cash-in-Hand", LedgerType.Cash);
@@ -189,12 +249,13 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
         var vendor = await masters.CreateSupplierAsync(companyId, new CreatePartyRequest { Code = "V" + tag, Name = "Vendor " + tag, StateCode = "21" }, userId);
         var costCentre = await masters.CreateCostCentreAsync(companyId, new CreateCostCentreRequest { Name = "Centre " + tag });
         var vouchers = sp.GetRequiredService<IVoucherService>();
-        async Task Journal(DateOnly date, long debit, long credit, decimal amount, long? costCentre = null)
+        async Task<long> Journal(DateOnly date, long debit, long credit, decimal amount, long? costCentre = null)
         {
             var v = await vouchers.CreateVoucherAsync(new CreateVoucherRequest { CompanyId = companyId, FinancialYearId = fyId, VoucherTypeCode = "JOURNAL", VoucherDate = date,
                 Entries = [new() { LedgerId = debit, EntryType = BalanceType.Debit, Amount = amount, CostCentreId = costCentre },
                     new() { LedgerId = credit, EntryType = BalanceType.Credit, Amount = amount }] }, userId);
             await vouchers.PostVoucherAsync(v.Id, userId);
+            return v.Id;
         }
         await Journal(new(2025, 4, 1), bank, capital, 40000m);
         await Journal(new(2025, 4, 1), cash, capital, 10000m);
@@ -224,6 +285,8 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
             Allocations = [new() { PurchaseInvoiceId = purchase.Id, Amount = 1000m }] }, userId);
         var paymentNumber = (await payments.PostPaymentAsync(payment.Id, userId, new PostPaymentOptions())).VoucherNumber;
         await Journal(new(2025, 6, 30), rent, cash, 300m, costCentre);
+        await vouchers.CancelVoucherAsync(await Journal(new(2025, 6, 15), rent, capital, 1500m), userId, "Entered in error");
+        await Journal(new(2025, 7, 15), await Ledger("CHAIRS", "Chairs " + tag, "Furniture & Fixtures", LedgerType.General), bank, 8000m);
         var assets = sp.GetRequiredService<IFixedAssetService>();
         var assetCategory = await assets.CreateAssetCategoryAsync(companyId, new CreateAssetCategoryRequest { Name = "Furniture",
             AssetLedgerId = await Ledger("FURN", "Furniture " + tag, "Fixed Assets", LedgerType.General),
@@ -234,6 +297,7 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
             DepreciationMethod = DepreciationMethod.StraightLine }, userId);
         await assets.CapitalizeAssetAsync(assetId, new CapitalizeAssetRequest(new(2025, 7, 1), fyId, null), userId);
         await assets.RunDepreciationAsync(assetId, new RunDepreciationRequest(new(2025, 7, 1), new(2025, 7, 31), fyId), userId);
+        await assets.RunDepreciationAsync(assetId, new RunDepreciationRequest(new(2025, 8, 1), new(2025, 8, 31), fyId), userId);
         var numbers = await db.SalesInvoices.Where(i => i.Id == saleA || i.Id == saleB).ToDictionaryAsync(i => i.Id, i => i.InvoiceNumber);
         var purchaseNumber = await db.PurchaseInvoices.Where(i => i.Id == purchase.Id).Select(i => i.InvoiceNumber).SingleAsync();
         return new ReportScenario(companyId, fyId, tag, gstin, customer.LedgerId, supplier.LedgerId, item, category, cash, bank,
