@@ -88,8 +88,9 @@ public sealed partial class OutstandingService : IOutstandingService
     public async Task<AgeingReportDto> GetCustomerAgeingAsync(long companyId, long financialYearId, DateOnly asOfDate, CancellationToken cancellationToken = default)
     {
         var buckets = await GetAgeingBucketsAsync(companyId, cancellationToken);
-        // The as-of date is passed so that days overdue are measured to that date. Invoices
-        // already marked fully received are still excluded by the default filter.
+        // The as-of date is passed so that only documents dated by then count and days overdue are
+        // measured to that date. Invoices already marked fully received are still excluded by the
+        // default filter.
         var rows = await ListCustomerOutstandingAsync(companyId, financialYearId, asOfDate: asOfDate, cancellationToken: cancellationToken);
         return BuildAgeingReport(rows, buckets);
     }

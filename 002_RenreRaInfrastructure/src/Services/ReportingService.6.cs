@@ -24,7 +24,7 @@ public sealed partial class ReportingService : IReportingService
             .ToListAsync(cancellationToken);
 
         var rows = new List<ItemWiseReportRowDto>(items.Count);
-        // Each item costs six database round trips plus a valuation call, so run time grows
+        // Each item costs seven database round trips plus a valuation call, so run time grows
         // linearly with the active item count.
         foreach (var item in items)
         {
