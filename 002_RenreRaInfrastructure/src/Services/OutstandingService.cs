@@ -88,8 +88,9 @@ public sealed partial class OutstandingService : IOutstandingService
     public async Task<AgeingReportDto> GetCustomerAgeingAsync(long companyId, long financialYearId, DateOnly asOfDate, CancellationToken cancellationToken = default)
     {
         var buckets = await GetAgeingBucketsAsync(companyId, cancellationToken);
-        // The as-of date is passed so that days overdue are measured to that date. Invoices
-        // already marked fully received are still excluded by the default filter.
+        // The as-of date is passed so that only documents dated by then count and days overdue are
+        // measured to that date. Invoices already marked fully received are still excluded by the
+        // default filter.
         var rows = await ListCustomerOutstandingAsync(companyId, financialYearId, asOfDate: asOfDate, cancellationToken: cancellationToken);
         return BuildAgeingReport(rows, buckets);
     }
@@ -175,7 +176,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             if (!grouped.TryGetValue(row.PartyId, out var g))
                 g = (row.PartyName, [], 0m);
-            // Rows with null days, meaning settled or not yet due, are treated as -1 and land in
+            // Rows with null days, meaning nothing is outstanding, are treated as -1 and land in
             // Current.
             var label = BucketLabel(row.DaysOverdue ?? -1, buckets);
             g.Amounts[label] = (g.Amounts.GetValueOrDefault(label)) + row.Outstanding;
