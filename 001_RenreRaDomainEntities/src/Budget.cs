@@ -9,7 +9,7 @@ public class Budget
     public string? Description { get; set; }
 
     /// <summary>
-    /// At least one of these dimensions must be set (enforced by a DB CHECK
+    /// The ledger or the account group must be set (enforced by a DB CHECK
     /// constraint), since a budget that constrains nothing is meaningless.
     /// </summary>
     public long? LedgerId { get; set; }

@@ -23,6 +23,7 @@ public class Ledger
     public string? BankIfsc { get; set; }
     public string? BankName { get; set; }
     public string? BankBranch { get; set; }
+    public BankAccountType? BankAccountType { get; set; }
     public bool IsDefaultBank { get; set; }
     public bool IsSystem { get; set; }
     public bool IsActive { get; set; } = true;

@@ -21,7 +21,7 @@ public class PurchaseInvoice
 	/// Compared with the company's state to choose between CGST plus SGST and IGST; the totals
 	/// below hold whichever split applies.
 	/// </summary>
-	public string PlaceOfSupplyStateCode { get; set; } = null!;
+	public string? PlaceOfSupplyStateCode { get; set; }
 	public long? PaymentTermId { get; set; }
 	public DateOnly? DueDate { get; set; }
 	public long? GodownId { get; set; }

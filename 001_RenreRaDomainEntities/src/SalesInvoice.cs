@@ -16,7 +16,7 @@ public class SalesInvoice
 	public DateOnly InvoiceDate { get; set; }
 	public long CustomerLedgerId { get; set; }
 	public string? CustomerGstin { get; set; }
-	public string PlaceOfSupplyStateCode { get; set; } = null!;
+	public string? PlaceOfSupplyStateCode { get; set; }
 	public long? PaymentTermId { get; set; }
 	public DateOnly? DueDate { get; set; }
 	public long? GodownId { get; set; }

@@ -84,6 +84,7 @@ builder.Services.AddScoped<IGstFilingService, GstFilingService>();
 builder.Services.AddScoped<IExcelExportService, ExcelExportService>();
 builder.Services.AddScoped<IYearEndService, YearEndService>();
 builder.Services.AddScoped<IBackupService, BackupService>();
+builder.Services.AddHostedService<ScheduledBackupService>();
 builder.Services.AddScoped<ILicenseService, LicenseService>();
 builder.Services.AddScoped<IMigrationService, MigrationService>();
 builder.Services.AddScoped<IMigrationCertificationService, MigrationCertificationService>();

@@ -10,6 +10,19 @@ public static class DataSeeder
     public const string DefaultAdminUsername = "admin@finance.example";
     private const string DefaultAdminPassword = "admin123";
 
+    // Each tuple is (Code, Name, Prefix): the voucher types every company gets (demo and CompanySetupService).
+    public static readonly (string Code, string Name, string Prefix)[] VoucherTypes =
+    {
+        ("JOURNAL", "Journal", "JRN"),
+        ("PAYMENT", "Payment", "PMT"),
+        ("RECEIPT", "Receipt", "RCT"),
+        ("CONTRA", "Contra", "CTR"),
+        ("SALES", "Sales", "SAL"),
+        ("PURCHASE", "Purchase", "PUR"),
+        ("CREDIT_NOTE", "Credit Note", "CN"),
+        ("DEBIT_NOTE", "Debit Note", "DN"),
+    };
+
     public static async Task SeedAsync(
         FinanceDbContext db, IPasswordHasher passwordHasher, CancellationToken cancellationToken = default)
     {
@@ -441,19 +454,7 @@ public static class DataSeeder
             BalanceType = BalanceType.Debit,
         });
 
-        // Each tuple is (Code, Name, Prefix).
-        var voucherTypes = new[]
-        {
-            ("JOURNAL", "Journal", "JRN"),
-            ("PAYMENT", "Payment", "PMT"),
-            ("RECEIPT", "Receipt", "RCT"),
-            ("CONTRA", "Contra", "CTR"),
-            ("SALES", "Sales", "SAL"),
-            ("PURCHASE", "Purchase", "PUR"),
-            ("CREDIT_NOTE", "Credit Note", "CN"),
-            ("DEBIT_NOTE", "Debit Note", "DN"),
-        };
-        foreach (var (code, name, prefix) in voucherTypes)
+        foreach (var (code, name, prefix) in VoucherTypes)
             db.VoucherTypes.Add(new VoucherType { CompanyId = company.Id, Code = code, Name = name, Prefix = prefix });
 
         // Each tuple is (Name, RequiresChequeDetails). Only Cheque requires cheque details.

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Budgets;
+using RenreRa.Application.Exceptions;
 using RenreRa.Application.Interfaces;
 using RenreRa.Domain.Entities;
 using RenreRa.Domain.Enums;
@@ -36,7 +37,8 @@ public sealed class BudgetService : IBudgetService
             CreatedBy = userId
         };
         _dbContext.Budgets.Add(budget);
-        await _dbContext.SaveChangesAsync(cancellationToken);
+        try { await _dbContext.SaveChangesAsync(cancellationToken); }
+        catch (DbUpdateException) { throw new AccountingException("INVALID_BUDGET", "Choose a ledger or an account group for the budget."); }
         foreach (var line in request.MonthlyAmounts)
             _dbContext.BudgetLines.Add(new BudgetLine { BudgetId = budget.Id, PeriodMonth = line.Label, Amount = line.Amount });
         await _dbContext.SaveChangesAsync(cancellationToken);
@@ -261,8 +263,8 @@ public sealed class BudgetService : IBudgetService
                 }
             }
 
-            // A budget with neither a ledger nor a group would throw here, so one of them is
-            // assumed to be set. A missing name becomes an empty string.
+            // The CHECK constraint on the budget table keeps a ledger or a group set. A missing
+            // name becomes an empty string.
             var dimension = b.LedgerId.HasValue ? ledgerNames.GetValueOrDefault(b.LedgerId.Value) : groupNames.GetValueOrDefault(b.AccountGroupId!.Value);
 
             result.Add(new BudgetVsActualRowDto(

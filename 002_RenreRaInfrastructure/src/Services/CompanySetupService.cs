@@ -62,6 +62,9 @@ public sealed class CompanySetupService : ICompanySetupService
 
         _dbContext.Companies.Add(company);
         await _dbContext.SaveChangesAsync(cancellationToken);
+        foreach (var (code, name, prefix) in DataSeeder.VoucherTypes)
+            _dbContext.VoucherTypes.Add(new VoucherType { CompanyId = company.Id, Code = code, Name = name, Prefix = prefix });
+        await _dbContext.SaveChangesAsync(cancellationToken);
         return company.Id;
     }
 
@@ -390,6 +393,7 @@ public sealed class CompanySetupService : ICompanySetupService
             BankIfsc = request.BankIfsc,
             BankName = request.BankName,
             BankBranch = request.BankBranch,
+            BankAccountType = request.BankAccountType,
             IsDefaultBank = request.IsDefaultBank,
             CreatedBy = userId
         };

@@ -354,7 +354,8 @@ public sealed class MasterDataService : IMasterDataService
     public async Task<long> CreateItemAsync(long companyId, CreateItemRequest request, long? userId, CancellationToken cancellationToken = default)
     {
         // ConversionFactor and AltUnitId are stored independently. The opening quantity and
-        // opening rate are copied as sent.
+        // opening rate are copied as sent, and an opening quantity gets a cost layer at the
+        // opening rate in the company's default godown below.
         var item = new Item
         {
             CompanyId = companyId, Code = request.Code, Name = request.Name, CategoryId = request.CategoryId, BrandId = request.BrandId,
@@ -366,6 +367,17 @@ public sealed class MasterDataService : IMasterDataService
         _db.Items.Add(item);
         try { await _db.SaveChangesAsync(cancellationToken); }
         catch (DbUpdateException) { throw new AccountingException("DUPLICATE", "An item with this code or barcode already exists."); }
+        var godownId = await _db.Companies.Where(c => c.Id == companyId).Select(c => c.DefaultGodownId).FirstAsync(cancellationToken);
+        if (item.OpeningQty > 0 && godownId.HasValue)
+        {
+            _db.StockCostLayers.Add(new StockCostLayer
+            {
+                CompanyId = companyId, ItemId = item.Id, GodownId = godownId.Value, QtyOriginal = item.OpeningQty, QtyRemaining = item.OpeningQty, Rate = item.OpeningRate,
+                TxnDate = DateOnly.FromDateTime(DateTime.UtcNow), SourceType = StockCostLayerSourceType.Opening, SourceReferenceType = "item", SourceReferenceId = item.Id,
+                CreatedBy = userId, CreatedAt = DateTime.UtcNow,
+            });
+            await _db.SaveChangesAsync(cancellationToken);
+        }
         // The item is already saved when the audit runs. An audit failure throws to the caller but
         // does not remove the item.
         await _audit.LogAsync(userId, "create", "item", item.Id, companyId: companyId, cancellationToken: cancellationToken);

@@ -9,6 +9,7 @@ public interface IBackupService
     Task UpdateConfigAsync(UpdateBackupConfigRequest request, long? userId, CancellationToken cancellationToken = default);
     string GetDatabaseName();
     Task<RunBackupResult> RunBackupAsync(BackupType backupType, BackupTriggerType triggerType, long? userId, CancellationToken cancellationToken = default);
+    Task<RunBackupResult?> CheckAndRunIfDueAsync(CancellationToken cancellationToken = default);
     Task<ValidateBackupResult> ValidateBackupAsync(long backupRunId, long? userId, CancellationToken cancellationToken = default);
     Task<RestoreLiveResult> RestoreLiveAsync(long backupRunId, long? userId, string confirmationText, CancellationToken cancellationToken = default);
     Task DeleteBackupAsync(long backupRunId, CancellationToken cancellationToken = default);

@@ -3,10 +3,12 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using RenreRa.Domain.Entities;
 using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 using RenreRa.Tests.Support;
+using RenreRa.Web.Services;
 using Xunit;
 
 namespace RenreRa.Tests.Backup;
@@ -122,12 +124,29 @@ public sealed class BackupTests(AppFactory factory) : IDisposable
         }
     }
 
-    private async Task<HttpClient> ConfigureAsync(bool encrypt = false)
+    [Fact]
+    public async Task A_daily_schedule_is_run_by_the_background_check_when_due_and_not_again()
+    {
+        await ConfigureAsync(frequency: "Daily");
+        try
+        {
+            // Runs made by the other tests are moved back two days, so the daily schedule is due.
+            await QueryAsync(db => db.BackupRuns.ExecuteUpdateAsync(s => s.SetProperty(b => b.StartedAt, b => b.StartedAt.AddDays(-2))));
+            var check = factory.Services.GetServices<IHostedService>().OfType<ScheduledBackupService>().Single();
+            await check.CheckAsync(CancellationToken.None);
+            await check.CheckAsync(CancellationToken.None);
+            var scheduled = await QueryAsync(db => db.BackupRuns.Where(b => b.TriggerType == BackupTriggerType.Scheduled).ToListAsync());
+            Assert.Equal((BackupRunStatus.Success, _dir), (Assert.Single(scheduled).Status, Path.GetDirectoryName(scheduled[0].FilePath)));
+        }
+        finally { await ConfigureAsync(); }
+    }
+
+    private async Task<HttpClient> ConfigureAsync(bool encrypt = false, string frequency = "Manual")
     {
         var client = await factory.SignInAsync();
         await PostAsync(client, "/Backup/Config", new()
         {
-            ["BackupDir"] = _dir, ["ScheduleFrequency"] = "Manual", ["RetentionCount"] = "50", ["AlertStaleHours"] = "48",
+            ["BackupDir"] = _dir, ["ScheduleFrequency"] = frequency, ["RetentionCount"] = "50", ["AlertStaleHours"] = "48",
             ["EncryptionEnabled"] = encrypt ? "true" : "false",
         });
         return client;

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RenreRa.Application.Interfaces;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 using RenreRa.Tests.Support;
 using Xunit;
@@ -31,5 +32,19 @@ public sealed class SchemaTests(AppFactory factory)
             var query = (IQueryable<object>)set.GetValue(db)!;
             _ = await query.Take(1).ToListAsync();
         }
+    }
+
+    [Fact]
+    public async Task The_migration_certification_run_commits_its_opening_invoice_and_bill_without_a_place_of_supply()
+    {
+        await using var scope = factory.Scope();
+        var db = scope.ServiceProvider.GetRequiredService<FinanceDbContext>();
+        var admin = await db.Users.Where(u => u.Username == DataSeeder.DefaultAdminUsername).Select(u => u.Id).SingleAsync();
+
+        var run = await scope.ServiceProvider.GetRequiredService<IMigrationCertificationService>().RunCsvValidationSuiteAsync(admin);
+
+        Assert.Equal((MigrationCertificationStatus.Ready, 0), (run.CertificationStatus, run.ErrorsCount));
+        Assert.Equal(2, await db.SalesInvoices.CountAsync(i => i.CompanyId == run.CompanyId && i.PlaceOfSupplyStateCode == null)
+            + await db.PurchaseInvoices.CountAsync(i => i.CompanyId == run.CompanyId && i.PlaceOfSupplyStateCode == null));
     }
 }

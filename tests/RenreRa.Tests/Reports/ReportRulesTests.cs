@@ -168,9 +168,6 @@ public sealed record ReportScenario(long CompanyId, long FyId, string Tag, strin
             await Ledger("IGST-OUT", "IGST Output", "Duties & Taxes", LedgerType.TaxOutput), await Ledger("CGST-IN", "CGST Input", "Duties & Taxes", LedgerType.General),
             await Ledger("SGST-IN", "SGST Input", "Duties & Taxes", LedgerType.General), await Ledger("IGST-IN", "IGST Input", "Duties & Taxes", LedgerType.General));
         company.AgeingBucketsJson = "[15,45]";
-        foreach (var (code, name, prefix) in new[] { ("JOURNAL", "Journal", "JRN"), ("PAYMENT", "Payment", "PMT"), ("RECEIPT", "Receipt", "RCT"), ("CONTRA", "Contra", "CTR"),
-            ("SALES", "Sales", "SAL"), ("PURCHASE", "Purchase", "PUR"), ("CREDIT_NOTE", "Credit Note", "CN"), ("DEBIT_NOTE", "Debit Note", "DN") })
-            db.VoucherTypes.Add(new VoucherType { CompanyId = companyId, Code = code, Name = name, Prefix = prefix });
         var neft = new PaymentMode { CompanyId = companyId, Name = "NEFT" };
         db.PaymentModes.Add(neft);
         await db.SaveChangesAsync();

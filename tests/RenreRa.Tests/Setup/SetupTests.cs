@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RenreRa.Application.DTOs.Accounting;
+using RenreRa.Application.DTOs.Inventory;
 using RenreRa.Application.DTOs.Masters;
 using RenreRa.Application.DTOs.SalesPurchase;
 using RenreRa.Application.Exceptions;
@@ -22,13 +23,15 @@ public sealed class SetupTests(AppFactory factory)
     private static string U() => Guid.NewGuid().ToString("N")[..8];
 
     [Fact]
-    public async Task Company_is_created_configured_and_its_logo_shows_on_the_invoice_print()
+    public async Task Company_is_created_able_to_post_configured_and_its_logo_shows_on_the_invoice_print()
     {
         var client = await factory.SignInAsync();
         var name = "Setup Co " + U();
         await Submit(client, "/Company/Create", new() { ["Name"] = name, ["StateCode"] = "27" }, "/Company");
         var companyId = await Db(db => db.Companies.Where(c => c.Name == name).Select(c => c.Id).SingleAsync());
         var books = await ArrangeBooksAsync(companyId);
+        Assert.Equal(DataSeeder.VoucherTypes.Select(t => t.Code).Order(), await Db(db => db.VoucherTypes.Where(t => t.CompanyId == companyId).Select(t => t.Code).OrderBy(c => c).ToListAsync()));
+        await JournalAsync(companyId, books, new(2023, 6, 1));
         await Submit(client, $"/Company/Settings/{companyId}", new()
         {
             ["Phone"] = "022-5550100", ["InvoiceTerms"] = "Pay within 30 days", ["SalesLedgerId"] = books.Capital.ToString(),
@@ -122,11 +125,11 @@ public sealed class SetupTests(AppFactory factory)
         {
             ["Code"] = "HDFC", ["Name"] = "HDFC Current", ["AccountGroupId"] = groupId.ToString(), ["LedgerType"] = "2",
             ["BankName"] = "HDFC Bank", ["BankAccountNo"] = "50100012345", ["BankIfsc"] = "HDFC0000123", ["BankBranch"] = "Fort",
-            ["IsDefaultBank"] = "true", ["OpeningAmount"] = "2500", ["OpeningType"] = "0",
+            ["IsDefaultBank"] = "true", ["OpeningAmount"] = "2500", ["OpeningType"] = "0", ["BankAccountType"] = "1",
         }, "/Ledger");
         var ledger = await Db(db => db.Ledgers.SingleAsync(l => l.CompanyId == companyId && l.Code == "HDFC"));
-        Assert.Equal((groupId, LedgerType.Bank, "HDFC Bank", "50100012345", "HDFC0000123", "Fort", true),
-            (ledger.AccountGroupId, ledger.LedgerType, ledger.BankName, ledger.BankAccountNo, ledger.BankIfsc, ledger.BankBranch, ledger.IsDefaultBank));
+        Assert.Equal((groupId, LedgerType.Bank, "HDFC Bank", "50100012345", "HDFC0000123", "Fort", true, BankAccountType.Current),
+            (ledger.AccountGroupId, ledger.LedgerType, ledger.BankName, ledger.BankAccountNo, ledger.BankIfsc, ledger.BankBranch, ledger.IsDefaultBank, ledger.BankAccountType));
         var opening = await Db(db => db.LedgerOpeningBalances.SingleAsync(o => o.LedgerId == ledger.Id));
         Assert.Equal((books.Year, 2500m, BalanceType.Debit), (opening.FinancialYearId, opening.Amount, opening.BalanceType));
     }
@@ -185,6 +188,46 @@ public sealed class SetupTests(AppFactory factory)
         Assert.Equal((companyId, unit, category, brand, rate, 10m, 25m, true), (item.CompanyId, item.UnitId, item.CategoryId, item.BrandId, item.GstRateId, item.OpeningQty, item.OpeningRate, item.IsActive));
         await Submit(client, "/Item", new() { ["id"] = item.Id.ToString(), ["isActive"] = "false" }, "/Item", "/Item/SetActive");
         Assert.False(await Db(db => db.Items.Where(i => i.Id == item.Id).Select(i => i.IsActive).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task Opening_stock_of_a_new_item_is_valued_in_the_default_godown_and_can_be_transferred()
+    {
+        var (client, companyId, books) = await NewBooksClientAsync();
+        long unit, main, branch;
+        await using (var scope = factory.Scope())
+        {
+            var masters = scope.ServiceProvider.GetRequiredService<IMasterDataService>();
+            unit = await masters.CreateUnitAsync(companyId, new CreateUnitRequest { Name = "Pieces", ShortName = "PCS" });
+            main = await masters.CreateGodownAsync(companyId, new CreateGodownRequest { Name = "Main", Code = "MAIN" });
+            branch = await masters.CreateGodownAsync(companyId, new CreateGodownRequest { Name = "Branch", Code = "BR" });
+        }
+        await Submit(client, $"/Company/Settings/{companyId}", new() { ["DefaultGodownId"] = main.ToString() }, $"/Company/Settings/{companyId}");
+        await Submit(client, "/Item/Create", new() { ["Code"] = "OPN", ["Name"] = "Opening Widget", ["UnitId"] = unit.ToString(), ["OpeningQty"] = "10", ["OpeningRate"] = "500" }, "/Item");
+        Assert.Matches(@"Opening Widget</a></td>\s*<td>PCS</td>\s*<td class=""text-end"">10\.00</td>\s*<td class=""text-end"">500\.00</td>\s*<td class=""text-end"">5,000\.00</td>",
+            await client.GetStringAsync("/Reporting/StockSummary"));
+        var itemId = await Db(db => db.Items.Where(i => i.CompanyId == companyId && i.Code == "OPN").Select(i => i.Id).SingleAsync());
+        await using (var scope = factory.Scope())
+        {
+            var transfers = scope.ServiceProvider.GetRequiredService<IStockTransferService>();
+            var transfer = await transfers.CreateStockTransferAsync(new CreateStockTransferRequest
+            {
+                CompanyId = companyId, FinancialYearId = books.Year, TransferDate = new(2023, 6, 1), FromGodownId = main, ToGodownId = branch, Lines = [new() { ItemId = itemId, Qty = 8 }],
+            }, 1);
+            await transfers.PostStockTransferAsync(transfer.Id, 1);
+        }
+        Assert.Equal((8m, 500m), await Db(db => db.StockCostLayers.Where(l => l.ItemId == itemId && l.GodownId == branch).Select(l => new ValueTuple<decimal, decimal>(l.QtyRemaining, l.Rate)).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task A_budget_without_its_ledger_is_refused_on_the_form_and_one_with_it_is_listed()
+    {
+        var (client, companyId, books) = await NewBooksClientAsync();
+        var page = await Refused(Submit(client, "/Budget/New", new() { ["Name"] = "No ledger", ["TargetType"] = "ledger" }));
+        Assert.Contains("<li>Choose a ledger or an account group for the budget.</li>", page);
+        Assert.False(await Db(db => db.Budgets.AnyAsync(b => b.CompanyId == companyId)));
+        await Submit(client, "/Budget/New", new() { ["Name"] = "Capital plan", ["TargetType"] = "ledger", ["LedgerId"] = books.Capital.ToString(), ["MonthlyAmounts[0].Amount"] = "1000" }, "/Budget");
+        Assert.Contains("Capital plan", await client.GetStringAsync("/Budget"));
     }
 
     [Fact]
@@ -345,7 +388,7 @@ public sealed class SetupTests(AppFactory factory)
 
     private sealed record Books(long Year, long AssetGroup, long Bank, long Capital);
 
-    /// <summary>Year 2023-24 with an asset and a capital ledger opened at 700 each side, and a journal voucher type.</summary>
+    /// <summary>Year 2023-24 with an asset and a capital ledger opened at 700 each side.</summary>
     private async Task<Books> ArrangeBooksAsync(long companyId)
     {
         await using var scope = factory.Scope();
@@ -357,9 +400,6 @@ public sealed class SetupTests(AppFactory factory)
         var capital = await setup.CreateLedgerAsync(companyId, new() { Code = "CAP", Name = "Capital", AccountGroupId = capitalGroup, LedgerType = LedgerType.General }, null);
         await setup.SetLedgerOpeningBalanceAsync(companyId, year, bank, 700, BalanceType.Debit);
         await setup.SetLedgerOpeningBalanceAsync(companyId, year, capital, 700, BalanceType.Credit);
-        var db = scope.ServiceProvider.GetRequiredService<FinanceDbContext>();
-        db.VoucherTypes.Add(new VoucherType { CompanyId = companyId, Code = "JOURNAL", Name = "Journal", Prefix = "JRN" });
-        await db.SaveChangesAsync();
         return new Books(year, assets, bank, capital);
     }
 

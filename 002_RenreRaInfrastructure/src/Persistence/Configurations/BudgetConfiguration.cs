@@ -12,7 +12,7 @@ public class BudgetConfiguration : IEntityTypeConfiguration<Budget>
 {
     public void Configure(EntityTypeBuilder<Budget> builder)
     {
-        builder.ToTable("tbl_fin_budget");
+        builder.ToTable("tbl_fin_budget", t => t.HasCheckConstraint("CK_tbl_fin_budget_dimension", "ledger_id IS NOT NULL OR account_group_id IS NOT NULL"));
         builder.HasKey(x => x.Id);
         // Key and foreign key columns are all bigint unsigned. MySQL requires a foreign key column
         // to match the referenced column's type and signedness.

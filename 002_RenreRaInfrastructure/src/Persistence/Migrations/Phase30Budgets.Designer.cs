@@ -39,6 +39,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_tbl_fin_budget", x => x.Id);
+                    table.CheckConstraint("CK_tbl_fin_budget_dimension", "ledger_id IS NOT NULL OR account_group_id IS NOT NULL");
                     table.ForeignKey("FK_tbl_fin_budget_tbl_fin_account_group_account_group_id", x => x.account_group_id, "tbl_fin_account_group", "Id", onDelete: ReferentialAction.Restrict);
                     table.ForeignKey("FK_tbl_fin_budget_tbl_fin_branch_branch_id", x => x.branch_id, "tbl_fin_branch", "Id", onDelete: ReferentialAction.Restrict);
                     table.ForeignKey("FK_tbl_fin_budget_tbl_fin_cost_centre_cost_centre_id", x => x.cost_centre_id, "tbl_fin_cost_centre", "Id", onDelete: ReferentialAction.Restrict);
