@@ -367,12 +367,11 @@ public sealed class MasterDataService : IMasterDataService
         _db.Items.Add(item);
         try { await _db.SaveChangesAsync(cancellationToken); }
         catch (DbUpdateException) { throw new AccountingException("DUPLICATE", "An item with this code or barcode already exists."); }
-        var godownId = await _db.Companies.Where(c => c.Id == companyId).Select(c => c.DefaultGodownId).FirstAsync(cancellationToken);
-        if (item.OpeningQty > 0 && godownId.HasValue)
+        if (item.OpeningQty > 0 && await _db.Companies.Where(c => c.Id == companyId).Select(c => c.DefaultGodownId).FirstAsync(cancellationToken) is long godownId)
         {
             _db.StockCostLayers.Add(new StockCostLayer
             {
-                CompanyId = companyId, ItemId = item.Id, GodownId = godownId.Value, QtyOriginal = item.OpeningQty, QtyRemaining = item.OpeningQty, Rate = item.OpeningRate,
+                CompanyId = companyId, ItemId = item.Id, GodownId = godownId, QtyOriginal = item.OpeningQty, QtyRemaining = item.OpeningQty, Rate = item.OpeningRate,
                 TxnDate = DateOnly.FromDateTime(DateTime.UtcNow), SourceType = StockCostLayerSourceType.Opening, SourceReferenceType = "item", SourceReferenceId = item.Id,
                 CreatedBy = userId, CreatedAt = DateTime.UtcNow,
             });
