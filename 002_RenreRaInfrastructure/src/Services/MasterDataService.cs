@@ -369,10 +369,12 @@ public sealed class MasterDataService : IMasterDataService
         catch (DbUpdateException) { throw new AccountingException("DUPLICATE", "An item with this code or barcode already exists."); }
         if (item.OpeningQty > 0 && await _db.Companies.Where(c => c.Id == companyId).Select(c => c.DefaultGodownId).FirstAsync(cancellationToken) is long godownId)
         {
+            // Dated at the start of the company's first year, so that FIFO issues it before any purchase.
+            var openingDate = await _db.FinancialYears.Where(f => f.CompanyId == companyId).MinAsync(f => (DateOnly?)f.StartDate, cancellationToken);
             _db.StockCostLayers.Add(new StockCostLayer
             {
                 CompanyId = companyId, ItemId = item.Id, GodownId = godownId, QtyOriginal = item.OpeningQty, QtyRemaining = item.OpeningQty, Rate = item.OpeningRate,
-                TxnDate = DateOnly.FromDateTime(DateTime.UtcNow), SourceType = StockCostLayerSourceType.Opening, SourceReferenceType = "item", SourceReferenceId = item.Id,
+                TxnDate = openingDate ?? DateOnly.FromDateTime(DateTime.UtcNow), SourceType = StockCostLayerSourceType.Opening, SourceReferenceType = "item", SourceReferenceId = item.Id,
                 CreatedBy = userId, CreatedAt = DateTime.UtcNow,
             });
             await _db.SaveChangesAsync(cancellationToken);
