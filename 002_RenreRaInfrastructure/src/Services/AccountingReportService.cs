@@ -53,10 +53,13 @@ public sealed class AccountingReportService : IAccountingReportService
             .FirstOrDefaultAsync(cancellationToken);
         decimal openingDebit = openingSeed?.BalanceType == BalanceType.Debit ? openingSeed.Amount : 0m;
         decimal openingCredit = openingSeed?.BalanceType == BalanceType.Credit ? openingSeed.Amount : 0m;
-        var priorEntries = _dbContext.VoucherEntries.Where(e => e.LedgerId == ledgerId && e.FinancialYearId == financialYearId
-            && e.Status == VoucherStatus.Posted && fromDate != null && e.VoucherDate < fromDate.Value);
-        openingDebit += await priorEntries.Where(e => e.EntryType == BalanceType.Debit).SumAsync(e => e.Amount, cancellationToken);
-        openingCredit += await priorEntries.Where(e => e.EntryType == BalanceType.Credit).SumAsync(e => e.Amount, cancellationToken);
+        if (fromDate.HasValue)
+        {
+            var priorEntries = _dbContext.VoucherEntries.Where(e => e.LedgerId == ledgerId && e.FinancialYearId == financialYearId
+                && e.Status == VoucherStatus.Posted && e.VoucherDate < fromDate.Value);
+            openingDebit += await priorEntries.Where(e => e.EntryType == BalanceType.Debit).SumAsync(e => e.Amount, cancellationToken);
+            openingCredit += await priorEntries.Where(e => e.EntryType == BalanceType.Credit).SumAsync(e => e.Amount, cancellationToken);
+        }
         decimal runningBalance = SignedBalance(debitNormal, openingDebit, openingCredit);
 
         var (openingBalance, openingSide) = SideOf(runningBalance, debitNormal);

@@ -11,9 +11,8 @@ public sealed partial class AnalyticsService : IAnalyticsService
     public async Task<ExpenseAnalysisDto> GetExpenseAnalysisAsync(long companyId, long financialYearId, DateOnly? fromDate, DateOnly? toDate, CancellationToken cancellationToken)
     {
         // Only posted debit postings count as spending here, leaving out cancelled vouchers and their reversals.
-        IQueryable<VoucherEntry> entries = _dbContext.VoucherEntries
-            .Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherStatus.Posted && ve.EntryType == BalanceType.Debit
-                && _dbContext.Vouchers.Any(v => v.Id == ve.VoucherId && v.Status != VoucherStatus.Cancelled && v.ReversalOfVoucherId == null));
+        IQueryable<VoucherEntry> entries = StandingVoucherEntries
+            .Where(ve => ve.CompanyId == companyId && ve.FinancialYearId == financialYearId && ve.Status == VoucherStatus.Posted && ve.EntryType == BalanceType.Debit);
 
         if (fromDate.HasValue)
         {

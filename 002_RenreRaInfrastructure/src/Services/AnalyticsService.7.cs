@@ -43,10 +43,9 @@ public sealed partial class AnalyticsService : IAnalyticsService
 
         // Only debit entries on expense ledgers are summed, and only posted ones, leaving out
         // cancelled vouchers and their reversals.
-        var expensesOpex = await _dbContext.VoucherEntries
+        var expensesOpex = await StandingVoucherEntries
             .Where(ve => ve.CompanyId == companyId &&
                          ve.Status == VoucherStatus.Posted &&
-                         _dbContext.Vouchers.Any(v => v.Id == ve.VoucherId && v.Status != VoucherStatus.Cancelled && v.ReversalOfVoucherId == null) &&
                          ve.EntryType == BalanceType.Debit &&
                          ve.VoucherDate >= fromDate && ve.VoucherDate <= toDate)
             .Join(_dbContext.Ledgers,

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.DTOs.Analytics;
 using RenreRa.Application.Interfaces;
+using RenreRa.Domain.Entities;
 using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
@@ -27,6 +28,10 @@ public sealed partial class AnalyticsService : IAnalyticsService
         _accountingReports = accountingReports;
         _reporting = reporting;
     }
+
+    /// <summary>Voucher entries less those of cancelled vouchers and of their reversals, which cancel each other out.</summary>
+    private IQueryable<VoucherEntry> StandingVoucherEntries => _dbContext.VoucherEntries
+        .Where(ve => _dbContext.Vouchers.Any(v => v.Id == ve.VoucherId && v.Status != VoucherStatus.Cancelled && v.ReversalOfVoucherId == null));
 
     /// <summary>
     /// Returns null when the previous value is zero and the current one is not, because the growth

@@ -24,8 +24,8 @@ public sealed partial class ReportingService : IReportingService
             .ToListAsync(cancellationToken);
 
         var rows = new List<ItemWiseReportRowDto>(items.Count);
-        // Each item costs seven database round trips plus a valuation call, so run time grows
-        // linearly with the active item count.
+        // Each item costs six database round trips (seven with a from-date) plus a valuation
+        // call, so run time grows linearly with the active item count.
         foreach (var item in items)
         {
             // Grouping on a constant folds all matching lines into one aggregate row; when none
@@ -59,8 +59,8 @@ public sealed partial class ReportingService : IReportingService
             var valSummary = await _valuation.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
             
             // The opening is the quantity carried to fromDate, as the stock ledger report counts it.
-            var openingQty = item.OpeningQty + await _db.StockLedgers.Where(s => s.CompanyId == companyId && s.ItemId == item.Id && fromDate != null && s.TxnDate < fromDate.Value)
-                .SumAsync(s => s.QtyIn - s.QtyOut, cancellationToken);
+            var openingQty = item.OpeningQty + (fromDate == null ? 0m : await _db.StockLedgers.Where(s => s.CompanyId == companyId && s.ItemId == item.Id && s.TxnDate < fromDate.Value)
+                .SumAsync(s => s.QtyIn - s.QtyOut, cancellationToken));
             // Closing quantity adds opening stock and purchases and customer returns, then removes
             // sales and supplier returns. Example: 10 + 50 - 30 - 5 + 2 = 27.
             var closingQty = openingQty + pStats.Qty - sStats.Qty - pRetStats.Qty + sRetStats.Qty;
