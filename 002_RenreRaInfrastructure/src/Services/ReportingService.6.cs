@@ -22,9 +22,10 @@ public sealed partial class ReportingService : IReportingService
             .Where(i => i.CompanyId == companyId && i.IsActive)
             .OrderBy(i => i.Name)
             .ToListAsync(cancellationToken);
+        var yearStart = await _db.FinancialYears.Where(f => f.Id == financialYearId).Select(f => f.StartDate).FirstAsync(cancellationToken);
 
         var rows = new List<ItemWiseReportRowDto>(items.Count);
-        // Each item costs six database round trips (seven with a from-date) plus a valuation
+        // Each item costs seven database round trips plus a valuation
         // call, so run time grows linearly with the active item count.
         foreach (var item in items)
         {
@@ -58,9 +59,9 @@ public sealed partial class ReportingService : IReportingService
             // date range while the quantities honour it.
             var valSummary = await _valuation.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
             
-            // The opening is the quantity carried to fromDate, as the stock ledger report counts it.
-            var openingQty = item.OpeningQty + (fromDate == null ? 0m : await _db.StockLedgers.Where(s => s.CompanyId == companyId && s.ItemId == item.Id && s.TxnDate < fromDate.Value)
-                .SumAsync(s => s.QtyIn - s.QtyOut, cancellationToken));
+            // The opening is the quantity carried to fromDate, or to the year's start without one, as the stock ledger report counts it.
+            var openingQty = item.OpeningQty + await _db.StockLedgers.Where(s => s.CompanyId == companyId && s.ItemId == item.Id && s.TxnDate < (fromDate ?? yearStart))
+                .SumAsync(s => s.QtyIn - s.QtyOut, cancellationToken);
             // Closing quantity adds opening stock and purchases and customer returns, then removes
             // sales and supplier returns. Example: 10 + 50 - 30 - 5 + 2 = 27.
             var closingQty = openingQty + pStats.Qty - sStats.Qty - pRetStats.Qty + sRetStats.Qty;
@@ -70,11 +71,12 @@ public sealed partial class ReportingService : IReportingService
             // only those of posted invoices count.
             var sCogs = await _db.StockLayerConsumptions
                 .Where(c => c.ReferenceType == "sales_invoice" && _db.StockCostLayers.Any(l => l.Id == c.LayerId && l.CompanyId == companyId && l.ItemId == item.Id) && (fromDate == null || c.TxnDate >= fromDate.Value) && (toDate == null || c.TxnDate <= toDate.Value)
-                    && _db.SalesInvoices.Any(si => si.Id == c.ReferenceId && si.Status == VoucherStatus.Posted))
+                    && _db.SalesInvoices.Any(si => si.Id == c.ReferenceId && si.FinancialYearId == financialYearId && si.Status == VoucherStatus.Posted))
                 .SumAsync(c => c.Qty * c.Rate, cancellationToken);
 
             var cValue = await _db.StockCostLayers
-                .Where(l => l.CompanyId == companyId && l.ItemId == item.Id && l.SourceType == StockCostLayerSourceType.Return && (fromDate == null || l.TxnDate >= fromDate.Value) && (toDate == null || l.TxnDate <= toDate.Value))
+                .Where(l => l.CompanyId == companyId && l.ItemId == item.Id && l.SourceType == StockCostLayerSourceType.Return
+                    && _db.SalesReturns.Any(sr => sr.Id == l.SourceReferenceId && sr.FinancialYearId == financialYearId) && (fromDate == null || l.TxnDate >= fromDate.Value) && (toDate == null || l.TxnDate <= toDate.Value))
                 .SumAsync(l => l.QtyOriginal * l.Rate, cancellationToken);
 
             // Net cost of goods for the item: cost drawn from stock layers by sales invoices, less

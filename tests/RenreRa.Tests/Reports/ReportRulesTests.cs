@@ -120,22 +120,29 @@ public sealed class ReportRulesTests(AppFactory factory)
         Assert.Equal(new Dictionary<string, decimal> { ["Current"] = 0m, ["1-15"] = 0m, ["16-45"] = 118m, ["46+"] = 1360m }, Assert.Single(suppliers.Rows).Buckets);
     }
 
+    /// <summary>
+    /// Last year bought 2 and sold 1, all at 100, so this year opens with 1 in stock; this year's sale A of 2 draws
+    /// that unit and one of the 20 bought, 200 in all, and 19 are left.
+    /// </summary>
     [Fact]
-    public async Task Last_years_documents_stay_out_of_the_supplier_and_item_analytics()
+    public async Task Last_years_documents_stay_out_of_the_analytics_and_the_item_wise_row_carries_their_stock()
     {
         var s = await ReportScenario.BuildAsync(factory);
         await using var scope = factory.Scope();
         var lastYear = await scope.ServiceProvider.GetRequiredService<ICompanySetupService>().CreateFinancialYearAsync(s.CompanyId,
             new CreateFinancialYearRequest { Code = "2024-25", StartDate = new(2024, 4, 1), EndDate = new(2025, 3, 31) });
         await PostDocumentAsync(scope.ServiceProvider, s, lastYear, new(2024, 6, 1), sale: false);
+        await PostDocumentAsync(scope.ServiceProvider, s, lastYear, new(2024, 6, 2), sale: false);
         await PostDocumentAsync(scope.ServiceProvider, s, lastYear, new(2024, 7, 1), sale: true);
         var analytics = scope.ServiceProvider.GetRequiredService<IAnalyticsService>();
 
         var supplier = Assert.Single(await analytics.GetSupplierAnalyticsAsync(s.CompanyId, s.FyId, null, null));
         var item = Assert.Single(await analytics.GetItemAnalyticsAsync(s.CompanyId, s.FyId, null, null, 10));
+        var row = Assert.Single(await scope.ServiceProvider.GetRequiredService<IReportingService>().GetItemWiseReportAsync(s.CompanyId, s.FyId, null, null));
 
         Assert.Equal([new TopProductDto(s.Item, 2000m)], supplier.TopProducts);
         Assert.Equal(1, item.Transactions);
+        Assert.Equal((1m, 20m, 2m, 19m, 200m, 300m), (row.OpeningQty, row.PurchaseQty, row.SalesQty, row.ClosingQty, row.Cogs, row.GrossProfit));
     }
 
     /// <summary>Posts a sale to the scenario's customer or a bill from its supplier of one unit of the item at 100 (118 with GST), with no due date.</summary>
