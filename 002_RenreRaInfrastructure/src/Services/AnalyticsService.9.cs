@@ -104,10 +104,9 @@ public sealed partial class AnalyticsService : IAnalyticsService
             .Where(l => l.CompanyId == companyId && l.SupplierId != null);
 
         // Limit by FY containing posting dates.
-        spendQuery = spendQuery.Join(_db.FinancialYears.Where(f => f.Id == financialYearId),
-            l => l.AccountPostingId,
-            f => f.Id,
-            (l, _) => l);
+        spendQuery = spendQuery.Where(l => _db.FinancialYears.Any(f => f.Id == financialYearId
+            && l.PostingDate >= f.StartDate
+            && l.PostingDate <= f.EndDate));
 
         if (fromDate is not null) spendQuery = spendQuery.Where(l => l.PostingDate >= fromDate.Value);
         if (toDate is not null) spendQuery = spendQuery.Where(l => l.PostingDate <= toDate.Value);
