@@ -300,7 +300,15 @@ public sealed class BackupService : IBackupService
             if (config.EncryptionEnabled)
             {
                 finalPath = dumpFile + ".enc";
-                EncryptFile(dumpFile, finalPath);
+                try
+                {
+                    EncryptFile(dumpFile, finalPath);
+                }
+                catch
+                {
+                    File.Delete(dumpFile);
+                    throw;
+                }
             }
 
             var checksum = Sha256File(finalPath);
@@ -532,6 +540,9 @@ public sealed class BackupService : IBackupService
 
         try
         {
+            if (Sha256File(backup.FilePath!) != backup.ChecksumSha256)
+                throw new InvalidOperationException("Checksum mismatch — the backup file has changed or is corrupted since it was created.");
+
             var dumpToRestore = backup.FilePath!;
             if (backup.Encrypted)
             {
