@@ -87,6 +87,10 @@ public sealed class MasterDataService : IMasterDataService
             // An explicit AccountGroupId always wins. Otherwise the company's group with exactly
             // the name "Sundry Debtors" is used, and if no such group exists the create fails
             // before anything is written.
+            if (request.AccountGroupId.HasValue && !await _db.AccountGroups.AnyAsync(g => g.Id == request.AccountGroupId.Value && g.CompanyId == companyId, cancellationToken))
+                throw new AccountingException("NOT_FOUND", "Account group not found.");
+            if (request.PaymentTermId.HasValue && !await _db.PaymentTerms.AnyAsync(p => p.Id == request.PaymentTermId.Value && p.CompanyId == companyId, cancellationToken))
+                throw new AccountingException("NOT_FOUND", "Payment term not found.");
             var groupId = request.AccountGroupId ?? await FindAccountGroupIdByNameAsync(companyId, "Sundry Debtors", cancellationToken)
                 ?? throw new AccountingException("MISSING_GROUP", "No \"Sundry Debtors\" account group found — pick an account group explicitly.");
             var ledger = new Ledger
@@ -198,8 +202,9 @@ public sealed class MasterDataService : IMasterDataService
     public async Task SetDefaultCustomerLedgerAsync(long companyId, long ledgerId, CancellationToken cancellationToken = default)
     {
         var company = await _db.Companies.FirstOrDefaultAsync(c => c.Id == companyId, cancellationToken) ?? throw new AccountingException("NOT_FOUND", "Company not found.");
-        // Stores the id as given. The only lookup in this method is the one that confirms the
-        // company exists.
+        // Stores the id only when it names a customer ledger of this company.
+        if (!await _db.Ledgers.AnyAsync(l => l.Id == ledgerId && l.CompanyId == companyId && l.LedgerType == LedgerType.Customer, cancellationToken))
+            throw new AccountingException("NOT_FOUND", "Customer ledger not found.");
         company.DefaultCustomerLedgerId = ledgerId;
         await _db.SaveChangesAsync(cancellationToken);
     }
