@@ -460,7 +460,7 @@ public sealed class MigrationService : IMigrationService
         // Rows that already have a CommittedEntityId are skipped. Running commit again after a
         // partial run therefore resumes where it stopped instead of creating the same records
         // twice.
-        var query = _db.MigrationRows.Where(r => r.BatchId == batchId && r.CommittedEntityId == null && (r.ValidationStatus == MigrationRowValidationStatus.Valid || r.ValidationStatus == MigrationRowValidationStatus.Warning));
+        var query = _db.MigrationRows.Where(r => r.BatchId == batchId && r.CommittedEntityId == null && r.MatchStatus != MigrationRowMatchStatus.ExistingMatch && (r.ValidationStatus == MigrationRowValidationStatus.Valid || r.ValidationStatus == MigrationRowValidationStatus.Warning));
         var rows = await query.OrderBy(r => r.RowNo).ToListAsync(cancellationToken);
 
         var committed = 0;
@@ -487,6 +487,12 @@ public sealed class MigrationService : IMigrationService
                 // commit query and shows the message in the preview beside the validation errors.
                 // Re-validating the batch resets it.
                 await rowTx.RollbackAsync(cancellationToken);
+                foreach (var entry in _db.ChangeTracker.Entries().Where(e => e.Entity is not MigrationRow && e.Entity is not MigrationBatch).ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
+                row.CommittedEntityId = null;
+                row.CommittedVoucherId = null;
                 failedNow++;
                 row.ValidationStatus = MigrationRowValidationStatus.Error;
                 row.Errors = JsonSerializer.Serialize(new[] { new FieldMessage("_commit", ex.Message) });
