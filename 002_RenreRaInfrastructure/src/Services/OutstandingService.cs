@@ -133,9 +133,9 @@ public sealed partial class OutstandingService : IOutstandingService
             .FirstOrDefaultAsync(cancellationToken);
         // A missing or blank company setting falls back to the defaults.
         if (string.IsNullOrWhiteSpace(json)) return DefaultAgeingBuckets;
-        // Malformed JSON or a literal null also falls back to the defaults, rather than failing
-        // the report.
-        try { return JsonSerializer.Deserialize<int[]>(json) ?? DefaultAgeingBuckets; }
+        // Malformed JSON, a literal null or an empty list also falls back to the defaults, rather
+        // than failing the report.
+        try { var parsed = JsonSerializer.Deserialize<int[]>(json); return parsed is { Length: > 0 } ? parsed : DefaultAgeingBuckets; }
         catch (JsonException) { return DefaultAgeingBuckets; }
     }
 
