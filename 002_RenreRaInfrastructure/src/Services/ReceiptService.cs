@@ -18,6 +18,7 @@ public async Task<CreateReceiptResult>CreateReceiptAsync(CreateReceiptRequest re
 {
 if(request.Amount<=0)throw new AccountingException("INVALID_RECEIPT","Amount must be greater than zero.");
 if(request.IsPdc&&string.IsNullOrWhiteSpace(request.ChequeNumber))throw new AccountingException("INVALID_RECEIPT","A post-dated cheque requires a cheque number and date.");
+if(!string.IsNullOrEmpty(request.ChequeNumber)&&request.ChequeDate==null)throw new AccountingException("INVALID_RECEIPT","A cheque requires a cheque number and date.");
 // The method joins a caller's open transaction when there is one and only commits or rolls back a
 // transaction it started itself. The same pattern is used in every write method below.
 bool ownsTransaction=crq.Database.CurrentTransaction==null;IDbContextTransaction?transaction=ownsTransaction?await crq.Database.BeginTransactionAsync(cancellationToken):null;
@@ -136,7 +137,7 @@ await crr.AssertCompanyAndFyOpenAsync(receipt.CompanyId,receipt.FinancialYearId,
 // PostReceiptAsync.
 var reversal=await crr.CancelVoucherAsync(receipt.VoucherId!.Value,userId,reason??"Receipt cancelled",cancellationToken);
 // The linked cheque is marked Cancelled so it can no longer be cleared or bounced.
-if(receipt.ChequeId!=null){var cheque=await crq.Cheques.FirstAsync(c=>c.Id==receipt.ChequeId.Value,cancellationToken);cheque.Status=ChequeStatus.Cancelled;}
+if(receipt.ChequeId!=null){var cheque=await crq.Cheques.FirstAsync(c=>c.Id==receipt.ChequeId.Value,cancellationToken);if(cheque.Status==ChequeStatus.Cleared)await crr.CancelVoucherAsync(cheque.ClearingVoucherId!.Value,userId,reason??"Receipt cancelled",cancellationToken);cheque.Status=ChequeStatus.Cancelled;}
 receipt.Status=ReceiptPaymentStatus.Cancelled;receipt.CancelledBy=userId;receipt.CancelledAt=DateTime.UtcNow;receipt.CancelReason=reason;
 await crq.SaveChangesAsync(cancellationToken);
 await crt.LogAsync(userId,"cancel","receipt",receiptId,null,new{reversalNumber=reversal.ReversalNumber},reason,null,null,receipt.CompanyId,cancellationToken);
@@ -157,17 +158,18 @@ Receipt receipt=await crq.Receipts.FromSqlInterpolated($"SELECT * FROM tbl_fin_r
 if(receipt.Status!=ReceiptPaymentStatus.Posted)throw new AccountingException("INVALID_STATE","Only a posted receipt can be marked bounced (current status: "+receipt.Status.ToString().ToLowerInvariant()+").");
 if(receipt.ChequeId==null)throw new AccountingException("INVALID_STATE","This receipt has no associated cheque.");
 await crr.AssertCompanyAndFyOpenAsync(receipt.CompanyId,receipt.FinancialYearId,cancellationToken);
-// ---- reverse whichever journal currently holds the money: the clearing journal if a PDC was already cleared (Cleared state), else the original receipt journal.
+// ---- reverse whichever journal currently holds the money: the clearing journal and then the receipt journal if a PDC was already cleared (Cleared state), else the original receipt journal.
 Cheque cheque=await crq.Cheques.FromSqlInterpolated($"SELECT * FROM tbl_fin_cheque WHERE id = {receipt.ChequeId.Value} FOR UPDATE").FirstAsync(cancellationToken);
 // Bouncing or cancelling twice would reverse the same journal a second time, so both end states
 // are refused.
 if(cheque.Status is ChequeStatus.Bounced or ChequeStatus.Cancelled)throw new AccountingException("INVALID_STATE","Cheque is already "+cheque.Status.ToString().ToLowerInvariant()+".");
 // A bounced cheque reverses whichever journal currently holds the money. After clearing, the funds
-// sit in the bank through the CONTRA voucher, so that voucher is cancelled. Before clearing, the
+// sit in the bank through the CONTRA voucher, so that voucher is cancelled along with the receipt journal. Before clearing, the
 // original receipt journal is cancelled. A Cleared cheque always has ClearingVoucherId set by
 // ClearChequeReceiptAsync.
 long voucherToReverse=cheque.Status==ChequeStatus.Cleared?cheque.ClearingVoucherId!.Value:receipt.VoucherId!.Value;
 var reversal=await crr.CancelVoucherAsync(voucherToReverse,userId,reason??"Cheque bounced",cancellationToken);
+if(cheque.Status==ChequeStatus.Cleared)await crr.CancelVoucherAsync(receipt.VoucherId!.Value,userId,reason??"Cheque bounced",cancellationToken);
 cheque.Status=ChequeStatus.Bounced;cheque.UpdatedAt=DateTime.UtcNow;
 receipt.Status=ReceiptPaymentStatus.Bounced;receipt.CancelReason=reason;
 await crq.SaveChangesAsync(cancellationToken);
@@ -254,7 +256,7 @@ return new ReceiptWithAllocationsDto(receipt,allocations,cheque);
 /// </summary>
 private async Task<List<ValidatedAllocation>>ValidateAllocationsAsync(long customerLedgerId,decimal amount,IReadOnlyList<ReceiptAllocationInput>allocations,CancellationToken cancellationToken)
 {
-var validated=new List<ValidatedAllocation>();decimal sum=0;
+var validated=new List<ValidatedAllocation>();decimal sum=0;var perInvoice=new Dictionary<long,decimal>();
 foreach(var a in allocations)
 {
 // Zero or negative lines are dropped silently rather than rejected. They do not count toward the
@@ -265,9 +267,11 @@ var inv=await crs.GetInvoiceOutstandingAsync(a.SalesInvoiceId,cancellationToken)
 // invoice's current outstanding.
 if(inv==null||inv.Status!="posted")throw new AccountingException("INVALID_ALLOCATION",$"Invoice #{a.SalesInvoiceId} is not a posted sales invoice.");
 if(inv.CustomerLedgerId!=customerLedgerId)throw new AccountingException("INVALID_ALLOCATION",$"Invoice #{a.SalesInvoiceId} does not belong to this customer.");
-// The same invoice can appear on two lines. Each line is compared with the full outstanding on its
-// own, so two lines of 600 against 1,000 outstanding both pass here.
-if(a.Amount>inv.Outstanding)throw new AccountingException("OVER_ALLOCATION",$"Cannot allocate ₹{a.Amount:N2} to invoice #{a.SalesInvoiceId} — only ₹{inv.Outstanding:N2} is outstanding on it.");
+// The same invoice can appear on two lines. Lines for one invoice are added together before the
+// comparison with its outstanding, so two lines of 600 against 1,000 outstanding are rejected.
+decimal already=perInvoice.GetValueOrDefault(a.SalesInvoiceId);
+if(already+a.Amount>inv.Outstanding)throw new AccountingException("OVER_ALLOCATION",$"Cannot allocate ₹{a.Amount:N2} to invoice #{a.SalesInvoiceId} — only ₹{inv.Outstanding:N2} is outstanding on it.");
+perInvoice[a.SalesInvoiceId]=already+a.Amount;
 sum+=a.Amount;validated.Add(new ValidatedAllocation(a.SalesInvoiceId,a.Amount));
 }
 // An allocated total below the receipt amount is allowed. For example, 1,000 received with 700
