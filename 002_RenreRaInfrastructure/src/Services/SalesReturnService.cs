@@ -79,11 +79,11 @@ public sealed class SalesReturnService(
             // checks again.
             var lines = await LoadReturnLinesAsync(request.OriginalInvoiceId, request.Lines, cancellationToken);
 
-            // Discount is passed as zero, so a return is priced at the invoice line's rate with no
-            // discount. The company and customer state codes decide whether CGST plus SGST or IGST
-            // applies.
+            // Each line carries its share of the invoice line's discount, so a return is priced as
+            // it was billed. The company and customer state codes decide whether CGST plus SGST or
+            // IGST applies.
             var totals = GstCalculator.ComputeInvoiceTotals(
-                lines.Select(l => new GstLineInput(l.ItemId, l.Qty, l.Rate, 0m, l.GstRate)).ToList(),
+                lines.Select(l => new GstLineInput(l.ItemId, l.Qty, l.Rate, l.Discount, l.GstRate)).ToList(),
                 company.StateCode, customer.StateCode);
 
             var salesReturn = new SalesReturn
@@ -564,7 +564,7 @@ public sealed class SalesReturnService(
     // quantities already returned on posted returns of the same invoice item
     // cannot exceed the invoiced quantity.
     private sealed record ReturnLine(
-        long ItemId, long UnitId, string HsnSac, decimal Qty, decimal Rate, GstRate? GstRate);
+        long ItemId, long UnitId, string HsnSac, decimal Qty, decimal Rate, decimal Discount, GstRate? GstRate);
 
     /// <summary>
     /// Throws when there are no lines, a quantity is zero or negative, or an item was not on the
@@ -612,8 +612,9 @@ public sealed class SalesReturnService(
                 gstRate = await dbContext.GstRates.FirstOrDefaultAsync(g => g.Id == rateId, cancellationToken);
 
             // Unit, HSN/SAC, rate and GST rate are copied from the invoice line; only the quantity
-            // comes from the request.
-            lines.Add(new ReturnLine(original.ItemId, original.UnitId, original.HsnSac, raw.Qty, original.Rate, gstRate));
+            // comes from the request. The invoice line's discount is shared in proportion to it.
+            var discount = decimal.Round(original.DiscountAmount * raw.Qty / original.Qty, 2, MidpointRounding.AwayFromZero);
+            lines.Add(new ReturnLine(original.ItemId, original.UnitId, original.HsnSac, raw.Qty, original.Rate, discount, gstRate));
         }
 
         return lines;
