@@ -79,6 +79,16 @@ public sealed class StockTransferService : IStockTransferService
             await _vouchers.AssertCompanyAndFyOpenAsync(request.CompanyId, request.FinancialYearId, cancellationToken);
             var lines = await LoadLinesAsync(request.CompanyId, request.Lines, cancellationToken);
 
+            // Both godowns must exist and belong to the transfer's company.
+            var godownCount = await _db.Godowns.CountAsync(
+                g => (g.Id == request.FromGodownId || g.Id == request.ToGodownId) && g.CompanyId == request.CompanyId,
+                cancellationToken);
+            if (godownCount != 2)
+            {
+                throw new AccountingException("INVALID_GODOWN",
+                    "Source and destination godown must belong to this company.");
+            }
+
             var transfer = new StockTransfer
             {
                 CompanyId = request.CompanyId,
