@@ -104,8 +104,8 @@ public sealed class ValuationService : IValuationService
                         // average.
                         var take = Math.Min(layer.QtyRemaining / totalQtyAvg * consumable, layer.QtyRemaining);
                         // Caps the proportional share so decimal rounding never takes more than is
-                        // still owed; any tiny remainder left over falls through to the shortfall
-                        // check below.
+                        // still owed; any tiny remainder left over is drawn from the layers that
+                        // still hold stock in a second pass below.
                         take = Math.Min(take, remainingToConsume);
                         if (take <= 0)
                         {
@@ -116,6 +116,25 @@ public sealed class ValuationService : IValuationService
                         consumptions.Add(new LayerConsumption(layer.Id, take, avgRate));
                         totalCost += take * avgRate;
                         remainingToConsume -= take;
+                    }
+
+                    foreach (var layer in layers)
+                    {
+                        if (remainingToConsume <= 0)
+                        {
+                            break;
+                        }
+
+                        var extra = Math.Min(layer.QtyRemaining, remainingToConsume);
+                        if (extra <= 0)
+                        {
+                            continue;
+                        }
+
+                        layer.QtyRemaining -= extra;
+                        consumptions.Add(new LayerConsumption(layer.Id, extra, avgRate));
+                        totalCost += extra * avgRate;
+                        remainingToConsume -= extra;
                     }
                 }
 
