@@ -130,6 +130,7 @@ public sealed class VoucherService : IVoucherService
                 throw new AccountingException("INVALID_STATE", $"Only a draft voucher can be posted (current status: {voucher.Status.ToString().ToLowerInvariant()}).");
 
             await AssertCompanyAndFyOpenAsync(voucher.CompanyId, voucher.FinancialYearId, cancellationToken);
+            await AssertPeriodNotLockedAsync(voucher.CompanyId, voucher.VoucherDate, cancellationToken);
 
             var entries = await _db.VoucherEntries.Where(e => e.VoucherId == voucherId).ToListAsync(cancellationToken);
             // Entries are re-checked from the stored rows, so a draft whose lines stopped
