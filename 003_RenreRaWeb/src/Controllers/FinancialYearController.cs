@@ -166,17 +166,24 @@ public sealed class FinancialYearController : Controller
             return RedirectToAction("Index", "Company");
         }
 
-        // Unlike Close and CarryForward, an AccountingException here is not caught, and reason is
-        // passed through unchecked, so empty input is left to the service.
-        await _yearEnd.ReopenFinancialYearAsync(
-            _companyContext.CompanyId.Value,
-            id,
-            _currentUser.UserId!.Value,
-            reason,
-            HttpContext.Connection.RemoteIpAddress?.ToString(),
-            cancellationToken);
+        // Reason is passed through unchecked, so empty input is left to the service.
+        try
+        {
+            await _yearEnd.ReopenFinancialYearAsync(
+                _companyContext.CompanyId.Value,
+                id,
+                _currentUser.UserId!.Value,
+                reason,
+                HttpContext.Connection.RemoteIpAddress?.ToString(),
+                cancellationToken);
 
-        TempData["Success"] = "Financial year reopened (audited).";
+            TempData["Success"] = "Financial year reopened (audited).";
+        }
+        catch (AccountingException ex)
+        {
+            TempData["Error"] = ex.Message;
+        }
+
         return RedirectToAction(nameof(Index));
     }
 
