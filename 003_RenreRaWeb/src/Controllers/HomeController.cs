@@ -115,8 +115,8 @@ public class HomeController : Controller
     {
         // For this-week the week starts on Monday: Sunday (0) steps back 6 days, and Wednesday (3)
         // steps back 2. For this-quarter, a month of 8 gives ((8-1)/3)*3+1 = 7, which is July 1.
-        // For previous-fy the range ends the day before the current year starts, and its span
-        // equals the current year's day count. For example, a current year of
+        // For previous-fy the range ends the day before the current year starts, and it starts
+        // one year before the current year's start. For example, a current year of
         // 2024-04-01..2025-03-31 gives 2023-04-01..2024-03-31. The `is var` patterns always match,
         // so their (today, today) branches never run.
         return preset switch
@@ -133,7 +133,7 @@ public class HomeController : Controller
             "this-fy" when currentFy is not null => (currentFy.StartDate, today),
             "previous-fy" when currentFy is not null =>
                 currentFy.StartDate.AddDays(-1) is var pfyEnd &&
-                pfyEnd.AddDays(-(currentFy.EndDate.DayNumber - currentFy.StartDate.DayNumber)) is var pfyStart
+                currentFy.StartDate.AddYears(-1) is var pfyStart
                     ? (pfyStart, pfyEnd)
                     : (today, today),
             _ => (today, today)
