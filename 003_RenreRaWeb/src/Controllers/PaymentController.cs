@@ -115,8 +115,15 @@ public sealed class PaymentController : Controller
 
                 if (model.PostImmediately)
                 {
-                    await payments.PostPaymentAsync(created.Id, currentUser.UserId!.Value, new PostPaymentOptions(), cancellationToken);
-                    TempData["Success"] = "Payment created and posted.";
+                    try
+                    {
+                        await payments.PostPaymentAsync(created.Id, currentUser.UserId!.Value, new PostPaymentOptions(), cancellationToken);
+                        TempData["Success"] = "Payment created and posted.";
+                    }
+                    catch (AccountingException ex)
+                    {
+                        TempData["Error"] = $"Payment created as a draft, but posting failed: {ex.Message}";
+                    }
                 }
                 else
                 {
