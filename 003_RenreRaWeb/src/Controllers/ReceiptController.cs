@@ -137,8 +137,15 @@ public sealed class ReceiptController : Controller
 
                 if (model.PostImmediately)
                 {
-                    await receipts.PostReceiptAsync(created.Id, currentUser.UserId.Value, cancellationToken);
-                    TempData["Success"] = "Receipt created and posted.";
+                    try
+                    {
+                        await receipts.PostReceiptAsync(created.Id, currentUser.UserId.Value, cancellationToken);
+                        TempData["Success"] = "Receipt created and posted.";
+                    }
+                    catch (AccountingException ex)
+                    {
+                        TempData["Error"] = "Receipt saved as a draft but could not be posted: " + ex.Message;
+                    }
                 }
                 else
                 {
