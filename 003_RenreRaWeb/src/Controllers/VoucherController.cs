@@ -123,8 +123,15 @@ public sealed class VoucherController : Controller
 
                 if (model.PostImmediately)
                 {
-                    await _vouchers.PostVoucherAsync(created.Id, _currentUser.UserId.Value, cancellationToken);
-                    TempData["Success"] = "Voucher created and posted.";
+                    try
+                    {
+                        await _vouchers.PostVoucherAsync(created.Id, _currentUser.UserId.Value, cancellationToken);
+                        TempData["Success"] = "Voucher created and posted.";
+                    }
+                    catch (AccountingException ex)
+                    {
+                        TempData["Error"] = $"Voucher created as a draft but could not be posted: {ex.Message}";
+                    }
                 }
                 else
                 {
