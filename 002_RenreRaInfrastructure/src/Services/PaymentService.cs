@@ -29,11 +29,13 @@ public sealed class PaymentService : IPaymentService
     public async Task<CreatePaymentResult> CreatePaymentAsync(
         CreatePaymentRequest request, long userId, CancellationToken cancellationToken = default)
     {
-        // A PDC needs a cheque number here; the cheque date is not checked, yet PostPaymentAsync
-        // reads ChequeDate.Value whenever a cheque number is present.
+        // A PDC needs a cheque number here, and any cheque number needs a cheque date, since
+        // PostPaymentAsync reads ChequeDate.Value whenever a cheque number is present.
         if (request.Amount <= 0) throw new AccountingException("INVALID_PAYMENT", "Amount must be greater than zero.");
         if (request.IsPdc && string.IsNullOrWhiteSpace(request.ChequeNumber))
             throw new AccountingException("INVALID_PAYMENT", "A post-dated cheque requires a cheque number and date.");
+        if (!string.IsNullOrEmpty(request.ChequeNumber) && request.ChequeDate is null)
+            throw new AccountingException("INVALID_PAYMENT", "A cheque requires a cheque number and date.");
 
         // Joins a transaction the caller already opened instead of nesting one; only the owner
         // commits or rolls back, so when called inside a larger unit of work the caller decides
@@ -245,9 +247,11 @@ public sealed class PaymentService : IPaymentService
 
             if (payment.ChequeId is not null)
             {
-                // A cleared PDC is only marked cancelled here; its clearing voucher is not
-                // reversed by this method, only by the bounce path.
+                // A cleared PDC also has its clearing voucher reversed, so the bank gets the money
+                // back along with the supplier.
                 var cheque = await _dbContext.Cheques.FirstAsync(c => c.Id == payment.ChequeId.Value, cancellationToken);
+                if (cheque.Status == ChequeStatus.Cleared)
+                    await _vouchers.CancelVoucherAsync(cheque.ClearingVoucherId!.Value, userId, reason ?? "Payment cancelled", cancellationToken);
                 cheque.Status = ChequeStatus.Cancelled;
             }
 
@@ -286,10 +290,12 @@ public sealed class PaymentService : IPaymentService
             if (cheque.Status is ChequeStatus.Bounced or ChequeStatus.Cancelled)
                 throw new AccountingException("INVALID_STATE", $"Cheque is already {cheque.Status.ToString().ToLowerInvariant()}.");
 
-            // A PDC that has already been cleared is reversed via its own clearing voucher,
-            // not the original payment voucher.
+            // A PDC that has already been cleared is reversed via its own clearing voucher and
+            // then the original payment voucher.
             var voucherToReverse = cheque.Status == ChequeStatus.Cleared ? cheque.ClearingVoucherId!.Value : payment.VoucherId!.Value;
             var reversal = await _vouchers.CancelVoucherAsync(voucherToReverse, userId, reason ?? "Cheque bounced", cancellationToken);
+            if (cheque.Status == ChequeStatus.Cleared)
+                await _vouchers.CancelVoucherAsync(payment.VoucherId!.Value, userId, reason ?? "Cheque bounced", cancellationToken);
 
             cheque.Status = ChequeStatus.Bounced;
             cheque.UpdatedAt = DateTime.UtcNow;
@@ -421,6 +427,7 @@ public sealed class PaymentService : IPaymentService
     {
         var validated = new List<ValidatedAllocation>();
         decimal sum = 0m;
+        var perInvoice = new Dictionary<long, decimal>();
         foreach (var a in allocations)
         {
             if (a.Amount <= 0) continue;
@@ -429,11 +436,13 @@ public sealed class PaymentService : IPaymentService
                 throw new AccountingException("INVALID_ALLOCATION", $"Invoice #{a.PurchaseInvoiceId} is not a posted purchase invoice.");
             if (live.SupplierLedgerId != supplierLedgerId)
                 throw new AccountingException("INVALID_ALLOCATION", $"Invoice #{a.PurchaseInvoiceId} does not belong to this supplier.");
-            // Each line is compared with outstanding on its own, so two lines for the same invoice
-            // can together exceed it. Partial allocation is allowed: the total may be below the
-            // payment amount but never above it.
-            if (a.Amount > live.Outstanding)
+            // Lines for one invoice are added together before the comparison with its
+            // outstanding. Partial allocation is allowed: the total may be below the payment
+            // amount but never above it.
+            var already = perInvoice.GetValueOrDefault(a.PurchaseInvoiceId);
+            if (already + a.Amount > live.Outstanding)
                 throw new AccountingException("OVER_ALLOCATION", $"Cannot allocate ₹{a.Amount:N2} to invoice #{a.PurchaseInvoiceId} — only ₹{live.Outstanding:N2} is outstanding on it.");
+            perInvoice[a.PurchaseInvoiceId] = already + a.Amount;
             sum += a.Amount;
             validated.Add(new ValidatedAllocation(a.PurchaseInvoiceId, a.Amount));
         }
