@@ -116,9 +116,9 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
             // saved. The first bad line throws and nothing is stored.
             var lines = await LoadReturnLinesAsync(request.OriginalInvoiceId, request.Lines, cancellationToken);
 
-            // The discount is passed as zero, so a return carries no discount even if the invoice
-            // line had one. Rate and GST rate come from the invoice line, not from the request.
-            var gstInputs = lines.Select(l => new GstLineInput(l.ItemId, l.Qty, l.Rate, 0m, l.GstRate)).ToList();
+            // Each line carries its share of the invoice line's discount, so a return is priced as
+            // it was billed. Rate and GST rate come from the invoice line, not from the request.
+            var gstInputs = lines.Select(l => new GstLineInput(l.ItemId, l.Qty, l.Rate, l.Discount, l.GstRate)).ToList();
             var totals = GstCalculator.ComputeInvoiceTotals(gstInputs, company.StateCode, supplier.StateCode);
 
             var purchaseReturn = new PurchaseReturn
@@ -257,7 +257,9 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
                 gstRate = await _db.GstRates.FirstOrDefaultAsync(g => g.Id == original.GstRateId, cancellationToken);
             }
 
-            lines.Add(new ReturnLine(original.ItemId, original.UnitId, original.HsnSac, raw.Qty, original.Rate, gstRate));
+            // The invoice line's discount is shared in proportion to the returned quantity.
+            var discount = decimal.Round(original.DiscountAmount * raw.Qty / original.Qty, 2, MidpointRounding.AwayFromZero);
+            lines.Add(new ReturnLine(original.ItemId, original.UnitId, original.HsnSac, raw.Qty, original.Rate, discount, gstRate));
         }
 
         return lines;
@@ -651,5 +653,6 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
         string? HsnSac,
         decimal Qty,
         decimal Rate,
+        decimal Discount,
         Domain.Entities.GstRate? GstRate);
 }
