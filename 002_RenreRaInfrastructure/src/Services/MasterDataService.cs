@@ -140,6 +140,10 @@ public sealed class MasterDataService : IMasterDataService
         {
             // An explicit AccountGroupId wins. Otherwise the group named exactly "Sundry
             // Creditors" is used, and its absence fails the call before any insert.
+            if (request.AccountGroupId.HasValue && !await _db.AccountGroups.AnyAsync(g => g.Id == request.AccountGroupId.Value && g.CompanyId == companyId, cancellationToken))
+                throw new AccountingException("NOT_FOUND", "Account group not found.");
+            if (request.PaymentTermId.HasValue && !await _db.PaymentTerms.AnyAsync(p => p.Id == request.PaymentTermId.Value && p.CompanyId == companyId, cancellationToken))
+                throw new AccountingException("NOT_FOUND", "Payment term not found.");
             var groupId = request.AccountGroupId ?? await FindAccountGroupIdByNameAsync(companyId, "Sundry Creditors", cancellationToken)
                 ?? throw new AccountingException("MISSING_GROUP", "No \"Sundry Creditors\" account group found — pick an account group explicitly.");
             var ledger = new Ledger
