@@ -70,6 +70,8 @@ public sealed partial class BankingTests(AppFactory factory)
         var cheque = await ChequeAsync(receipt.ChequeId);
         Assert.Equal(ChequeStatus.Cleared, cheque.Status);
         Assert.Contains((s.Bank, BalanceType.Debit, 300m), await EntriesAsync(cheque.ClearingVoucherId!.Value));
+        await PostAsync(client, "/Receipt/Bounce", new() { ["Id"] = $"{pdc}", ["Reason"] = "Returned unpaid" }, $"/Receipt/Details/{pdc}");
+        Assert.Equal([VoucherStatus.Cancelled, VoucherStatus.Cancelled], await DbAsync(db => db.Vouchers.Where(v => v.Id == receipt.VoucherId || v.Id == cheque.ClearingVoucherId).Select(v => v.Status).ToArrayAsync()));
     }
 
     [Fact]
@@ -121,6 +123,8 @@ public sealed partial class BankingTests(AppFactory factory)
         var cheque = await ChequeAsync(payment.ChequeId);
         Assert.Equal(ChequeStatus.Cleared, cheque.Status);
         Assert.Contains((s.Bank, BalanceType.Credit, 700m), await EntriesAsync(cheque.ClearingVoucherId!.Value));
+        await PostAsync(client, "/Payment/Cancel", new() { ["Id"] = $"{pdc}", ["Reason"] = "Paid twice" }, $"/Payment/Details/{pdc}");
+        Assert.Equal([VoucherStatus.Cancelled, VoucherStatus.Cancelled], await DbAsync(db => db.Vouchers.Where(v => v.Id == payment.VoucherId || v.Id == cheque.ClearingVoucherId).Select(v => v.Status).ToArrayAsync()));
     }
 
     [Fact]

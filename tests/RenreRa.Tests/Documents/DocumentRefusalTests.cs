@@ -27,11 +27,14 @@ public sealed class DocumentRefusalTests(AppFactory factory)
         Assert.Contains("does not equal total credit", await JournalAsync(client, books, "2025-06-10", 400));
         await StockInAsync(client, item, books.Main, 5, 60);
         var invoice = await CreateAsync(client, "/SalesInvoice/Create", Form([.. Line(0, item, 2, 100), "CustomerLedgerId", customer, "InvoiceDate", "2026-02-10"]));
+        var draft = await CreateAsync(client, "/Voucher/Create", Form([.. Entry(0, books.Purchase, "Debit", 500), .. Entry(1, books.Cash, "Credit", 500),
+            "VoucherTypeCode", "JOURNAL", "VoucherDate", "2026-02-10", "Narration", "Draft " + _tag, "PostImmediately", "false"]));
         await AppFactory.PostFormAsync(client, "/PeriodLock/Lock", Form("periodStart", "2026-02-01", "periodEnd", "2026-02-28"), "/PeriodLock/Index");
         var locks = await Use(factory, sp => sp.GetRequiredService<IYearEndService>().ListPeriodLocksAsync(books.CompanyId));
         try
         {
             Assert.Contains("is locked for posting", await JournalAsync(client, books, "2026-02-10", 500));
+            Assert.Contains("is locked for posting", await ActAsync(client, "Voucher", draft, "Post"));
             var page = await ActAsync(client, "SalesInvoice", invoice, "Post", Form("AmountReceived", 0));
             Assert.Contains("is locked for posting", page);
             Assert.Contains("draft", page);

@@ -127,10 +127,10 @@ public sealed class DocumentTests(AppFactory factory)
     {
         var (books, client) = await OpenAsync(factory);
         var (item, customer, supplier) = (await books.ItemAsync(factory), await books.PartyAsync(factory, customer: true), await books.PartyAsync(factory, customer: false));
-        var (bill, invoice) = (await PostedAsync(client, "PurchaseInvoice", supplier, item, 10, 60), await PostedAsync(client, "SalesInvoice", customer, item, 4, 100));
+        var (bill, invoice) = (await PostedAsync(client, "PurchaseInvoice", supplier, item, 10, 60), await PostedAsync(client, "SalesInvoice", customer, item, 4, 100, discount: 40));
         foreach (var (kind, original, qty, note, stock, outstanding) in new[]
         {
-            ("SalesReturn", invoice, 1, new[] { (customer, -118m), (books.Sales, 100m), (books.Inventory, 60m), (books.Cogs, -60m) }, (7m, 7m, 420m), 472m - 118m),
+            ("SalesReturn", invoice, 1, new[] { (customer, -106m), (books.Sales, 90m), (books.Inventory, 60m), (books.Cogs, -60m) }, (7m, 7m, 420m), 425m - 106m),
             ("PurchaseReturn", bill, 2, new[] { (supplier, 142m), (books.Purchase, -120m) }, (4m, 4m, 240m), 708m - 142m),
         })
         {
@@ -169,6 +169,19 @@ public sealed class DocumentTests(AppFactory factory)
         Assert.Contains("Cancelled", await ActAsync(client, "StockAdjustment", id, "Cancel", Form("Reason", "Recounted")));
         Assert.Equal((0m, 0m, 0m), await books.StockAsync(factory, found, books.Main));
         Assert.Equal((5m, 5m, 200m), await books.StockAsync(factory, lost, books.Main));
+    }
+
+    [Fact]
+    public async Task Weighted_average_costs_a_unit_drawn_from_three_equal_layers_at_their_average()
+    {
+        var (books, client) = await OpenAsync(factory);
+        var item = await books.ItemAsync(factory);
+        foreach (var rate in new[] { 10m, 20m, 30m }) await StockInAsync(client, item, books.Main, 1, rate);
+        var consumed = await Use(factory, sp => sp.GetRequiredService<IValuationService>().ConsumeStockAsync(new()
+        {
+            CompanyId = books.CompanyId, ItemId = item, GodownId = books.Main, Qty = 1, Method = StockValuationMethod.WeightedAverage, ReferenceType = "sales_invoice", TxnDate = new(2025, 10, 1),
+        }));
+        Assert.Equal(20m, decimal.Round(consumed.TotalCost, 2));
     }
 
     [Fact]
@@ -309,9 +322,9 @@ public sealed record Books(long CompanyId, long FyId, long Cash, long Bank, long
     public static async Task StockInAsync(HttpClient client, long item, long godown, decimal qty, decimal rate) => await ActAsync(client, "StockAdjustment", await CreateAsync(client, "/StockAdjustment/Create",
         Form("GodownId", godown, "AdjustmentDate", "2025-04-02", "Reason", "Opening count", "Lines[0].ItemId", item, "Lines[0].Direction", "Increase", "Lines[0].Qty", qty, "Lines[0].Rate", rate)), "Post");
 
-    public static async Task<long> PostedAsync(HttpClient client, string kind, long party, long item, decimal qty, decimal rate)
+    public static async Task<long> PostedAsync(HttpClient client, string kind, long party, long item, decimal qty, decimal rate, decimal discount = 0)
     {
-        var id = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, qty, rate), "CustomerLedgerId", party, "SupplierLedgerId", party,
+        var id = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, qty, rate), "Lines[0].DiscountAmount", discount, "CustomerLedgerId", party, "SupplierLedgerId", party,
             "SupplierInvoiceNumber", "S-" + Guid.NewGuid().ToString("N")[..8], "InvoiceDate", "2025-08-20"]));
         await ActAsync(client, kind, id, "Post", Form("AmountReceived", 0, "AmountPaid", 0));
         return id;
