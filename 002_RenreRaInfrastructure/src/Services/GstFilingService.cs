@@ -1,12 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.Interfaces;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
 
 /// <summary>
 /// GSTR-1 upload JSON and GSTR-3B summary for one return period, read from the item lines of
-/// posted (status 1) sales and purchase invoices and returns dated within start..end.
+/// posted sales and purchase invoices and returns dated within start..end.
 /// </summary>
 public sealed class GstFilingService : IGstFilingService
 {
@@ -57,13 +58,13 @@ public sealed class GstFilingService : IGstFilingService
         var purchases = await (
             from pi in _db.PurchaseInvoices
             join pii in _db.PurchaseInvoiceItems on pi.Id equals pii.InvoiceId
-            where pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && (int)pi.Status == 1
+            where pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && pi.Status == VoucherStatus.Posted
                 && pi.InvoiceDate >= start && pi.InvoiceDate <= end
             select new Gstr3bTax(pii.TaxableValue, pii.IgstAmount, pii.CgstAmount, pii.SgstAmount)).ToListAsync(cancellationToken);
         var purchaseReturns = await (
             from pr in _db.PurchaseReturns
             join pri in _db.PurchaseReturnItems on pr.Id equals pri.ReturnId
-            where pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && (int)pr.Status == 1
+            where pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && pr.Status == VoucherStatus.Posted
                 && pr.ReturnDate >= start && pr.ReturnDate <= end
             select new Gstr3bTax(pri.TaxableValue, pri.IgstAmount, pri.CgstAmount, pri.SgstAmount)).ToListAsync(cancellationToken);
         var itc = new Gstr3bTax(
@@ -80,7 +81,7 @@ public sealed class GstFilingService : IGstFilingService
     private Task<List<Line>> SalesLinesAsync(long companyId, long financialYearId, DateOnly start, DateOnly end, CancellationToken cancellationToken) => (
         from si in _db.SalesInvoices
         join sii in _db.SalesInvoiceItems on si.Id equals sii.InvoiceId
-        where si.CompanyId == companyId && si.FinancialYearId == financialYearId && (int)si.Status == 1
+        where si.CompanyId == companyId && si.FinancialYearId == financialYearId && si.Status == VoucherStatus.Posted
             && si.InvoiceDate >= start && si.InvoiceDate <= end
         orderby si.Id, sii.LineNo
         select new Line(si.Id, si.InvoiceNumber, si.InvoiceDate, si.CustomerGstin, si.PlaceOfSupplyStateCode, si.GrandTotal,
@@ -90,7 +91,7 @@ public sealed class GstFilingService : IGstFilingService
     private Task<List<Line>> SalesReturnLinesAsync(long companyId, long financialYearId, DateOnly start, DateOnly end, CancellationToken cancellationToken) => (
         from sr in _db.SalesReturns
         join sri in _db.SalesReturnItems on sr.Id equals sri.ReturnId
-        where sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && (int)sr.Status == 1
+        where sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && sr.Status == VoucherStatus.Posted
             && sr.ReturnDate >= start && sr.ReturnDate <= end
         orderby sr.Id, sri.LineNo
         select new Line(sr.Id, sr.ReturnNumber, sr.ReturnDate, sr.CustomerGstin, sr.PlaceOfSupplyStateCode, sr.GrandTotal,

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RenreRa.Application.Interfaces;
+using RenreRa.Domain.Enums;
 using RenreRa.Infrastructure.Persistence;
 
 namespace RenreRa.Infrastructure.Services;
@@ -16,7 +17,7 @@ public sealed class GstRegisterService : IGstRegisterService
 
     /// <summary>
     /// Internal projection shared by the four queries. Status is always "posted" because each query
-    /// reads only documents whose status value is 1.
+    /// reads only posted documents.
     /// </summary>
     private sealed record Row(DateOnly DocDate, string DocType, string DocNumber, string PartyName, string Gstin,
         string HsnSac, decimal Taxable, decimal Cgst, decimal Sgst, decimal Igst, string PlaceOfSupply, string Status);
@@ -36,7 +37,7 @@ public sealed class GstRegisterService : IGstRegisterService
             from si in _db.SalesInvoices
             join sii in _db.SalesInvoiceItems on si.Id equals sii.InvoiceId
             join cl in _db.Ledgers on si.CustomerLedgerId equals cl.Id
-            where si.CompanyId == companyId && si.FinancialYearId == financialYearId && (int)si.Status == 1
+            where si.CompanyId == companyId && si.FinancialYearId == financialYearId && si.Status == VoucherStatus.Posted
             select new Row(
                 si.InvoiceDate, "Sales Invoice", si.InvoiceNumber, cl.Name,
                 si.CustomerGstin, sii.HsnSac,
@@ -49,7 +50,7 @@ public sealed class GstRegisterService : IGstRegisterService
             from pi in _db.PurchaseInvoices
             join pii in _db.PurchaseInvoiceItems on pi.Id equals pii.InvoiceId
             join sl in _db.Ledgers on pi.SupplierLedgerId equals sl.Id
-            where pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && (int)pi.Status == 1
+            where pi.CompanyId == companyId && pi.FinancialYearId == financialYearId && pi.Status == VoucherStatus.Posted
             select new Row(
                 pi.InvoiceDate, "Purchase Invoice", pi.InvoiceNumber, sl.Name,
                 pi.SupplierGstin, pii.HsnSac,
@@ -62,7 +63,7 @@ public sealed class GstRegisterService : IGstRegisterService
             from sr in _db.SalesReturns
             join sri in _db.SalesReturnItems on sr.Id equals sri.ReturnId
             join cl in _db.Ledgers on sr.CustomerLedgerId equals cl.Id
-            where sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && (int)sr.Status == 1
+            where sr.CompanyId == companyId && sr.FinancialYearId == financialYearId && sr.Status == VoucherStatus.Posted
             select new Row(
                 sr.ReturnDate, "Sales Return", sr.ReturnNumber, cl.Name,
                 sr.CustomerGstin, sri.HsnSac,
@@ -75,7 +76,7 @@ public sealed class GstRegisterService : IGstRegisterService
             from pr in _db.PurchaseReturns
             join pri in _db.PurchaseReturnItems on pr.Id equals pri.ReturnId
             join sl in _db.Ledgers on pr.SupplierLedgerId equals sl.Id
-            where pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && (int)pr.Status == 1
+            where pr.CompanyId == companyId && pr.FinancialYearId == financialYearId && pr.Status == VoucherStatus.Posted
             select new Row(
                 pr.ReturnDate, "Purchase Return", pr.ReturnNumber, sl.Name,
                 pr.SupplierGstin, pri.HsnSac,
