@@ -552,8 +552,7 @@ public sealed class FixedAssetService : IFixedAssetService
         }
         if (status.HasValue)
         {
-            // Compared as integers; the result is the same as comparing the enum values directly.
-            query = query.Where(a => (int)a.Status == (int)status.Value);
+            query = query.Where(a => a.Status == status.Value);
         }
 
         var assets = await query
