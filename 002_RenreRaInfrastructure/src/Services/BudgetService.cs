@@ -185,10 +185,10 @@ public sealed class BudgetService : IBudgetService
             query = query.Where(x => x.v.BranchId == spec.branchId.Value);
         }
 
-        // Debits (EntryType 0) add and other entries subtract, so credits net off against debits.
+        // Debits add and other entries subtract, so credits net off against debits.
         // The absolute value makes actual spend non-negative whichever side the ledger normally
         // sits on; a net of -500 and a net of 500 both report 500.
-        var raw = await query.SumAsync(x => x.ve.EntryType == 0 ? x.ve.Amount : -x.ve.Amount, cancellationToken);
+        var raw = await query.SumAsync(x => x.ve.EntryType == BalanceType.Debit ? x.ve.Amount : -x.ve.Amount, cancellationToken);
         return Math.Abs(raw);
     }
 
