@@ -8,7 +8,7 @@ using RenreRa.Infrastructure.Persistence;
 namespace RenreRa.Infrastructure.Services;
 
 /// <summary>
-/// Read-only financial reports computed from the voucher ledger (settlement §10.4). All
+/// Read-only financial reports computed from the voucher ledger. All
 /// totals and per-party outstanding are derived on demand from Confirmed vouchers +
 /// opening balances — there is no maintained balance for a company to drift.
 /// </summary>
@@ -350,7 +350,7 @@ public sealed class AccountingReportService : IAccountingReportService
         }
 
         // Fold the current-period net profit into the capital/equity side so the equation
-        // holds before year-end closing actually posts (settlement §10.4 / §9).
+        // holds before year-end closing actually posts.
         var netProfit = profitAndLoss.NetProfit;
         // Net profit is added to capital after the per-ledger loop, so it is in TotalCapital but
         // has no line in the Capital list; it is exposed separately as NetProfit.

@@ -10,8 +10,8 @@ using Microsoft.EntityFrameworkCore;
 namespace RenreRa.Infrastructure.Services;
 
 /// <summary>
-/// Phase 23 (banking): import a bank statement, auto-match it against book entries on the bank
-/// ledger, and review/confirm the matches.
+/// Imports a bank statement, auto-matches it against book entries on the bank
+/// ledger, and reviews/confirms the matches.
 ///
 /// A match is a reconciliation flag only — it never touches the ledger balance; the matched book voucher
 /// was already posted when it was created.
