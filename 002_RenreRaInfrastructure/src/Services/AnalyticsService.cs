@@ -123,7 +123,7 @@ public sealed partial class AnalyticsService : IAnalyticsService
         decimal operating = 0;
         decimal investing = 0;
         decimal financing = 0;
-        var seenInflow = new HashSet<string>();
+        var seenCashEntries = new HashSet<string>();
 
         foreach (var row in rows)
         {
@@ -131,11 +131,11 @@ public sealed partial class AnalyticsService : IAnalyticsService
             // in the same voucher are on the cash-flow side (e.g., two different
             // account groups), each cash entry would be matched multiple times,
             // inflating that group's net. Dedup by voucher+entry-type+amount.
-            var inflowKey = $"{row.VoucherId}:{row.EntryType}:{row.Amount}";
+            var cashEntryKey = $"{row.VoucherId}:{row.EntryType}:{row.Amount}";
             // The key is voucher, cash side and amount. Two separate cash entries of the same type
             // and amount in one voucher collapse to one. A cash entry with several counter entries
             // is classified by whichever counter row arrives first.
-            if (!seenInflow.Add(inflowKey))
+            if (!seenCashEntries.Add(cashEntryKey))
             {
                 continue;
             }
