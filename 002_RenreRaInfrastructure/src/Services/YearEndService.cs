@@ -54,7 +54,7 @@ public sealed class YearEndService : IYearEndService
         List<DiagnosticProblemDto> problems = diagnostics.ToList();
 
         int draftVoucherCount = await db.Vouchers.CountAsync(
-            v => v.CompanyId == companyId && v.FinancialYearId == financialYearId && v.Status == 0,
+            v => v.CompanyId == companyId && v.FinancialYearId == financialYearId && v.Status == VoucherStatus.Draft,
             cancellationToken);
         if (draftVoucherCount > 0)
         {
