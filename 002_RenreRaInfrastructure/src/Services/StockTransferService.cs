@@ -389,7 +389,7 @@ public sealed class StockTransferService : IStockTransferService
 
         // The 200 newest transfers by id are taken before the godown joins; inner joins drop a
         // transfer whose godown row is missing.
-        var transfers = await query
+        return await query
             .OrderByDescending(t => t.Id)
             .Take(200)
             .Join(_db.Godowns, t => t.FromGodownId, g => g.Id, (t, fg) => new { t, fg })
@@ -397,8 +397,6 @@ public sealed class StockTransferService : IStockTransferService
                 x.t.Id, x.t.TransferNumber, x.t.TransferDate, x.t.FromGodownId, x.fg.Name,
                 x.t.ToGodownId, tg.Name, x.t.Status, x.t.Narration))
             .ToListAsync(cancellationToken);
-
-        return transfers;
     }
 
     public async Task<StockTransferWithItemsDto?> GetStockTransferWithItemsAsync(
