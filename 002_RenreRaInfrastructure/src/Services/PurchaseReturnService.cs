@@ -156,16 +156,16 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
             // return items in input order. Each LineNo is one-based.
             for (var i = 0; i < totals.Items.Count; i++)
             {
-                var rawLine = lines[i];
+                var line = lines[i];
                 var gstLine = totals.Items[i];
                 _db.PurchaseReturnItems.Add(new PurchaseReturnItem
                 {
                     ReturnId = purchaseReturn.Id,
                     LineNo = i + 1,
                     ItemId = gstLine.ItemId,
-                    HsnSac = rawLine.HsnSac,
+                    HsnSac = line.HsnSac,
                     Qty = gstLine.Qty,
-                    UnitId = rawLine.UnitId,
+                    UnitId = line.UnitId,
                     Rate = gstLine.Rate,
                     DiscountAmount = gstLine.DiscountAmount,
                     TaxableValue = gstLine.TaxableValue,

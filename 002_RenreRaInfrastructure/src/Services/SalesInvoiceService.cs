@@ -189,16 +189,16 @@ public sealed class SalesInvoiceService : ISalesInvoiceService
             // sort lines by it.
             for (var i = 0; i < totals.Items.Count; i++)
             {
-                var raw = lines[i];
+                var priced = lines[i];
                 var calc = totals.Items[i];
                 _db.SalesInvoiceItems.Add(new SalesInvoiceItem
                 {
                     InvoiceId = invoice.Id,
                     LineNo = i + 1,
                     ItemId = calc.ItemId,
-                    HsnSac = raw.HsnSac,
+                    HsnSac = priced.HsnSac,
                     Qty = calc.Qty,
-                    UnitId = raw.UnitId,
+                    UnitId = priced.UnitId,
                     Rate = calc.Rate,
                     DiscountAmount = calc.DiscountAmount,
                     TaxableValue = calc.TaxableValue,
