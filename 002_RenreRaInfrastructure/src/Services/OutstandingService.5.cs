@@ -38,7 +38,7 @@ public sealed partial class OutstandingService : IOutstandingService
         //    the invoice view. This is what makes the two outstanding numbers legitimately
         //    differ, so it has to reconcile too: Balance = Invoices − Advances.
         //    Same unallocated = amount − allocations formula as the advance controllers.
-        var rxUnallocated = new Dictionary<long, decimal>();
+        var unallocatedByParty = new Dictionary<long, decimal>();
 
         if (partyType == LedgerType.Customer)
         {
@@ -60,8 +60,8 @@ public sealed partial class OutstandingService : IOutstandingService
                 // A receipt of 1,000 with 600 allocated leaves 400 to net off the customer's bill
                 // total.
                 decimal unalloc = r.Amount - allocSums.GetValueOrDefault(r.Id);
-                rxUnallocated[r.CustomerLedgerId] =
-                    rxUnallocated.GetValueOrDefault(r.CustomerLedgerId) + unalloc;
+                unallocatedByParty[r.CustomerLedgerId] =
+                    unallocatedByParty.GetValueOrDefault(r.CustomerLedgerId) + unalloc;
             }
         }
         else
@@ -79,8 +79,8 @@ public sealed partial class OutstandingService : IOutstandingService
             foreach (var p in payments)
             {
                 decimal unalloc = p.Amount - allocSums.GetValueOrDefault(p.Id);
-                rxUnallocated[p.SupplierLedgerId] =
-                    rxUnallocated.GetValueOrDefault(p.SupplierLedgerId) + unalloc;
+                unallocatedByParty[p.SupplierLedgerId] =
+                    unallocatedByParty.GetValueOrDefault(p.SupplierLedgerId) + unalloc;
             }
         }
 
@@ -90,7 +90,7 @@ public sealed partial class OutstandingService : IOutstandingService
         // unallocated advance is never reconciled here.
         foreach (var (ledgerId, meta) in byParty)
         {
-            decimal unalloc = rxUnallocated.GetValueOrDefault(ledgerId);
+            decimal unalloc = unallocatedByParty.GetValueOrDefault(ledgerId);
             decimal reportOutstanding = meta.Total - unalloc;
 
             var ledger = await _accountingReports.GetLedgerReportAsync(
