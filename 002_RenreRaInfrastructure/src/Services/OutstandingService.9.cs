@@ -48,7 +48,7 @@ public sealed partial class OutstandingService : IOutstandingService
         var invoiceIds = invoices.Select(i => i.Id).ToList();
 
         // SUM over allocations of confirmed payments, grouped by invoice. A "confirmed" payment is Status == 1.
-        var adjustments = await _db.PaymentAllocations
+        var allocatedByInvoice = await _db.PaymentAllocations
             .Where(pa => invoiceIds.Contains(pa.PurchaseInvoiceId)
                          && _db.Payments.Any(p => p.Id == pa.PaymentId && p.Status == ReceiptPaymentStatus.Posted && (asOfDate == null || p.PaymentDate <= asOfDate.Value)))
             .GroupBy(pa => pa.PurchaseInvoiceId)
@@ -71,7 +71,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             // Invoices with no confirmed allocation or no posted return are missing from the
             // dictionaries and fall back to 0.
-            var cashAllocated = adjustments.GetValueOrDefault(i.Id);
+            var cashAllocated = allocatedByInvoice.GetValueOrDefault(i.Id);
             var returnCredit = noteCredits.GetValueOrDefault(i.Id);
             var paid = i.AmountPaid + cashAllocated;
             // Example: GrandTotal 1000, AmountPaid 200, allocations 300, returns 100 leaves 400
