@@ -27,10 +27,10 @@ public sealed partial class ReportingService : IReportingService
         {
             // Items with no ledger rows default to zero movement, so the quantity is just opening
             // stock, e.g. 40 opening plus no moves gives 40.
-            var movement = item.OpeningQty + moves.GetValueOrDefault(item.Id, 0m);
+            var ledgerQty = item.OpeningQty + moves.GetValueOrDefault(item.Id, 0m);
             // Valuation runs once per item in turn, so the call count grows with the item count.
             var summary = await _valuation.GetValuationSummaryAsync(companyId, item.Id, null, cancellationToken);
-            rows.Add(new StockSummaryRowDto(item.Id, item.Code, item.Name, item.UnitShortName, movement, summary.Qty, summary.Value, summary.AvgRate));
+            rows.Add(new StockSummaryRowDto(item.Id, item.Code, item.Name, item.UnitShortName, ledgerQty, summary.Qty, summary.Value, summary.AvgRate));
         }
 
         return rows;
