@@ -74,7 +74,7 @@ public sealed partial class ReportingService : IReportingService
                     && _db.SalesInvoices.Any(si => si.Id == c.ReferenceId && si.FinancialYearId == financialYearId && si.Status == VoucherStatus.Posted))
                 .SumAsync(c => c.Qty * c.Rate, cancellationToken);
 
-            var cValue = await _db.StockCostLayers
+            var returnedCost = await _db.StockCostLayers
                 .Where(l => l.CompanyId == companyId && l.ItemId == item.Id && l.SourceType == StockCostLayerSourceType.Return
                     && _db.SalesReturns.Any(sr => sr.Id == l.SourceReferenceId && sr.FinancialYearId == financialYearId) && (fromDate == null || l.TxnDate >= fromDate.Value) && (toDate == null || l.TxnDate <= toDate.Value))
                 .SumAsync(l => l.QtyOriginal * l.Rate, cancellationToken);
@@ -82,7 +82,7 @@ public sealed partial class ReportingService : IReportingService
             // Net cost of goods for the item: cost drawn from stock layers by sales invoices, less
             // the cost of layers with source type Return. Example: 30 units consumed at 10 (300) and 5
             // units layered at 10 (50) give an adjustment of 250.
-            var sAdj = sCogs - cValue;
+            var sAdj = sCogs - returnedCost;
             // Gross profit is net sales value less the cost adjustment, so with sales 500, sales
             // returns 40 and adjustment 250 it is 210.
             var grossProfit = sStats.Value - sRetStats.Value - sAdj;
