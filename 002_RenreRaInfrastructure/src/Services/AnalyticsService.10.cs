@@ -68,14 +68,14 @@ public sealed partial class AnalyticsService : IAnalyticsService
             var b = bySupplier[supplierId];
             // The balance is the sum of all outstanding rows for this supplier, so fromDate and
             // toDate do not limit it.
-            var os = await _outstanding.ListSupplierOutstandingAsync(
+            var outstandingRows = await _outstanding.ListSupplierOutstandingAsync(
                 companyId,
                 financialYearId,
                 supplierId,
                 true,
                 null,
                 cancellationToken);
-            var balance = os.Sum(r => r.Outstanding);
+            var balance = outstandingRows.Sum(r => r.Outstanding);
 
             // This runs one query per supplier. Item value is summed from TaxableValue, while
             // TotalPurchase sums GrandTotal, so the two figures need not agree.
