@@ -9,9 +9,6 @@ namespace RenreRa.Infrastructure.Services;
 
 public sealed partial class AnalyticsService : IAnalyticsService
 {
-    // ---------------------------------------------------------------------
-    // Service 1: GetPeriodSummaryAsync
-    // ---------------------------------------------------------------------
     public async Task<PeriodSummaryDto> GetPeriodSummaryAsync(long companyId, DateOnly fromDate, DateOnly toDate, CancellationToken cancellationToken = default)
     {
         // Both date bounds are inclusive. With no matching rows the nullable sum yields null, so
