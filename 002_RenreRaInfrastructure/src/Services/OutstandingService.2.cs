@@ -42,7 +42,7 @@ public sealed partial class OutstandingService : IOutstandingService
             .Select(si => new
             {
                 si.Id,
-                // The FULL stored total, round-off included (ADR-0051 Rule 1).
+                // The FULL stored total, round-off included.
                 si.GrandTotal,
                 si.AmountReceived,
             })

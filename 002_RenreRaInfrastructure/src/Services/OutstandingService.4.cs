@@ -9,7 +9,7 @@ using RenreRa.Infrastructure.Persistence;
 namespace RenreRa.Infrastructure.Services;
 
 /// <summary>
-/// SG-01 outstanding reconciliation helpers.
+/// Outstanding reconciliation helpers.
 /// </summary>
 public sealed partial class OutstandingService : IOutstandingService
 {
