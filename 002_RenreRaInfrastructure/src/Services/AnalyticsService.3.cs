@@ -10,11 +10,11 @@ using RenreRa.Infrastructure.Data;
 
 namespace RenreRa.Infrastructure.Services;
 
-// Full Analytics implementation (Task 5.7). Trial-balance / P&L / BS / cash-flow
+// Full Analytics implementation. Trial-balance / P&L / BS / cash-flow
 // are aggregated on the server so the UI only does chart binding.
 //
 // Debit/credit convention (matches BalanceSheetService + the stored balances —
-// CLAUDE.md hard rule: right column = CREDIT):
+// right column = CREDIT):
 //   Debit  balance = sum(Amount where EntryType == Debit)  − sum(... Credit)   (Dr − Cr)
 //   Credit balance = sum(Amount where EntryType == Credit) − sum(... Debit)    (Cr − Dr)
 //
@@ -295,7 +295,7 @@ public sealed class AnalyticsService : IAnalyticsService
             {
                 if (IsBranchDivision(lg.Name))
                 {
-                    // BST-004: accumulate separately, not into BS Total / BalanceOfSheet chain.
+                    // Accumulated separately, not into BS Total / BalanceOfSheet chain.
                     // Contra is recognised by sub-group fragment; all others use Dr−Cr convention.
                     acc.BranchDivisions += IsContra(lg) ? -close : ComputeDebitAndCredit(close);
                     continue;
@@ -395,7 +395,7 @@ public sealed class AnalyticsService : IAnalyticsService
             && !IsDepositGroup(name)
             && !IsMiscAsset(name))
         {
-            // BST-01: Use group Nature to decide current asset vs liability.
+            // Use group Nature to decide current asset vs liability.
             // Asset-nature groups (Dr balance) → CurrentAssets bucket
             // Liability-nature groups (Cr balance) → negate so BuildBalanceSheetMatrixAsync
             // surfaces them through the same percentage-based bucket logic.
@@ -460,8 +460,8 @@ public sealed class AnalyticsService : IAnalyticsService
 
         // Sale vouchers → sales + invoice count, attributed via the dedicated party ledger.
         // CRITICAL: only a Sale-type voucher attributes sales. Cash/bank/journal movement
-        // tagged with the same PartyLedgerId (BST-004 Phase 0: dropped ve.PartyLedger
-        // navigation that caused cartesian duplication → inflated Sales + invoice count)
+        // tagged with the same PartyLedgerId (no ve.PartyLedger
+        // navigation: it caused cartesian duplication → inflated Sales + invoice count)
         var salesRows = await _db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == companyId
                 && v.FinancialYearId == financialYearId
@@ -576,7 +576,7 @@ public sealed class AnalyticsService : IAnalyticsService
             .ToDictionaryAsync(l => l.Id, l => l.Name, cancellationToken);
 
         // Last activity = most recent voucher whose party is the customer (any type).
-        // CRITICAL: only Sale-type vouchers attribute (BST-004): ve.PartyLedger
+        // CRITICAL: only Sale-type vouchers attribute: ve.PartyLedger
         // returned a DUPLICATE id that threw KeyNotFoundException → page 500.
         var lastActivity = await _db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == companyId
@@ -608,7 +608,7 @@ public sealed class AnalyticsService : IAnalyticsService
         return rows.OrderByDescending(r => r.TotalSales).ToList();
     }
 
-    // BST-22: Raw SQL returns debit-normalised totals (open_dr - open_cr, close_dr - close_cr).
+    // Raw SQL returns debit-normalised totals (open_dr - open_cr, close_dr - close_cr).
     // A single pass produces (closing, opening). The caller applies the right/left-hand signalling.
     private async Task<(Dictionary<long, decimal> Closing, Dictionary<long, decimal> Opening,
         decimal StockOpening, decimal StockClosing)> BuildPeriodTotalsAsync(
@@ -796,7 +796,7 @@ GROUP BY LedgerId";
     }
 
     // An "Income"/"Expense" group is part of P&L when it is not also a debit-nature
-    // balance-sheet group. Used to select the PnL sign family (D3).
+    // balance-sheet group. Used to select the PnL sign family.
     private static bool IsIncomeOrExpense(string groupName)
     {
         // A name that is debit-nature or credit-nature on the balance sheet is never P&L. This
@@ -817,7 +817,7 @@ GROUP BY LedgerId";
     private static bool IsDebitNatureBalanceSheet(string groupName) =>
         IsDebitNatureFirm(groupName);
 
-    // Contra group detection (BST-011): match by sub-group fragment, never by name or ID.
+    // Contra group detection: match by sub-group fragment, never by name or ID.
     private static bool IsContra(AccountGroup group) =>
         group.GroupPath?.Contains("Depreciation", StringComparison.OrdinalIgnoreCase) == true;
 
