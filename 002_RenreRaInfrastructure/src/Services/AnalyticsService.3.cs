@@ -691,11 +691,11 @@ GROUP BY LedgerId";
         pFy.Value = financialYearId;
         cmd.Parameters.Add(pFy);
 
-        var pFy2 = cmd.CreateParameter();
-        pFy2.ParameterName = "@p3";
-        pFy2.DbType = System.Data.DbType.DateTime;
-        pFy2.Value = from;
-        cmd.Parameters.Add(pFy2);
+        var pMasterRowDate = cmd.CreateParameter();
+        pMasterRowDate.ParameterName = "@p3";
+        pMasterRowDate.DbType = System.Data.DbType.DateTime;
+        pMasterRowDate.Value = from;
+        cmd.Parameters.Add(pMasterRowDate);
 
         var pTo = cmd.CreateParameter();
         pTo.ParameterName = "@p4";
@@ -703,13 +703,13 @@ GROUP BY LedgerId";
         pTo.Value = to;
         cmd.Parameters.Add(pTo);
 
-        var pNoRange = cmd.CreateParameter();
-        pNoRange.ParameterName = "@p5";
-        pNoRange.DbType = System.Data.DbType.Int32;
+        var pIsRange = cmd.CreateParameter();
+        pIsRange.ParameterName = "@p5";
+        pIsRange.DbType = System.Data.DbType.Int32;
         // 1 when fromDate or toDate is given, 0 otherwise. This must stay in step with the "@p5 =
         // 0" filter on the ledger-master branch of the SQL.
-        pNoRange.Value = isRangeQuery ? 1 : 0;
-        cmd.Parameters.Add(pNoRange);
+        pIsRange.Value = isRangeQuery ? 1 : 0;
+        cmd.Parameters.Add(pIsRange);
 
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
 

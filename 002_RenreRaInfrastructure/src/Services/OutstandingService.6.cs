@@ -253,7 +253,7 @@ public sealed partial class OutstandingService : IOutstandingService
         // PaymentAllocation fold keyed by PurchaseInvoiceId — net of REJECTED payments.
         // Mirrors sales-side fold which excludes payments that are anything other than
         // Succeeded (Pending / VoucherRev / Failed / Cancelled / Rejected).
-        var settledByPpId = await _db.PaymentAllocations
+        var settledByInvoiceId = await _db.PaymentAllocations
             .Where(pa => pa.PurchaseInvoiceId != null &&
                          invoiceIds.Contains(pa.PurchaseInvoiceId.Value) &&
                          _db.Payments.Any(p =>
@@ -270,7 +270,7 @@ public sealed partial class OutstandingService : IOutstandingService
         {
             // Only Succeeded payments count here. The adjustment column is always 0m for purchase
             // invoices.
-            var settled = settledByPpId.GetValueOrDefault(i.Id, 0m);
+            var settled = settledByInvoiceId.GetValueOrDefault(i.Id, 0m);
             var outstanding = i.GrandTotal - settled;
             // The bill number shown is the prefix, number and postfix combined by BillNoFormatter,
             // not the raw number.
