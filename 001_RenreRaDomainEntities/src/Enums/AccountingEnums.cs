@@ -5,7 +5,7 @@ public enum AccountNature { Asset, Liability, Equity, Income, Expense }
 /// <summary>Debit = 0 (some queries compare the number).</summary>
 public enum BalanceType { Debit, Credit }
 
-/// <summary>Expense = 5 (AnalyticsService.7 compares the number).</summary>
+/// <summary>Expense = 5 (AnalyticsService.PeriodSummary compares the number).</summary>
 public enum LedgerType { Customer, Supplier, Bank, Cash, Income, Expense, TaxOutput, General }
 
 /// <summary>Draft = 0, Posted = 1 (several queries compare the number).</summary>
