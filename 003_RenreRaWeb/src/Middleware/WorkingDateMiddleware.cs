@@ -45,7 +45,7 @@ public sealed class WorkingDateMiddleware
                 DateTime.UtcNow,
                 IndiaTimeZone));
 
-            DateOnly? lastReconciledDate = null;
+            DateOnly? overrideDate = null;
             var raw = context.Session.GetString(WorkingDateSessionKey);
             // Only an exact yyyy-MM-dd value is accepted; anything else leaves the pinned date
             // null.
@@ -54,10 +54,10 @@ public sealed class WorkingDateMiddleware
                     "yyyy-MM-dd",
                     out var stored))
             {
-                lastReconciledDate = stored;
+                overrideDate = stored;
             }
 
-            workingDateContext.Populate(today, lastReconciledDate);
+            workingDateContext.Populate(today, overrideDate);
         }
 
         await _next(context);
