@@ -104,12 +104,12 @@ public sealed class MigrationController : Controller
         var mapping = new Dictionary<string, string>();
         // Only fields the spec knows about are read from the form, under the names "map_" plus the
         // field name; blank selections are left out of the mapping.
-        foreach (var required in spec.Required.Concat(spec.Optional))
+        foreach (var field in spec.Required.Concat(spec.Optional))
         {
-            var value = Request.Form["map_" + required].ToString();
+            var value = Request.Form["map_" + field].ToString();
             if (!string.IsNullOrEmpty(value))
             {
-                mapping[required] = value;
+                mapping[field] = value;
             }
         }
 
