@@ -7,4 +7,4 @@ bash .ci/db-setup
 dotnet build stubs/LicenseServer/LicenseServer.csproj -v q -nologo >/dev/null
 dotnet run --no-build --project stubs/LicenseServer --urls http://127.0.0.1:5090 &
 trap 'kill $! 2>/dev/null' EXIT
-dotnet run --project 003_RenreRaWeb/src --urls http://127.0.0.1:5080
+dotnet run --project src/RenreRa.Web --urls http://127.0.0.1:5080
