@@ -87,10 +87,7 @@ public sealed class MasterDataService : IMasterDataService
             // An explicit AccountGroupId always wins. Otherwise the company's group with exactly
             // the name "Sundry Debtors" is used, and if no such group exists the create fails
             // before anything is written.
-            if (request.AccountGroupId.HasValue && !await _db.AccountGroups.AnyAsync(g => g.Id == request.AccountGroupId.Value && g.CompanyId == companyId, cancellationToken))
-                throw new AccountingException("NOT_FOUND", "Account group not found.");
-            if (request.PaymentTermId.HasValue && !await _db.PaymentTerms.AnyAsync(p => p.Id == request.PaymentTermId.Value && p.CompanyId == companyId, cancellationToken))
-                throw new AccountingException("NOT_FOUND", "Payment term not found.");
+            await AssertPartyReferencesOwnedAsync(companyId, request, cancellationToken);
             var groupId = request.AccountGroupId ?? await FindAccountGroupIdByNameAsync(companyId, "Sundry Debtors", cancellationToken)
                 ?? throw new AccountingException("MISSING_GROUP", "No \"Sundry Debtors\" account group found — pick an account group explicitly.");
             var ledger = new Ledger
@@ -140,10 +137,7 @@ public sealed class MasterDataService : IMasterDataService
         {
             // An explicit AccountGroupId wins. Otherwise the group named exactly "Sundry
             // Creditors" is used, and its absence fails the call before any insert.
-            if (request.AccountGroupId.HasValue && !await _db.AccountGroups.AnyAsync(g => g.Id == request.AccountGroupId.Value && g.CompanyId == companyId, cancellationToken))
-                throw new AccountingException("NOT_FOUND", "Account group not found.");
-            if (request.PaymentTermId.HasValue && !await _db.PaymentTerms.AnyAsync(p => p.Id == request.PaymentTermId.Value && p.CompanyId == companyId, cancellationToken))
-                throw new AccountingException("NOT_FOUND", "Payment term not found.");
+            await AssertPartyReferencesOwnedAsync(companyId, request, cancellationToken);
             var groupId = request.AccountGroupId ?? await FindAccountGroupIdByNameAsync(companyId, "Sundry Creditors", cancellationToken)
                 ?? throw new AccountingException("MISSING_GROUP", "No \"Sundry Creditors\" account group found — pick an account group explicitly.");
             var ledger = new Ledger
@@ -211,6 +205,17 @@ public sealed class MasterDataService : IMasterDataService
             throw new AccountingException("NOT_FOUND", "Customer ledger not found.");
         company.DefaultCustomerLedgerId = ledgerId;
         await _db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// An explicit account group or payment term on a party request must be the company's own.
+    /// </summary>
+    private async Task AssertPartyReferencesOwnedAsync(long companyId, CreatePartyRequest request, CancellationToken cancellationToken)
+    {
+        if (request.AccountGroupId.HasValue && !await _db.AccountGroups.AnyAsync(g => g.Id == request.AccountGroupId.Value && g.CompanyId == companyId, cancellationToken))
+            throw new AccountingException("NOT_FOUND", "Account group not found.");
+        if (request.PaymentTermId.HasValue && !await _db.PaymentTerms.AnyAsync(p => p.Id == request.PaymentTermId.Value && p.CompanyId == companyId, cancellationToken))
+            throw new AccountingException("NOT_FOUND", "Payment term not found.");
     }
 
     /// <summary>
