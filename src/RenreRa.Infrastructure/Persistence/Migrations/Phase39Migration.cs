@@ -82,7 +82,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                     successful_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
                     failed_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
                     warning_records = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
-                    started_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    started_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP(6)"),
                     completed_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: true),
                     rolled_back_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: true),
                     created_by = table.Column<ulong>(type: "bigint unsigned", nullable: true)
@@ -147,7 +147,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                         .Annotation("MySql:CharSet", "utf8mb4"),
                     committed_entity_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
                     committed_voucher_id = table.Column<ulong>(type: "bigint unsigned", nullable: true),
-                    created_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
+                    created_at = table.Column<System.DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP(6)")
                 },
                 constraints: table =>
                 {

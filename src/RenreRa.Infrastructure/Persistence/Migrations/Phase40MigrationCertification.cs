@@ -30,7 +30,7 @@ namespace RenreRa.Infrastructure.Persistence.Migrations
                     warnings_count = table.Column<uint>(type: "int unsigned", nullable: false, defaultValue: 0u),
                     known_limitations = table.Column<string>(type: "json", nullable: true).Annotation("MySql:CharSet", "utf8mb4"),
                     data_loss_assessment = table.Column<string>(type: "text", nullable: true).Annotation("MySql:CharSet", "utf8mb4"),
-                    created_at = table.Column<DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    created_at = table.Column<DateTime>(type: "datetime(6)", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP(6)"),
                     tested_at = table.Column<DateTime>(type: "datetime(6)", nullable: true),
                     tested_by = table.Column<ulong>(type: "bigint unsigned", nullable: true)
                 },
