@@ -675,6 +675,8 @@ public sealed class SalesInvoiceService : ISalesInvoiceService
             // A null reason is stored as null. The fallback texts apply only to the voucher
             // cancellations.
             invoice.CancelReason = reason;
+            // The invoice's TCS collection is taken off the register with it.
+            _db.TcsCollections.RemoveRange(await _db.TcsCollections.Where(c => c.SalesInvoiceId == invoiceId).ToListAsync(cancellationToken));
 
             await _db.SaveChangesAsync(cancellationToken);
 
