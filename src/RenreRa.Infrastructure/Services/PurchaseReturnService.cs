@@ -213,7 +213,13 @@ public sealed class PurchaseReturnService : IPurchaseReturnService
         var originalItems = await _db.PurchaseInvoiceItems
             .Where(i => i.InvoiceId == originalInvoiceId)
             .ToListAsync(cancellationToken);
-        var byItem = originalItems.ToDictionary(i => i.ItemId);
+        // An item on several bill lines (say at two rates) counts as one line: their quantities and
+        // discounts added, priced at their average rate.
+        var byItem = originalItems.GroupBy(i => i.ItemId).ToDictionary(g => g.Key, g => g.Count() == 1 ? g.First() : new PurchaseInvoiceItem
+        {
+            ItemId = g.Key, UnitId = g.First().UnitId, HsnSac = g.First().HsnSac, GstRateId = g.First().GstRateId,
+            Qty = g.Sum(i => i.Qty), Rate = g.Sum(i => i.Qty * i.Rate) / g.Sum(i => i.Qty), DiscountAmount = g.Sum(i => i.DiscountAmount),
+        });
 
         var lines = new List<ReturnLine>(rawLines.Count);
         foreach (var raw in rawLines)

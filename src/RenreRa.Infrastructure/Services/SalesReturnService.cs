@@ -580,9 +580,13 @@ public sealed class SalesReturnService(
             .Where(i => i.InvoiceId == originalInvoiceId)
             .ToListAsync(cancellationToken);
 
-        // ToDictionary throws on duplicate keys, so an invoice with two lines for the same item
-        // cannot be returned against.
-        var byItem = originalLines.ToDictionary(i => i.ItemId);
+        // Lines are matched by item, so an item on several invoice lines (say at two rates) counts
+        // as one line: their quantities and discounts added, priced at their average rate.
+        var byItem = originalLines.GroupBy(i => i.ItemId).ToDictionary(g => g.Key, g => g.Count() == 1 ? g.First() : new SalesInvoiceItem
+        {
+            ItemId = g.Key, UnitId = g.First().UnitId, HsnSac = g.First().HsnSac, GstRateId = g.First().GstRateId,
+            Qty = g.Sum(i => i.Qty), Rate = g.Sum(i => i.Qty * i.Rate) / g.Sum(i => i.Qty), DiscountAmount = g.Sum(i => i.DiscountAmount),
+        });
         var lines = new List<ReturnLine>(rawLines.Count);
         var requestedByItem = new Dictionary<long, decimal>();
 
