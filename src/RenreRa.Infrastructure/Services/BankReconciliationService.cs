@@ -160,9 +160,9 @@ public sealed class BankReconciliationService : IBankReconciliationService
             .Where(l => l.CompanyId == companyId && l.BankLedgerId == bankLedgerId && (l.Status == BankStatementLineStatus.Unmatched || l.Status == BankStatementLineStatus.Unlinked))
             .ToListAsync(cancellationToken);
 
-        // Vouchers already matched by a line on this ledger are excluded from the candidates.
+        // Vouchers already matched, or suggested, by a line on this ledger are excluded from the candidates.
         var alreadyMatchedVoucherIds = await _dbContext.BankStatementLines
-            .Where(l => l.BankLedgerId == bankLedgerId && l.MatchedVoucherId != null && (l.Status == BankStatementLineStatus.Matched || l.Status == BankStatementLineStatus.ManuallyMatched))
+            .Where(l => l.BankLedgerId == bankLedgerId && l.MatchedVoucherId != null && (l.Status == BankStatementLineStatus.Matched || l.Status == BankStatementLineStatus.ManuallyMatched || l.Status == BankStatementLineStatus.Suggested))
             .Select(l => l.MatchedVoucherId!.Value)
             .ToListAsync(cancellationToken);
 
@@ -209,6 +209,8 @@ public sealed class BankReconciliationService : IBankReconciliationService
             line.Status = BankStatementLineStatus.Suggested;
             line.MatchConfidence = best.Value.Confidence;
             line.MatchedVoucherId = best.Value.VoucherId;
+            // A voucher is suggested for one line only.
+            candidates.RemoveAll(c => c.VoucherId == best.Value.VoucherId);
             suggestedCount++;
         }
 
