@@ -787,6 +787,7 @@ public sealed class MigrationService : IMigrationService
 
         // A receipt or payment voucher is posted only for a positive received amount. Zero or a
         // blank cell, which ParseAmount reads as 0, posts only the invoice voucher.
+        long? receiptVoucherId = null;
         if (received > 0)
         {
             var receiptRequest = new CreateVoucherRequest
@@ -811,19 +812,21 @@ public sealed class MigrationService : IMigrationService
             };
             var receipt = await _vouchers.CreateVoucherAsync(receiptRequest, userId.Value, cancellationToken);
             await _vouchers.PostVoucherAsync(receipt.Id, userId.Value, cancellationToken);
+            receiptVoucherId = receipt.Id;
         }
 
-        // Only the invoice voucher is linked here. Rollback cancels the invoice through this
-        // VoucherId.
+        // Both vouchers are linked here. Rollback cancels the invoice through these ids.
         if (isSales)
         {
             var inv = await _db.SalesInvoices.FirstAsync(i => i.Id == invoiceId, cancellationToken);
             inv.VoucherId = created.Id;
+            inv.ReceiptVoucherId = receiptVoucherId;
         }
         else
         {
             var inv = await _db.PurchaseInvoices.FirstAsync(i => i.Id == invoiceId, cancellationToken);
             inv.VoucherId = created.Id;
+            inv.PaymentVoucherId = receiptVoucherId;
         }
         await _db.SaveChangesAsync(cancellationToken);
 
@@ -861,6 +864,8 @@ public sealed class MigrationService : IMigrationService
                     var salesInvoices = await _db.SalesInvoices.Where(i => i.MigrationBatchId == batchId && i.Status == VoucherStatus.Posted).ToListAsync(cancellationToken);
                     foreach (var inv in salesInvoices)
                     {
+                        if (inv.ReceiptVoucherId is { } receiptVoucherId)
+                            await _vouchers.CancelVoucherAsync(receiptVoucherId, userId!.Value, "Migration batch rolled back", cancellationToken);
                         await _vouchers.CancelVoucherAsync(inv.VoucherId!.Value, userId!.Value, "Migration batch rolled back", cancellationToken);
                         inv.Status = VoucherStatus.Cancelled;
                         inv.CancelledBy = userId;
@@ -873,6 +878,8 @@ public sealed class MigrationService : IMigrationService
                     var purchaseInvoices = await _db.PurchaseInvoices.Where(i => i.MigrationBatchId == batchId && i.Status == VoucherStatus.Posted).ToListAsync(cancellationToken);
                     foreach (var inv in purchaseInvoices)
                     {
+                        if (inv.PaymentVoucherId is { } paymentVoucherId)
+                            await _vouchers.CancelVoucherAsync(paymentVoucherId, userId!.Value, "Migration batch rolled back", cancellationToken);
                         await _vouchers.CancelVoucherAsync(inv.VoucherId!.Value, userId!.Value, "Migration batch rolled back", cancellationToken);
                         inv.Status = VoucherStatus.Cancelled;
                         inv.CancelledBy = userId;
