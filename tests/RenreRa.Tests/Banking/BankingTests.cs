@@ -200,7 +200,7 @@ public sealed partial class BankingTests(AppFactory factory)
         var receipt = IdFrom(await PostAsync(client, "/Receipt/Create", ReceiptForm(s, "", pdc: false)));
         var payment = IdFrom(await PostAsync(client, "/Payment/Create", PaymentForm(s, "", pdc: false)));
         var csv = $"Txn Date,Narration,Ref,Withdrawal,Deposit,Closing\n10/11/2025,NEFT IN {_tag},R{_tag},,300.00,\"1,300.00\"\n11/11/2025,CHQ OUT {_tag},P{_tag},700.00,,600.00\n"
-                  + $"12/11/2025,SMS CHARGES {_tag},S{_tag},17.70,,582.30\n13/11/2025,INTEREST {_tag},I{_tag},,5.00,587.30\n";
+                  + $"12/11/2025,SMS CHARGES {_tag},S{_tag},17.70,,582.30\n13/11/2025,INTEREST {_tag},I{_tag},,5.00,587.30\n11/11/2025,NEFT IN {_tag},D{_tag},,300.00,887.30\n";
         var fields = new Dictionary<string, string>
         {
             ["BankLedgerId"] = $"{s.Bank}", ["CsvText"] = csv, ["Mapping.DateCol"] = "Txn Date", ["Mapping.DescriptionCol"] = "Narration", ["Mapping.ReferenceCol"] = "Ref",
@@ -208,10 +208,10 @@ public sealed partial class BankingTests(AppFactory factory)
         };
         var preview = await (await AppFactory.PostFormAsync(client, "/BankReconciliation/Preview", new(fields), "/BankReconciliation/Import")).Content.ReadAsStringAsync();
         Assert.Contains("SMS CHARGES " + _tag, preview);
-        Assert.Contains("Import 4 row(s)", preview);
+        Assert.Contains("Import 5 row(s)", preview);
         (fields["SaveMapping"], fields["MappingName"]) = ("true", "Bank " + _tag);
         var commit = await PostAsync(client, "/BankReconciliation/Commit", fields, "/BankReconciliation/Import");
-        Assert.Contains("Imported 4 row(s)", await client.GetStringAsync(commit.Headers.Location!.OriginalString));
+        Assert.Contains("Imported 5 row(s)", await client.GetStringAsync(commit.Headers.Location!.OriginalString));
         var rec = (IServiceProvider sp) => sp.GetRequiredService<IBankReconciliationService>();
         Assert.Contains(await DbAsync(sp => rec(sp).ListImportMappingsAsync(s.CompanyId)), m => m.Name == "Bank " + _tag && m.DateCol == "Txn Date" && m.BankLedgerId == s.Bank);
         Task<BankStatementLineDto> Line(string prefix) => DbAsync(async sp => (await rec(sp).ListStatementLinesAsync(s.CompanyId, s.Bank)).Single(l => l.Reference == prefix + _tag));
@@ -221,7 +221,10 @@ public sealed partial class BankingTests(AppFactory factory)
             Regex.Replace(Regex.Replace(await client.GetStringAsync(reconcile), "<[^>]+>", " "), @"\s+", " "));
         Dictionary<string, string> LineForm(BankStatementLineDto l) => new() { ["LineId"] = $"{l.Id}", ["BankLedgerId"] = $"{s.Bank}" };
 
-        await PostAsync(client, "/BankReconciliation/AutoMatch", new() { ["bankLedgerId"] = $"{s.Bank}" }, reconcile);
+        // Run twice: the second deposit of 300.00 is suggested against no voucher, as the receipt's is taken.
+        for (var run = 0; run < 2; run++)
+            await PostAsync(client, "/BankReconciliation/AutoMatch", new() { ["bankLedgerId"] = $"{s.Bank}" }, reconcile);
+        Assert.Equal(("unmatched", (long?)null), ((await Line("D")).Status, (await Line("D")).MatchedVoucherId));
         var receiptVoucher = (await ReceiptAsync(receipt)).VoucherId;
         var paymentVoucher = await DbAsync(db => db.Payments.Where(p => p.Id == payment).Select(p => p.VoucherId).SingleAsync());
         var deposit = await Line("R");

@@ -95,6 +95,7 @@ public sealed class DocumentTests(AppFactory factory)
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(logo)).StatusCode);
         File.Delete(Path.Combine(factory.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath, logo.TrimStart('/')));
         Assert.Contains("cancelled", await ActAsync(client, "SalesInvoice", id, "Cancel", Form("Reason", "Customer refused")));
+        Assert.False(await Use(factory, sp => sp.GetRequiredService<FinanceDbContext>().TcsCollections.AnyAsync(c => c.SalesInvoiceId == id)));
         await AssertReversedAsync(factory, invoice.VoucherId!.Value);
         await AssertReversedAsync(factory, invoice.ReceiptVoucherId!.Value);
         Assert.Equal((10m, 10m, 600m), await books.StockAsync(factory, item, books.Branch));
@@ -149,6 +150,28 @@ public sealed class DocumentTests(AppFactory factory)
             Assert.Contains("cancelled", await ActAsync(client, kind, id, "Cancel", Form("Reason", "Not returned after all")));
             await AssertReversedAsync(factory, voucherId);
             Assert.Equal((6m, 6m, 360m), await books.StockAsync(factory, item, books.Main));
+        }
+    }
+
+    [Fact]
+    public async Task A_return_of_an_item_on_two_lines_of_its_document_is_priced_at_their_average_rate()
+    {
+        var (books, client) = await OpenAsync(factory);
+        var (item, customer, supplier) = (await books.ItemAsync(factory), await books.PartyAsync(factory, customer: true), await books.PartyAsync(factory, customer: false));
+        var originals = new Dictionary<string, long>();
+        foreach (var (kind, party) in new[] { ("PurchaseInvoice", supplier), ("SalesInvoice", customer) })
+        {
+            originals[kind] = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, 2, 100), .. Line(1, item, 2, 120), "CustomerLedgerId", party, "SupplierLedgerId", party,
+                "SupplierInvoiceNumber", "S-" + _tag, "InvoiceDate", "2025-08-20"]));
+            await ActAsync(client, kind, originals[kind], "Post", Form("AmountReceived", 0, "AmountPaid", 0));
+        }
+        foreach (var (kind, original) in new[] { ("SalesReturn", originals["SalesInvoice"]), ("PurchaseReturn", originals["PurchaseInvoice"]) })
+        {
+            var id = await CreateAsync(client, $"/{kind}/Create", Form([.. Line(0, item, 4), .. Unused("Lines", 1, 4, "ItemId", "", "Qty", ""),
+                "OriginalInvoiceId", original, "GodownId", "", "ReturnDate", "2025-09-10", "Reason", "Damaged"]));
+            Assert.Contains("posted", await ActAsync(client, kind, id, "Post"));
+            Assert.Equal(440m, await Use(factory, sp => kind == "SalesReturn" ? sp.GetRequiredService<FinanceDbContext>().SalesReturns.Where(r => r.Id == id).Select(r => r.TaxableTotal).SingleAsync()
+                : sp.GetRequiredService<FinanceDbContext>().PurchaseReturns.Where(r => r.Id == id).Select(r => r.TaxableTotal).SingleAsync()));
         }
     }
 
