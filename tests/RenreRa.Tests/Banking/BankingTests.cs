@@ -224,7 +224,8 @@ public sealed partial class BankingTests(AppFactory factory)
         // Run twice: the second deposit of 300.00 is suggested against no voucher, as the receipt's is taken.
         for (var run = 0; run < 2; run++)
             await PostAsync(client, "/BankReconciliation/AutoMatch", new() { ["bankLedgerId"] = $"{s.Bank}" }, reconcile);
-        Assert.Equal(("unmatched", (long?)null), ((await Line("D")).Status, (await Line("D")).MatchedVoucherId));
+        var second = await Line("D");
+        Assert.Equal(("unmatched", (long?)null), (second.Status, second.MatchedVoucherId));
         var receiptVoucher = (await ReceiptAsync(receipt)).VoucherId;
         var paymentVoucher = await DbAsync(db => db.Payments.Where(p => p.Id == payment).Select(p => p.VoucherId).SingleAsync());
         var deposit = await Line("R");
